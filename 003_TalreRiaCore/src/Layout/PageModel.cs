@@ -1,0 +1,389 @@
+using TalreRia.Core.Pdf;
+using TalreRia.Core.Pdf.Operators;
+
+namespace TalreRia.Core.Layout;
+
+/// <summary>
+/// 从原始内容构建的页面模型：字形合并成行段、识别下划线横线、图片、曲线色块。
+/// 坐标统一为视口坐标。同时保留原始字形，供"隐性文字"审查使用。
+/// </summary>
+internal sealed class PageModel
+{
+    public required PageInfo Info { get; init; }
+    public required List<Segment> Segments { get; init; }
+    public required List<UnderscoreRun> Runs { get; init; }
+    /// <summary>无文字的细长水平线（字段下划线等）。按视口坐标 Y 升序。</summary>
+    public required List<HLine> Lines { get; init; }
+    public required List<ViewRect> Images { get; init; }
+    public required List<ViewRect> CurveBlobs { get; init; }
+    public double ContentLeft { get; init; }
+    public double ContentRight { get; init; }
+    public bool HasText => Segments.Count > 0;
+    public int Number => Info.Number;
+
+    public static PageModel Build(PdfPage page, PageContent content)
+    {
+        var info = page.Info;
+
+        var glyphs = new List<Glyph>();
+        foreach (var g in content.Glyphs)
+        {
+            var t = g.Value;
+            // A value that is empty or only whitespace adds nothing to segments and would only
+            // widen gaps.
+            if (string.IsNullOrEmpty(t) || string.IsNullOrWhiteSpace(t)) continue;
+            t = t.Replace("\u200B", "").Replace("\uFEFF", "").Replace("\u00AD", "");
+            // A glyph made only of zero-width space, BOM or soft hyphen becomes empty after
+            // stripping and is dropped.
+            if (t.Length == 0) continue;
+            var s = g.StartX; var sy = g.StartY; var e = g.EndX; var ey = g.EndY;
+            var ddx = e - s; var ddy = ey - sy;
+            var zeroAdvance = Math.Abs(ddx) < 1e-6 && Math.Abs(ddy) < 1e-6;
+            // 只保留向右水平或接近水平推进的字符；零推进的字符照常保留。
+            if (!zeroAdvance && (ddx <= 0 || Math.Abs(ddy) > 0.3 * Math.Abs(ddx))) continue;
+            // Sizes of 0.5 or less fall back to 6; every later tolerance scales with size, so a
+            // zero would collapse them.
+            var size = g.Size > 0.5 ? g.Size : 6.0;
+            // 个别 PDF 给出荒唐字号，兜底
+            if (size > 200) size = 12.0;
+            var box = g.Box;
+            if (box.Width <= 0.01 || box.Height <= 0.01 || box.Height > size * 3)
+                box = ViewRect.FromEdges(s, sy - size * 0.8, Math.Max(e, s + size * 0.5), sy + size * 0.2);
+            // X0/X1 take the wider of the advance and the box, so gap checks see the full ink or
+            // advance extent.
+            var x0 = Math.Min(s, box.X);
+            var x1 = Math.Max(e, box.Right);
+            glyphs.Add(new Glyph
+            {
+                Value = t,
+                Box = box,
+                X0 = x0,
+                X1 = x1,
+                Baseline = sy,
+                Size = size,
+                FontName = g.FontName,
+            });
+        }
+
+        var segments = BuildSegments(glyphs);
+        var runs = FindRuns(segments);
+        var (lines, curveBlobs, darkFills) = ScanPaths(content.Paths, info);
+        var images = content.Images.Where(r => r.Width > 2 && r.Height > 2).ToList();
+
+        return new PageModel
+        {
+            Hidden = FindHidden(content.Glyphs, info, images, darkFills),
+            Info = info,
+            Segments = segments,
+            Runs = runs,
+            Lines = lines,
+            Images = images,
+            CurveBlobs = curveBlobs,
+            ContentLeft = segments.Count > 0 ? segments.Min(s => s.Box.X) : 0,
+            ContentRight = segments.Count > 0 ? segments.Max(s => s.Box.Right) : info.ViewWidth,
+        };
+    }
+
+    // ---------- 隐性文字：读者看不到的字符 ----------
+
+    public List<HiddenText> Hidden { get; init; } = new();
+
+    private static List<HiddenText> FindHidden(List<TextGlyph> letters, PageInfo info,
+        List<ViewRect> images, List<ViewRect> darkFills)
+    {
+        var pageArea = info.ViewWidth * info.ViewHeight;
+        bool IsLargeImage(ViewRect i) => i.Area > 0.6 * pageArea;
+        var hasFullBleedImage = images.Any(IsLargeImage);
+        var buckets = new Dictionary<HiddenKind, System.Text.StringBuilder>();
+        var counts = new Dictionary<HiddenKind, int>();
+        void AddHiddenText(HiddenKind k, string v, bool space)
+        {
+            if (!buckets.TryGetValue(k, out var sb)) buckets[k] = sb = new System.Text.StringBuilder();
+            if (space && sb.Length > 0 && sb[^1] != ' ') sb.Append(' ');
+            // Each kind keeps roughly 400 characters of text but counts every glyph, so a long
+            // hidden run stays cheap.
+            if (sb.Length < 400) sb.Append(v);
+            counts[k] = counts.GetValueOrDefault(k) + 1;
+        }
+
+        TextGlyph? prev = null;
+        foreach (var g in letters)
+        {
+            var txt = g.Value;
+            // Whitespace still updates prev, so text after a space is treated as a new word and
+            // gets a separator.
+            if (string.IsNullOrWhiteSpace(txt)) { prev = g; continue; }
+            var newLine = prev == null || string.IsNullOrWhiteSpace(prev.Value) || Math.Abs(prev.StartY - g.StartY) > 1;
+            prev = g;
+            var box = g.Box;
+            var cx = box.CenterX; var cy = box.CenterY;
+            // 1) 视口之外
+            if (cx < -2d || cy < -2d || cx > info.ViewWidth + 2d || cy > info.ViewHeight + 2d)
+            {
+                AddHiddenText(HiddenKind.OffPage, txt, newLine);
+                continue;
+            }
+            // 2) 不可见渲染模式（3/7），且本页没有满版图片
+            if (!hasFullBleedImage && g.RenderMode is 3 or 7)
+            {
+                AddHiddenText(HiddenKind.Invisible, txt, newLine);
+                continue;
+            }
+            // 3) 字号过小（< 2pt）
+            var size = g.Size;
+            // A size of 0 or less means unknown and is not reported as tiny.
+            if (size > 0 && size < 2d) { AddHiddenText(HiddenKind.Tiny, txt, newLine); continue; }
+            // 4) 白字
+            if (!IsWhite(g.Color)) continue;
+            // 本页已有图片或深色矩形实心覆盖时，白字是常规遮罩写法，不是隐性文本
+            if (images.Any(i => i.Right >= cx && i.X <= cx && i.Bottom >= cy && i.Y <= cy)) continue;
+            if (darkFills.Any(f => f.Right >= cx && f.X <= cx && f.Bottom >= cy && f.Y <= cy)) continue;
+            AddHiddenText(HiddenKind.White, txt, newLine);
+        }
+
+        var result = new List<HiddenText>();
+        foreach (var (kind, sb) in buckets)
+            if (counts[kind] >= 3)
+                result.Add(new HiddenText(kind, sb.ToString().Trim()));
+        return result;
+    }
+
+    private static bool IsWhite((double R, double G, double B)? c)
+        => c is { } rgb && rgb.R > 0.93 && rgb.G > 0.93 && rgb.B > 0.93;
+
+    // ---------- 字符合并成行段 ----------
+
+    private static List<Segment> BuildSegments(List<Glyph> glyphs)
+    {
+        var result = new List<Segment>();
+        if (glyphs.Count == 0) return result;
+
+        // 先按基线分组（容差按字高）
+        var sorted = glyphs.OrderBy(g => g.Baseline).ThenBy(g => g.X0).ToList();
+        var lines = new List<List<Glyph>>();
+        {
+            List<Glyph>? cur = null;
+            double curBase = 0;
+            foreach (var g in sorted)
+            {
+                // cur?[0] is null only for the first glyph, so the first line uses its own size.
+                var tol = Math.Max(1.5, 0.3 * Math.Min(g.Size, cur?[0].Size ?? g.Size));
+                if (cur != null && Math.Abs(g.Baseline - curBase) <= tol)
+                {
+                    cur.Add(g);
+                    curBase = cur.Average(x => x.Baseline);   // 取平均基线，抑制逐字抖动
+                }
+                else
+                {
+                    cur = new List<Glyph> { g };
+                    lines.Add(cur);
+                    curBase = g.Baseline;
+                }
+            }
+        }
+
+        foreach (var line in lines)
+        {
+            var ordered = line.OrderBy(g => g.X0).ToList();
+            var current = new List<Glyph> { ordered[0] };
+            for (var i = 1; i < ordered.Count; i++)
+            {
+                var prev = current[^1];
+                var next = ordered[i];
+                var size = Math.Max(prev.Size, next.Size);
+                var gap = next.X0 - prev.X1;
+                var bothUnderscores = prev.IsUnderscore && next.IsUnderscore;
+                // A segment breaks at gaps over max(2.2×size, 14); size 10 gives 22. Underscores
+                // never break, so a field with gaps stays whole.
+                if (!bothUnderscores && gap > Math.Max(2.2 * size, 14d))
+                {
+                    result.Add(MakeSegment(result.Count, current));
+                    current = new List<Glyph> { next };
+                }
+                else current.Add(next);
+            }
+            result.Add(MakeSegment(result.Count, current));
+        }
+
+        return result;
+    }
+
+    private static Segment MakeSegment(int index, List<Glyph> glyphs)
+    {
+        var sb = new System.Text.StringBuilder();
+        var map = new List<int>();
+        for (var i = 0; i < glyphs.Count; i++)
+        {
+            var g = glyphs[i];
+            if (i > 0)
+            {
+                var prev = glyphs[i - 1];
+                // A gap over 18% of the larger size becomes a space; size 10 gives 1.8.
+                if (g.X0 - prev.X1 > 0.18 * Math.Max(prev.Size, g.Size))
+                {
+                    // 左右都是下划线时不插空格，保持下划线连续
+                    if (!(prev.IsUnderscore && g.IsUnderscore))
+                    {
+                        sb.Append(' ');
+                        // Inserted spaces map to -1 in CharToGlyph because no glyph backs them;
+                        // every other character maps to its glyph index.
+                        map.Add(-1);
+                    }
+                }
+            }
+            var t = g.Value;
+            for (var k = 0; k < t.Length; k++)
+            {
+                sb.Append(t[k]);
+                map.Add(i);
+            }
+        }
+
+        var box = glyphs[0].Box;
+        foreach (var g in glyphs) box = box.Union(g.Box);
+        // The median size keeps one odd glyph from setting the segment size.
+        var sizeSorted = glyphs.Select(g => g.Size).OrderBy(s => s).ToList();
+        // The font is taken from the first non-underscore glyph, since underscores often use a
+        // different font.
+        var fontName = glyphs.Where(g => !g.IsUnderscore).Select(g => g.FontName).FirstOrDefault()
+                       ?? glyphs[0].FontName;
+        return new Segment
+        {
+            Index = index,
+            Glyphs = glyphs,
+            Text = sb.ToString(),
+            CharToGlyph = map.ToArray(),
+            Box = box,
+            Baseline = glyphs.Average(g => g.Baseline),
+            Size = sizeSorted[sizeSorted.Count / 2],
+            FontName = fontName,
+        };
+    }
+
+    private static List<UnderscoreRun> FindRuns(List<Segment> segments)
+    {
+        var runs = new List<UnderscoreRun>();
+        foreach (var segment in segments)
+        {
+            var i = 0;
+            while (i < segment.Glyphs.Count)
+            {
+                if (!segment.Glyphs[i].IsUnderscore) { i++; continue; }
+                var j = i;
+                while (j + 1 < segment.Glyphs.Count && segment.Glyphs[j + 1].IsUnderscore) j++;
+                var count = j - i + 1;
+                var x0 = segment.Glyphs[i].X0;
+                var x1 = segment.Glyphs[j].X1;
+                // A run needs at least 4 underscores and 20 units of width, so a single underscore
+                // in an identifier is not a field.
+                if (count >= 4 && x1 - x0 >= 20)
+                {
+                    // The line sits just below the baseline, at least 0.8 and about 10% of the
+                    // size; size 12 gives baseline + 1.2.
+                    var line = segment.Baseline + Math.Max(0.8, 0.1 * segment.Size);
+                    runs.Add(new UnderscoreRun
+                    {
+                        Segment = segment,
+                        First = i,
+                        Last = j,
+                        Box = ViewRect.FromEdges(x0, line - 1, x1, line + 1),
+                        LineY = line,
+                    });
+                }
+                i = j + 1;
+            }
+        }
+        return runs;
+    }
+
+    // ---------- 路径分类 ----------
+
+    private static (List<HLine> Lines, List<ViewRect> CurveBlobs, List<ViewRect> DarkFills) ScanPaths(
+        List<PathShape> paths, PageInfo info)
+    {
+        var rules = new List<HLine>();
+        var curves = new List<ViewRect>();
+        // 白字检测需要知道是否被深色填充盖住。
+        var darkFills = new List<ViewRect>();
+        foreach (var path in paths)
+        {
+            // Clipping paths draw nothing and are skipped for both fills and lines.
+            if (path.Clipping) continue;
+            if (path.Filled && !IsWhite(path.FillColor) && path.Bounds is { } fb)
+                darkFills.Add(fb);
+            var curveSteps = 0;
+            ViewRect? curveBounds = null;
+            foreach (var (sb, steps) in path.Subpaths)
+            {
+                // Curve steps are counted across the whole path; its straight subpaths are not
+                // tested as rules.
+                if (steps > 0)
+                {
+                    curveSteps += steps;
+                    curveBounds = curveBounds is { } cb ? cb.Union(sb) : sb;
+                    continue;
+                }
+                // 直线子路径：水平且足够长 → 字段下划线
+                if (sb.Width >= 30 && sb.Height <= 3)
+                    rules.Add(new HLine(sb.X, sb.Right, sb.CenterY));
+            }
+            // A blob needs 12 curve steps, at least 15×8, and less than 60% of the view width,
+            // which excludes page-wide ornaments and borders.
+            if (curveSteps >= 12 && curveBounds is { } blob
+                && blob.Width >= 15 && blob.Height >= 8
+                && blob.Width < info.ViewWidth * 0.6)
+                curves.Add(blob);
+        }
+
+        // 合并同一高度上重叠的水平线（描边路径常被切成多段）
+        var merged = new List<HLine>();
+        foreach (var l in rules.OrderBy(l => l.Y).ThenBy(l => l.X0))
+        {
+            // Lines within 1.2 in Y whose ends touch within 1 unit are joined. Y is averaged, so
+            // joined lines drift a little. Input sorted by Y then X keeps the result in ascending
+            // Y.
+            var j = merged.FindIndex(m => Math.Abs(m.Y - l.Y) < 1.2
+                                          && l.X0 <= m.X1 + 1 && l.X1 >= m.X0 - 1);
+            if (j >= 0)
+            {
+                var m = merged[j];
+                merged[j] = new HLine(Math.Min(m.X0, l.X0), Math.Max(m.X1, l.X1), (m.Y + l.Y) / 2);
+            }
+            else merged.Add(l);
+        }
+        return (merged, curves, darkFills);
+    }
+}
+
+/// <summary>无内容的水平细条，可能是字段下划线，也可能是页眉/页脚分割线。</summary>
+internal sealed record HLine(double X0, double X1, double Y)
+{
+    public double X0 { get; } = X0;
+    public double X1 { get; } = X1;
+    public double Y { get; } = Y;
+    public double Length => X1 - X0;
+    public ViewRect Box => ViewRect.FromEdges(X0, Y - 0.5, X1, Y + 0.5);
+}
+
+/// <summary>读者看不到的文字：未被当作正文，但可能是有意埋下的隐文。</summary>
+internal sealed record HiddenText(HiddenKind Kind, string Text)
+{
+    public HiddenKind Kind { get; } = Kind;
+    public string Text { get; } = Text;
+}
+
+/// <summary>按字体名猜测是否为衬线字体。</summary>
+internal static class FontHints
+{
+    public static bool IsSerif(string fontName)
+    {
+        var f = fontName.ToLowerInvariant();
+        // 无衬线字体名里也可能含 "serif"（如 sans-serif），必须先排除
+        if (f.Contains("sans") || f.Contains("arial") || f.Contains("helvet")
+            || f.Contains("verdana") || f.Contains("calibri"))
+            return false;
+        return f.Contains("times") || f.Contains("serif") || f.Contains("georgia")
+            || f.Contains("garamond") || f.Contains("cambria") || f.Contains("roman")
+            || f.Contains("book") || f.Contains("minion") || f.Contains("palatino");
+    }
+}
