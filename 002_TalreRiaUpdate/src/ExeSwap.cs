@@ -20,7 +20,7 @@ public static class ExeSwap
     /// <param name="installedExe">The program file in its final place, as named by the shortcuts.</param>
     /// <param name="newExe">The downloaded and verified file, elsewhere on the same drive.</param>
     /// <returns>The file the old one was moved to, or null when there was no old one.</returns>
-    public static string Replace(string installedExe, string newExe)
+    public static string? Replace(string installedExe, string newExe)
     {
         if (!File.Exists(newExe))
         {

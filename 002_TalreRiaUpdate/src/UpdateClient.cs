@@ -185,9 +185,9 @@ public sealed class UpdateClient
             }
 
             using IncrementalHash sha = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
-            await using Stream src = await resp.Content.ReadAsStreamAsync(ct).ConfigureAwait(false);
+            using Stream src = await resp.Content.ReadAsStreamAsync(ct).ConfigureAwait(false);
             // FileShare.None keeps other readers out until the content has been verified.
-            await using FileStream dst = new(part, FileMode.Create, FileAccess.Write, FileShare.None, 1 << 16, true);
+            using FileStream dst = new(part, FileMode.Create, FileAccess.Write, FileShare.None, 1 << 16, true);
 
             byte[] buf = new byte[1 << 16];
             long total = 0;
@@ -210,7 +210,7 @@ public sealed class UpdateClient
 
             if (!string.Equals(actual, info.Sha256, StringComparison.OrdinalIgnoreCase))
             {
-                throw new UpdateException("download", "the downloaded file does not match the announced checksum");
+                throw new UpdateException("download", "the downloaded file does not match the announced SHA-256 checksum");
             }
 
             // A size of 0 or less means no size was announced, and the check is skipped.
@@ -238,7 +238,7 @@ public sealed class UpdateClient
 
     public static async Task<string> HashFileAsync(string path, CancellationToken ct = default)
     {
-        await using FileStream f = new(path, FileMode.Open, FileAccess.Read, FileShare.Read, 1 << 16, true);
+        using FileStream f = new(path, FileMode.Open, FileAccess.Read, FileShare.Read, 1 << 16, true);
         byte[] bytes = await SHA256.HashDataAsync(f, ct).ConfigureAwait(false);
         return Convert.ToHexStringLower(bytes);
     }
