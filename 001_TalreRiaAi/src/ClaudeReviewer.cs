@@ -152,8 +152,9 @@ public static class ReviewJson
         var flags = new List<RedFlag>();
         try
         {
-            // A JsonException from this parse or from later element access is swallowed below.
-            // Flags already added are still returned, so a partial result is possible.
+            // An error from this parse or from later element access (an entry that is not an
+            // object, a page that is not an integer) is swallowed below. Flags already added are
+            // still returned, so a partial result is possible.
             using var doc = JsonDocument.Parse(json);
             if (!doc.RootElement.TryGetProperty("flags", out var arr) || arr.ValueKind != JsonValueKind.Array)
                 return flags;
@@ -180,7 +181,7 @@ public static class ReviewJson
                 });
             }
         }
-        catch (JsonException) { }
+        catch (Exception ex) when (ex is JsonException or InvalidOperationException or FormatException) { }
         return flags;
     }
 

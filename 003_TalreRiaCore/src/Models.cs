@@ -19,23 +19,12 @@ public sealed class SignResult
     public bool Incremental { get; init; }
 }
 
-/// <summary>What a <see cref="Stamp"/> is.</summary>
-public enum StampKind
-{
-    /// <summary>A standard signature (the configured image or the name).</summary>
-    SignatureImage,
-    /// <summary>The lawyer's stamp.</summary>
-    Stamp,
-    /// <summary>The lawyer's initials.</summary>
-    Initials
-}
-
 /// <summary>One mark the app adds to the document: a picture, or a text line when no picture is used.</summary>
 public sealed record Stamp
 {
     /// <summary>What is being added.</summary>
     public required StampKind Kind { get; init; }
-    /// <summary>Zero-based page number.</summary>
+    /// <summary>One-based page number.</summary>
     public required int Page { get; init; }
     /// <summary>Where the mark goes.</summary>
     public required PdfRect Rect { get; init; }
@@ -55,7 +44,7 @@ public sealed record Stamp
 /// <summary>Where dates go; rendered in the same script as the signature.</summary>
 public sealed class DateFill
 {
-    /// <summary>Zero-based page number.</summary>
+    /// <summary>One-based page number.</summary>
     public required int Page { get; init; }
     /// <summary>The signature anchor whose script the date follows.</summary>
     public required PdfRect Anchor { get; init; }
@@ -128,17 +117,6 @@ public sealed class DocumentAnalysis
 
     /// <summary>The document's own designations for the other side.</summary>
     public IReadOnlyList<string> CounterpartyKeys { get; init; } = [];
-}
-
-/// <summary>Severity of a <see cref="RedFlag"/>: how likely it makes a contract problematic.</summary>
-public enum FlagSeverity
-{
-    /// <summary>Worth knowing; probably fine in context.</summary>
-    Note,
-    /// <summary>Unusual or ambiguous; should be checked.</summary>
-    Warning,
-    /// <summary>Looks problematic.</summary>
-    Critical
 }
 
 /// <summary>One warning sign found by the review, shown in the lawyer's language.</summary>

@@ -540,7 +540,7 @@ public sealed class SignEngine
         SignerHint = s.SignerHint,
         Context = string.Join(" | ",
             new[] { s.Above, s.Left, s.Right, s.Below }
-                .Concat(s.Block.OrderBy(b => b.OwnText).ThenBy(b => b.OwnText ? b.Item2 : -b.Item2)
+                .Concat(s.Block.OrderBy(b => b.Up).ThenBy(b => b.Up ? b.Item2 : -b.Item2)
                     .Select(b => b.Item1.Text.Trim()))
                 .Select(t => t.Replace("_", "").Trim())
                 .Where(t => t.Length > 0)
@@ -611,6 +611,7 @@ public sealed class SignEngine
                 // Keep the date lines on the picked page; the earlier signature marks go.
                 stamps.AddRange(analysis.Stamps.Where(s => s.Kind == StampKind.Text && s.Page == pick.Page));
                 analysis.Stamps = stamps;
+                pick.Method = PlacementMethod.Advisor;
                 analysis.Chosen = pick;
                 analysis.Status = SignStatus.Signed;
                 analysis.Message = Localizer.PlaceChosenByAi(pick.Page);

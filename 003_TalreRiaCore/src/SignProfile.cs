@@ -2,7 +2,6 @@ using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using TalreRia.Core.Detection;
-using TalreRia.Core.Invariants;
 
 namespace TalreRia.Core;
 

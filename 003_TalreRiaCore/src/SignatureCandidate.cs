@@ -19,14 +19,12 @@ public sealed class SignatureCandidate
 	public required PdfRect        Anchor          { init => _anchor = value; }
 	public required PdfRect        SignatureRect   { get; init; }
 	public          IReadOnlyList<string> Reasons   { get; init; } = [];
-	public required PlacementMethod Method          { get; init; }
+	public required PlacementMethod Method          { get; set; }
 	public required PlaceOwner     Owner           { get; init; }
 
-	/// <summary>
-	/// Confidence is init-only with no getter, like Anchor.
-	/// </summary>
 	public required double Confidence
 	{
+		get => _confidence;
 		init => _confidence = value;
 	}
 

@@ -140,11 +140,11 @@ public static class DocumentConverter
     // ---------- 1) Microsoft Word, driven over COM (no Office SDK / interop DLL needed) ----------
 
     /// <summary>True when Microsoft Word itself is installed.</summary>
-    public static bool HasWord => Type.GetTypeFromProgID("Word.Application") is not null;
+    public static bool HasWord => OperatingSystem.IsWindows() && Type.GetTypeFromProgID("Word.Application") is not null;
 
     private static bool ViaWord(string source, string output)
     {
-        var type = Type.GetTypeFromProgID("Word.Application");
+        var type = OperatingSystem.IsWindows() ? Type.GetTypeFromProgID("Word.Application") : null;
         if (type is null) return false;
         object? app = null, docs = null, doc = null;
         try
@@ -314,7 +314,7 @@ public static class DocumentConverter
         using var p = Process.Start(psi) ?? throw new InvalidOperationException(name + " did not start");
         // On timeout the whole process tree is killed. Browsers and soffice may start child
         // processes that would otherwise keep files locked and outlive the wait.
-        if (!p.WaitForExit(timeout))
+        if (!p.WaitForExit((int)timeout.TotalMilliseconds))
         {
             try { p.Kill(entireProcessTree: true); } catch { /* already gone */ }
             throw new InvalidOperationException($"{name} did not answer within {timeout.TotalSeconds:0} s");
@@ -380,6 +380,6 @@ internal static class LateBound
         // satisfies the compiler.
         try { return target.GetType().InvokeMember(name, flags, null, target, args); }
         catch (System.Reflection.TargetInvocationException te) when (te.InnerException is not null)
-        { System.Runtime.ExceptionServices.ExceptionDispatchInfo.Throw(te.InnerException); throw; }
+        { System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(te.InnerException).Throw(); throw; }
     }
 }

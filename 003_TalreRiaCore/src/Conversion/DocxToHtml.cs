@@ -274,6 +274,48 @@ public static partial class DocxToHtml
             return p;
         }
 
+        // applies one run-properties element onto the inherited values; what it does not name stays as inherited
+        RunProps ApplyRun(RunProps p, XElement? rPr)
+        {
+            if (rPr == null) return p;
+            var fonts = rPr.Element(W + "rFonts");
+            if (fonts != null)
+            {
+                // A theme font (asciiTheme "minorHAnsi", "majorAscii", ...) wins over the explicit name.
+                var theme = (string?)fonts.Attribute(W + "asciiTheme") ?? (string?)fonts.Attribute(W + "hAnsiTheme");
+                var font = theme != null ? (theme.StartsWith("major", StringComparison.Ordinal) ? _majorFont : _minorFont)
+                    : (string?)fonts.Attribute(W + "ascii") ?? (string?)fonts.Attribute(W + "hAnsi");
+                if (font != null) p = p with { Font = font };
+            }
+            // Size is in half-points, so 24 gives 12pt.
+            var sz = (string?)rPr.Element(W + "sz")?.Attribute(W + "val");
+            if (sz != null && double.TryParse(sz, NumberStyles.Float, CultureInfo.InvariantCulture, out var half)) p = p with { Size = half / 2 };
+            if (rPr.Element(W + "b") is { } b) p = p with { Bold = On(b) };
+            if (rPr.Element(W + "i") is { } i) p = p with { Italic = On(i) };
+            if (rPr.Element(W + "u") is { } u) p = p with { Underline = (string?)u.Attribute(W + "val") != "none" };
+            if ((rPr.Element(W + "strike") ?? rPr.Element(W + "dstrike")) is { } st) p = p with { Strike = On(st) };
+            // "auto" gives null: the default text colour.
+            if (rPr.Element(W + "color") is { } c) p = p with { Color = Hex((string?)c.Attribute(W + "val")) };
+            if (rPr.Element(W + "caps") is { } caps) p = p with { Caps = On(caps) };
+            var va = (string?)rPr.Element(W + "vertAlign")?.Attribute(W + "val");
+            if (va != null) p = p with { VertAlign = va is "superscript" or "subscript" ? va : null };
+            var hl = (string?)rPr.Element(W + "highlight")?.Attribute(W + "val");
+            // Word's fixed highlight palette; "none" gives no background.
+            if (hl != null) p = p with { Highlight = hl switch
+            {
+                "black" => "#000000", "blue" => "#0000FF", "cyan" => "#00FFFF", "green" => "#00FF00",
+                "magenta" => "#FF00FF", "red" => "#FF0000", "yellow" => "#FFFF00", "white" => "#FFFFFF",
+                "darkBlue" => "#000080", "darkCyan" => "#008080", "darkGreen" => "#008000", "darkMagenta" => "#800080",
+                "darkRed" => "#800000", "darkYellow" => "#808000", "darkGray" => "#808080", "lightGray" => "#C0C0C0",
+                _ => null,
+            } };
+            if (rPr.Element(W + "vanish") is { } vanish) p = p with { Hidden = On(vanish) };
+            return p;
+        }
+
+        // a Word colour "RRGGBB" as CSS "#RRGGBB"; null for "auto" or anything that is not six hex digits
+        static string? Hex(string? v) => v is { Length: 6 } && v.All(Uri.IsHexDigit) ? "#" + v.ToUpperInvariant() : null;
+
         // returns true if a toggle element like w:b is switched on (val absent, 1, true or on counts as on)
         static bool On(XElement? e) => e != null && (string?)e.Attribute(W + "val") is null or "1" or "true" or "on";
 

@@ -177,22 +177,40 @@ internal sealed partial class Analyzer
         return (side, myRole is null ? null : CultureInfo.InvariantCulture.TextInfo.ToTitleCase(myRole), counterparty);
     }
 
+    /// <summary>
+    /// The other side's identifiers in the document, as keys for templates and history: tax numbers
+    /// ("tax:pl1234567890") and IBANs ("iban:de89…"), lower-case and without spaces; ours are left out.
+    /// </summary>
+    private List<string> CounterpartyKeys(IReadOnlyList<PageModel> pages)
+    {
+        var keys = new List<string>();
+        foreach (var seg in pages.SelectMany(p => p.Segments))
+        {
+            foreach (Match m in IbanRegex().Matches(seg.Text))
+                if (!_id.IsCompany(m.Value)) keys.Add("iban:" + m.Value.Replace(" ", "").ToLowerInvariant());
+            foreach (Match m in TaxIdRegex().Matches(seg.Text))
+                if (!_id.IsCompany(m.Groups["d"].Value))
+                    keys.Add("tax:" + Regex.Replace(m.Groups["d"].Value, @"[\s\-]", "").ToLowerInvariant());
+        }
+        return keys.Distinct().ToList();
+    }
+
     private static void Trace(string s)
     {
         if (Debug) Console.Error.WriteLine("[debug] " + s);
     }
 
-    [GeneratedRegex(@"\b[\p{L}!]{4,}\b", RegexOptions.CultureInvariant)]
-    private static partial Regex CompanyMentionRegex();
+    private static Regex CompanyMentionRegex() => CompanyMentionRegexPattern;
+    private static readonly Regex CompanyMentionRegexPattern = new(@"\b[\p{L}!]{4,}\b", RegexOptions.CultureInvariant);
 
-    [GeneratedRegex(@"[“""«„(]\s*(?<t>[^“”""«»„()]{2,40}?)\s*[”""»)]", RegexOptions.CultureInvariant)]
-    private static partial Regex QuotedTermRegex();
+    private static Regex QuotedTermRegex() => QuotedTermRegexPattern;
+    private static readonly Regex QuotedTermRegexPattern = new(@"[“""«„(]\s*(?<t>[^“”""«»„()]{2,40}?)\s*[”""»)]", RegexOptions.CultureInvariant);
 
-    [GeneratedRegex(@"\b[A-Z]{2}\d{2}(?:\s?[A-Z0-9]{4}){3,7}(?:\s?[A-Z0-9]{1,4})?\b")]
-    private static partial Regex IbanRegex();
-    [GeneratedRegex(@"\b(?:NIP|VAT(?:\s?ID)?|TIN|EDRPOU|ЄДРПОУ|ЕДРПОУ|ІПН|ИНН|REGON|KRS|USt-IdNr|Company number|Reg(?:istration)?\.? (?:No|number))\b[^0-9A-Z]{0,12}(?<d>[A-Z]{0,2}[\d\s\-]{6,20}\d)",
-        RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)]
-    private static partial Regex TaxIdRegex();
+    private static Regex IbanRegex() => IbanRegexPattern;
+    private static readonly Regex IbanRegexPattern = new(@"\b[A-Z]{2}\d{2}(?:\s?[A-Z0-9]{4}){3,7}(?:\s?[A-Z0-9]{1,4})?\b");
+    private static Regex TaxIdRegex() => TaxIdRegexPattern;
+    private static readonly Regex TaxIdRegexPattern = new(@"\b(?:NIP|VAT(?:\s?ID)?|TIN|EDRPOU|ЄДРПОУ|ЕДРПОУ|ІПН|ИНН|REGON|KRS|USt-IdNr|Company number|Reg(?:istration)?\.? (?:No|number))\b[^0-9A-Z]{0,12}(?<d>[A-Z]{0,2}[\d\s\-]{6,20}\d)",
+        RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 
     // ------------------------------------------------------------------ columns
 
@@ -315,7 +333,7 @@ internal sealed partial class Analyzer
         foreach (var (text, where) in direct)
         {
             var t = text.Replace("_", " ").Trim();
-            if (t.Length > 0) Weigh(s, t, weight: 1.0, where, mySide, isNear: true);
+            if (t.Length > 0) Weigh(s, t, w: 1.0, where, mySide, isNear: true);
         }
 
         for (int i = 0; i < s.Block.Count; i++)

@@ -126,6 +126,15 @@ public static class CompanyNames
     }
 
     /// <summary>
+    /// The distinctive word of a company name, for finding it on a page on its own: the first
+    /// word of the name without its legal form that is not a common one ("Group", "Trading"),
+    /// lower-case; null when there is none of at least four letters.
+    /// </summary>
+    public static string? Keyword(string name) =>
+        Vocabulary.Tokens(Split(name.Trim()).BaseName)
+            .FirstOrDefault(w => w.Length >= 4 && !Generic.Contains(w) && !w.All(char.IsDigit));
+
+    /// <summary>
     /// Makes the space inside a legal form unbreakable — "sp. z o.o." is one
     /// name, not three pieces of a shared line's layout.
     /// </summary>

@@ -1,7 +1,7 @@
 namespace TalreRia.Core.Detection;
 
 /// <summary>Which party signs.</summary>
-internal enum Side { None, Provider, Customer }
+internal enum Side { Unknown, Provider, Customer }
 
 /// <summary>How a candidate signature line was found — in plain-English terms for the user.</summary>
 internal enum SlotKind

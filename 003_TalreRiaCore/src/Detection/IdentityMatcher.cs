@@ -62,6 +62,26 @@ internal sealed partial class IdentityMatcher
     public bool IsCompany(string text) => CompanyEvidence(text) is not null;
 
     /// <summary>
+    /// Which of our identifiers the text carries, worded for a reason line: the company name (or
+    /// its distinctive keyword), a tax number, a bank account or an address; null when none.
+    /// </summary>
+    public string? CompanyEvidence(string text)
+    {
+        if (string.IsNullOrWhiteSpace(text)) return null;
+        var compact = Vocabulary.Compact(text);
+        if (_companyCompact.Any(compact.Contains) || Vocabulary.Tokens(text).Any(_keywords.Contains))
+            return Localizer.EvidenceName;
+        // Tax numbers are compared by their digits, however they are grouped.
+        if (_taxIds.Count > 0 && DigitsRegex().Matches(text).Cast<Match>().Any(m => _taxIds.Any(Vocabulary.Digits(m.Value).Contains)))
+            return Localizer.EvidenceTaxId;
+        var upper = text.Replace(" ", "").ToUpperInvariant();
+        if (_ibans.Any(upper.Contains)) return Localizer.EvidenceAccount;
+        if (_p.Addresses.Select(Vocabulary.Compact).Any(a => a.Length >= 8 && compact.Contains(a)))
+            return Localizer.EvidenceAddress;
+        return null;
+    }
+
+    /// <summary>
     /// The teammate this text is about, allowing one slipped letter, and
     /// allowing longer words a little more.
     ///
@@ -95,6 +115,6 @@ internal sealed partial class IdentityMatcher
     /// </summary>
     public bool IsSignatory(TeamMember m) => m is not null && ReferenceEquals(m, _p.Signatory);
 
-    [GeneratedRegex(@"\d[\d\s\-]{5,}\d")]
-    private static partial Regex DigitsRegex();
+    private static Regex DigitsRegex() => DigitsRegexPattern;
+    private static readonly Regex DigitsRegexPattern = new(@"\d[\d\s\-]{5,}\d");
 }

@@ -37,7 +37,7 @@ internal sealed class Slot
     /// Field and rectangle slots are placed by the vertical centre of their anchor. Every other
     /// kind is placed by its line.
     /// </summary>
-    public double RefY => Kind is SlotKind.SignatureField or SlotKind.FormRectangle ? Anchor.CenterY : LineY;
+    public double RefY => Kind is SlotKind.FormField ? Anchor.CenterY : LineY;
     /// <summary>
     /// Underscores drawn as a fill-in line are removed from the label. With no own segment, the
     /// label is empty.
@@ -50,7 +50,7 @@ internal sealed class Slot
     public string Below { get; init; } = "";
 
     public List<Segment> NearSegments { get; init; } = [];
-    public List<(Segment, int, bool)> Block { get; } = [];
+    public List<(Segment Seg, int Rank, bool Up)> Block { get; } = [];
     public List<string> Reasons { get; } = [];
     public string Id { get; set; } = "";
 }

@@ -104,9 +104,9 @@ internal static partial class Vocabulary
     /// drops "signatures". The "m.p." form must end the text; the Cyrillic "м.п." may appear
     /// anywhere.
     /// </summary>
-    [GeneratedRegex(@"(?<!electronic[\s-])(?<!digital[\s-])(?<!e-)\bsignature\b(?!s)|\bsign here\b|\bsignatory\b|\bsigned by\b|\bpodpis(u|em)?\b|\bpodpis osoby\b|\bпідпис(у|ом)?\b|\bподпись\b|\bподписи?\s+(лица|уполномоч)|\bunterschrift\b|\(sign\)|\bpodpisano\b|\bm\.?\s?p\.?\s*$|\bм\.\s?п\.?",
-        RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)]
-    private static partial Regex SignatureRegex();
+    private static Regex SignatureRegex() => SignatureRegexPattern;
+    private static readonly Regex SignatureRegexPattern = new(@"(?<!electronic[\s-])(?<!digital[\s-])(?<!e-)\bsignature\b(?!s)|\bsign here\b|\bsignatory\b|\bsigned by\b|\bpodpis(u|em)?\b|\bpodpis osoby\b|\bпідпис(у|ом)?\b|\bподпись\b|\bподписи?\s+(лица|уполномоч)|\bunterschrift\b|\(sign\)|\bpodpisano\b|\bm\.?\s?p\.?\s*$|\bм\.\s?п\.?",
+        RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 
     /// <summary>Whether a text asks for a signature at all.</summary>
     public static bool HasSignatureKeyword(string text) => SignatureRegex().IsMatch(text);
@@ -116,9 +116,9 @@ internal static partial class Vocabulary
     /// "от имени", "im Namen von") and, in the group <c>who</c>, whatever follows it
     /// to the end of the line.
     /// </summary>
-    [GeneratedRegex(@"\b(?:for and on behalf of|on behalf of|w imieniu|від імені|от имени|im namen (?:von|der|des))\b[:\s]*(?<who>.*)$",
-        RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)]
-    public static partial Regex OnBehalfRegex();
+    public static Regex OnBehalfRegex() => OnBehalfRegexPattern;
+    private static readonly Regex OnBehalfRegexPattern = new(@"\b(?:for and on behalf of|on behalf of|w imieniu|від імені|от имени|im namen (?:von|der|des))\b[:\s]*(?<who>.*)$",
+        RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 
     /// <summary>
     /// Whether a line ends in a date label ("Date:", "Data", "Дата") and is at most
@@ -144,6 +144,52 @@ internal static partial class Vocabulary
     }
 
     /// <summary>
+    /// Whether a caption written above or below a line names a date ("(date)", "Data podpisania"):
+    /// at most four tokens, one of them a date word, and no signature keyword.
+    /// </summary>
+    public static bool IsDateCaption(string text)
+    {
+        var tokens = Tokens(text);
+        return tokens.Count is > 0 and <= 4 && tokens.Any(DateWords.Contains) && !HasSignatureKeyword(text);
+    }
+
+    /// <summary>Whether a label mentions a date word anywhere ("Date of birth:").</summary>
+    public static bool HasDateWord(string text) => Tokens(text).Any(DateWords.Contains);
+
+    /// <summary>
+    /// The shortest compacted company name that is matched on its own; shorter ones would match
+    /// unrelated text.
+    /// </summary>
+    public const int MinNameLen = 5;
+
+    /// <summary>
+    /// The name when a line is nothing but a person's name ("Jan Kowalski", "J. Smith"), else
+    /// null: two to four capitalised words, no digits, no company form, role, label or other word
+    /// that is never part of a name. Right at the line (<paramref name="isNear"/>) a name may also
+    /// be written in capitals.
+    /// </summary>
+    public static string? AsPersonName(string text, bool isNear)
+    {
+        var t = text.Trim();
+        var words = t.Split([' '], StringSplitOptions.RemoveEmptyEntries);
+        if (words.Length < 2 || words.Length > (isNear ? 4 : 3) || t.Length > 50) return null;
+        foreach (var w in words)
+        {
+            var letters = w.Trim('.', ',', '-', '\'');
+            if (letters.Length == 0 || !char.IsUpper(letters[0])) return null;
+            if (!letters.All(c => char.IsLetter(c) || c is '.' or '-' or '\'' or '’')) return null;
+            // "KOWALSKI" is a name only right at the line; further away capitals are headings.
+            if (!isNear && letters.Length > 2 && letters.Skip(1).All(char.IsUpper)) return null;
+        }
+        if (Tokens(t).Any(NotNameWords.Contains) || LooksLikeCompany(t) || HasSignatureKeyword(t) || Roles(t).Any())
+            return null;
+        return t;
+    }
+
+    /// <summary>Only the digits of a text ("PL 123-456-78-90" → "1234567890").</summary>
+    public static string Digits(string text) => new(text.Where(c => c is >= '0' and <= '9').ToArray());
+
+    /// <summary>
     /// Whether a line is a short field label that ends in a colon ("Name:",
     /// "Title:", "Посада:"), at most four tokens long.
     /// </summary>
@@ -162,7 +208,7 @@ internal static partial class Vocabulary
     }
 
     /// <summary>Each role a text mentions, the first match per side.</summary>
-    public static IEnumerable<(Side Side, string Word)> Roles(string text)
+    public static IEnumerable<(Side Side, string Role)> Roles(string text)
     {
         // Padding with spaces lets ContainsWord match whole words by looking for " word ".
         var norm = " " + string.Join(' ', Tokens(text)) + " ";
@@ -190,7 +236,7 @@ internal static partial class Vocabulary
     /// after the role makes it prose. Failing that, a role inside a parenthesis at
     /// the end of the text ("ENGINEER (CLIENT)") is what the text is for.
     /// </summary>
-    public static (Side Side, string Word)? HeadingRole(string text)
+    public static (Side Side, string Role)? HeadingRole(string text)
     {
         // Links are removed first, because their length and slashes would otherwise decide the
         // length and slash tests below.
@@ -259,7 +305,7 @@ internal static partial class Vocabulary
 
     /// <summary>The other party.</summary>
     public static Side Opposite(Side s) => s == Side.Provider ? Side.Customer
-        : s == Side.Customer ? Side.Provider : Side.None;
+        : s == Side.Customer ? Side.Provider : Side.Unknown;
 
     private static bool ContainsWord(string normalizedWithSpaces, string word)
     {
@@ -287,9 +333,9 @@ internal static partial class Vocabulary
     /// Words like "Group", "Bank" and "Center" also count, so plain names that contain them are
     /// read as companies.
     /// </summary>
-    [GeneratedRegex(@"\b(LLC|LLP|Ltd|Limited|Inc|Corp|GmbH|AG|PLC|N\.\s?V|B\.\s?V|S\.\s?A|S\.\s?L|s\.r\.o|sp\.\s?z\s?o\.?\s?o|spółka|UAB|OÜ|SIA|ТОВ|ТзОВ|ПП|ФОП|ООО|АО|Company|Group|Holding|Entertainment|Center|Centre|Bank)\b",
-        RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)]
-    private static partial Regex CompanySuffixRegex();
+    private static Regex CompanySuffixRegex() => CompanySuffixRegexPattern;
+    private static readonly Regex CompanySuffixRegexPattern = new(@"\b(LLC|LLP|Ltd|Limited|Inc|Corp|GmbH|AG|PLC|N\.\s?V|B\.\s?V|S\.\s?A|S\.\s?L|s\.r\.o|sp\.\s?z\s?o\.?\s?o|spółka|UAB|OÜ|SIA|ТОВ|ТзОВ|ПП|ФОП|ООО|АО|Company|Group|Holding|Entertainment|Center|Centre|Bank)\b",
+        RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 
     /// <summary>Whether a text carries a company's legal form or a corporate word.</summary>
     public static bool LooksLikeCompany(string text) => CompanySuffixRegex().IsMatch(text);

@@ -1,5 +1,3 @@
-using TalreRia.Core.Signing;
-
 namespace TalreRia.Core.Layout;
 
 /// <summary>

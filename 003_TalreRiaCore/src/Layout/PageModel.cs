@@ -1,5 +1,4 @@
 using TalreRia.Core.Pdf;
-using TalreRia.Core.Pdf.Operators;
 
 namespace TalreRia.Core.Layout;
 

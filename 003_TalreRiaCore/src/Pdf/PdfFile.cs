@@ -202,8 +202,8 @@ internal sealed partial class PdfFile
 
     // ---------------- repair ----------------
 
-    [GeneratedRegex(@"(?<![0-9])(\d{1,7})[\x00\t\n\f\r ]+(\d{1,5})[\x00\t\n\f\r ]+obj\b", RegexOptions.CultureInvariant)]
-    private static partial Regex ObjHeaderRegex();
+    private static Regex ObjHeaderRegex() => ObjHeaderRegexPattern;
+    private static readonly Regex ObjHeaderRegexPattern = new(@"(?<![0-9])(\d{1,7})[\x00\t\n\f\r ]+(\d{1,5})[\x00\t\n\f\r ]+obj\b", RegexOptions.CultureInvariant);
 
     private void Rebuild()
     {
@@ -375,7 +375,7 @@ internal sealed partial class PdfFile
             // Only when endstream follows the declared length is the length accepted; a wrong
             // /Length falls back to searching for endstream.
             if (new PdfParser(_data, after).PeekKeyword() == "endstream")
-                return _data[start..after];
+                return _data.AsSpan()[start..after].ToArray();
         }
         // otherwise the content goes up to `endstream`, without the line break before it
         int end = PdfParser.IndexOf(_data, "endstream", start, -1);
@@ -385,7 +385,7 @@ internal sealed partial class PdfFile
         // are stripped, so CRLF, LF or CR are all removed.
         if (e > start && _data[e - 1] == '\n') e--;
         if (e > start && _data[e - 1] == '\r') e--;
-        return _data[start..e];
+        return _data.AsSpan()[start..e].ToArray();
     }
 
     private PdfObject? FromObjectStream(int streamNum, int index, int num)

@@ -104,7 +104,7 @@ internal static class PdfFilters
         {
             byte ft = data[pos++];
             int n = Math.Min(rowLen, data.Length - pos);
-            Array.Clear(cur);
+            Array.Clear(cur, 0, cur.Length);
             Array.Copy(data, pos, cur, 0, n);
             pos += n;
             for (int i = 0; i < rowLen; i++)

@@ -194,8 +194,8 @@ internal sealed partial class PdfFont
         catch { return null; }
     }
 
-    [GeneratedRegex(@"dup\s+(\d{1,3})\s*/([^\s/\[\]{}()<>]+)\s+put")]
-    private static partial Regex DupRegex();
+    private static Regex DupRegex() => DupRegexPattern;
+    private static readonly Regex DupRegexPattern = new(@"dup\s+(\d{1,3})\s*/([^\s/\[\]{}()<>]+)\s+put");
 
     // ---- text decoding -----------------------------------------------------------
 

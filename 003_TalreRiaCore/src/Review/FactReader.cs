@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.RegularExpressions;
 using TalreRia.Core.Detection;
 using TalreRia.Core.Layout;
@@ -15,6 +16,87 @@ namespace TalreRia.Core.Review;
 /// </summary>
 internal static partial class FactReader
 {
+    /// <summary>
+    /// The facts of a document. The number and the dates are taken where they first appear, the
+    /// amounts where they last appear (the summary under the items); without a gross label the
+    /// amount due stands for the gross. An IBAN is ours when its block names our company.
+    /// </summary>
+    public static DocumentFacts Read(IReadOnlyList<PageModel> pages, IdentityMatcher id)
+    {
+        var facts = new DocumentFacts();
+        decimal? due = null;
+        string? amountCurrency = null, anyCurrency = null;
+        foreach (var page in pages)
+            foreach (var s in page.Segments)
+            {
+                var lower = s.Text.ToLowerInvariant();
+                var currency = CurrencyRegex().Match(s.Text) is { Success: true } c ? c.Value.ToUpperInvariant() : null;
+                anyCurrency ??= currency;
+                if (facts.InvoiceNumber == null && InvoiceNoRegex().Match(s.Text) is { Success: true } no)
+                    facts.InvoiceNumber = no.Groups["n"].Value.TrimEnd('.');
+                if (facts.IssueDate == null && Has(lower, IssueLabels)) facts.IssueDate = ValueRight(page, s, ParseDate, IssueLabels);
+                if (facts.DueDate == null && Has(lower, DueLabels)) facts.DueDate = ValueRight(page, s, ParseDate, DueLabels);
+                foreach (Match m in IbanRegex().Matches(s.Text))
+                {
+                    var iban = Regex.Replace(m.Value, @"\s", "");
+                    var list = Block(page, s).Any(b => id.IsCompany(b.Text)) ? facts.OwnIbans : facts.CounterpartyIbans;
+                    if (!list.Contains(iban)) list.Add(iban);
+                }
+
+                // A line that spells the amount in words holds no figures of its own ("Total amount in words: ...").
+                if (Has(lower, WordsLabels))
+                {
+                    facts.AmountInWords ??= WordsNear(page, s);
+                    continue;
+                }
+                // A rate label ("VAT 23%: 230,00") holds the tax amount after the rate.
+                var vatRate = VatRateLabelRegex().Match(lower);
+                var vat = vatRate.Success ? ParseAmount(s.Text[vatRate.Length..]) ?? ValueRight(page, s, ParseAmount)
+                    : Has(lower, VatLabels) ? ValueRight(page, s, ParseAmount, VatLabels) : null;
+                var read = 0;
+                if (Has(lower, NetLabels) && ValueRight(page, s, ParseAmount, NetLabels) is { } net) { facts.Net = net; read++; }
+                if (vat != null) { facts.Vat = vat; read++; }
+                if (Has(lower, GrossLabels) && ValueRight(page, s, ParseAmount, GrossLabels) is { } gross) { facts.Gross = gross; read++; }
+                if (Has(lower, DueTotalLabels) && ValueRight(page, s, ParseAmount, DueTotalLabels) is { } total) { due = total; read++; }
+                if (read > 0) amountCurrency ??= currency;
+            }
+        facts.Gross ??= due;
+        facts.Currency = amountCurrency ?? anyCurrency;
+        return facts;
+    }
+
+    /// <summary>
+    /// The block a line belongs to: the lines of its column (those spanning its left edge) above
+    /// and below it, up to a gap of more than 1.8 line heights.
+    /// </summary>
+    private static List<Segment> Block(PageModel page, Segment line)
+    {
+        var column = page.Segments.Where(t => t.Box.X <= line.Box.X + 1 && t.Box.Right >= line.Box.X).OrderBy(t => t.Baseline).ToList();
+        var i = column.IndexOf(line);
+        var from = i;
+        while (from > 0 && column[from].Baseline - column[from - 1].Baseline < 1.8 * column[from].Size) from--;
+        var to = i;
+        while (to < column.Count - 1 && column[to + 1].Baseline - column[to].Baseline < 1.8 * column[to].Size) to++;
+        return column.GetRange(from, to - from + 1);
+    }
+
+    /// <summary>
+    /// The first amount in a text, a percentage aside. The decimal part is a separator and two
+    /// digits at the end; every other separator groups thousands.
+    /// </summary>
+    private static decimal? ParseAmount(string text)
+    {
+        foreach (Match m in AmountRegex().Matches(text))
+        {
+            if (text[(m.Index + m.Length)..].TrimStart().StartsWith("%", StringComparison.Ordinal)) continue;
+            var v = m.Value;
+            var cents = v.Length > 3 && v[^3] is '.' or ',';
+            var whole = new string(v[..(cents ? v.Length - 3 : v.Length)].Where(char.IsDigit).ToArray());
+            if (decimal.TryParse(whole + (cents ? "." + v[^2..] : ""), NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out var amount)) return amount;
+        }
+        return null;
+    }
+
     /// <summary>Does the text contain any of the labels.</summary>
     private static bool Has(string lower, string[] labels) => labels.Any(l => lower.Contains(l, StringComparison.Ordinal));
 
@@ -22,8 +104,8 @@ internal static partial class FactReader
     /// The rate must follow the tax word within four non-digit characters, e.g. "VAT 23%" or "ПДВ:
     /// 20 %".
     /// </summary>
-    [GeneratedRegex(@"^\s*(vat|ptu|ндс|пдв|mwst|ust)\b[^\d]{0,4}\d{1,2}(?:[.,]\d+)?\s*%", RegexOptions.CultureInvariant)]
-    private static partial Regex VatRateLabelRegex();
+    private static Regex VatRateLabelRegex() => VatRateLabelRegexPattern;
+    private static readonly Regex VatRateLabelRegexPattern = new(@"^\s*(vat|ptu|ндс|пдв|mwst|ust)\b[^\d]{0,4}\d{1,2}(?:[.,]\d+)?\s*%", RegexOptions.CultureInvariant);
 
     /// <summary>
     /// The value that goes with the label: first in the label's own line, then to the right on the same row,
@@ -137,17 +219,17 @@ internal static partial class FactReader
     }
 
     /// <summary>Amount: in a European format ("1 234,50", "1.234,50") or in a foreign one ("1234.50") - the notation is told by the separators.</summary>
-    [GeneratedRegex(@"(?<![\d.,])\d{1,3}(?:[ \u00A0.,]\d{3})+(?:[.,]\d{2})?(?![\d])|(?<![\d.,])\d+(?:[.,]\d{2})?(?![\d.,])")]
-    private static partial Regex AmountRegex();
+    private static Regex AmountRegex() => AmountRegexPattern;
+    private static readonly Regex AmountRegexPattern = new(@"(?<![\d.,])\d{1,3}(?:[ \u00A0.,]\d{3})+(?:[.,]\d{2})?(?![\d])|(?<![\d.,])\d+(?:[.,]\d{2})?(?![\d.,])");
 
-    [GeneratedRegex(@"(?:invoice\s*(?:no\.?|nr\.?|number|#)|faktura\s*(?:numer|nr\.?)(?:\s*/\s*invoice\s*no\.?)?|document\s*number|рахунок\s*№|счет\s*№|счёт\s*№)\s*[:.]?\s*(?<n>[A-Za-z0-9][A-Za-z0-9\-/.]{1,30})", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)]
-    private static partial Regex InvoiceNoRegex();
+    private static Regex InvoiceNoRegex() => InvoiceNoRegexPattern;
+    private static readonly Regex InvoiceNoRegexPattern = new(@"(?:invoice\s*(?:no\.?|nr\.?|number|#)|faktura\s*(?:numer|nr\.?)(?:\s*/\s*invoice\s*no\.?)?|document\s*number|рахунок\s*№|счет\s*№|счёт\s*№)\s*[:.]?\s*(?<n>[A-Za-z0-9][A-Za-z0-9\-/.]{1,30})", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 
-    [GeneratedRegex(@"\b(EUR|EURO|USD|PLN|UAH|GBP|CHF|USDT)\b", RegexOptions.IgnoreCase)]
-    private static partial Regex CurrencyRegex();
+    private static Regex CurrencyRegex() => CurrencyRegexPattern;
+    private static readonly Regex CurrencyRegexPattern = new(@"\b(EUR|EURO|USD|PLN|UAH|GBP|CHF|USDT)\b", RegexOptions.IgnoreCase);
 
-    [GeneratedRegex(@"\b[A-Z]{2}\d{2}(?:\s?[A-Z0-9]{4}){3,7}(?:\s?[A-Z0-9]{1,4})?\b")]
-    private static partial Regex IbanRegex();
+    private static Regex IbanRegex() => IbanRegexPattern;
+    private static readonly Regex IbanRegexPattern = new(@"\b[A-Z]{2}\d{2}(?:\s?[A-Z0-9]{4}){3,7}(?:\s?[A-Z0-9]{1,4})?\b");
 
     private static readonly string[] IssueLabels = { "issue date", "date of issue", "invoice date", "data wystawienia", "дата виставлення", "дата выставления", "дата складання", "дата составления" };
     private static readonly string[] DueLabels = { "due date", "payment due", "termin płatności", "термін оплати", "срок оплаты", "pay by", "payment deadline", "zahlbar bis", "fällig" };

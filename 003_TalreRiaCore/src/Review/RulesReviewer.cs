@@ -169,7 +169,7 @@ internal static class RulesReviewer
         var name = Vocabulary.Compact(a.Counterparty ?? "");
         var earlier = entries.Where(e =>
                 e.CounterpartyKeys.Any(keys.Contains)
-                || (name.Length >= Vocabulary.MinNameLen && Vocabulary.Compact(e.Counterparty).Contains(name)))
+                || (name.Length >= Vocabulary.MinNameLen && Vocabulary.Compact(e.Counterparty ?? "").Contains(name)))
             .OrderByDescending(e => e.Time).ToList();
         if (earlier.Count == 0) return;
 

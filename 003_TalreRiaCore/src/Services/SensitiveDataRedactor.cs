@@ -24,9 +24,9 @@ public static partial class SensitiveDataRedactor
 
     public static bool ContainsPossibleSensitiveIdentifier(string? value) => !string.IsNullOrWhiteSpace(value) && DigitSequenceRegex().IsMatch(value);
 
-    [GeneratedRegex(@"\b(?:NIP|VAT(?:\s?ID)?|TIN|EDRPOU|ЄДРПОУ|ЕДРПОУ|ІПН|ИНН|REGON|KRS|USt-IdNr|Company number|Reg(?:istration)?\.? (?:No|number))\b[^0-9A-Z]{0,12}(?<d>[A-Z]{0,2}[\d\s\-]{6,20}\d)", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)]
-    private static partial Regex TaxIdRegex();
+    private static Regex TaxIdRegex() => TaxIdRegexPattern;
+    private static readonly Regex TaxIdRegexPattern = new(@"\b(?:NIP|VAT(?:\s?ID)?|TIN|EDRPOU|ЄДРПОУ|ЕДРПОУ|ІПН|ИНН|REGON|KRS|USt-IdNr|Company number|Reg(?:istration)?\.? (?:No|number))\b[^0-9A-Z]{0,12}(?<d>[A-Z]{0,2}[\d\s\-]{6,20}\d)", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 
-    [GeneratedRegex(@"\d[\d\s\-]{5,}\d")]
-    private static partial Regex DigitSequenceRegex();
+    private static Regex DigitSequenceRegex() => DigitSequenceRegexPattern;
+    private static readonly Regex DigitSequenceRegexPattern = new(@"\d[\d\s\-]{5,}\d");
 }

@@ -84,7 +84,7 @@ internal static class Authenticode
             var action = GenericVerifyV2;
             // -1 (INVALID_HANDLE_VALUE) means no parent window; with WtdUiNone no UI is shown
             // anyway.
-            var window = new nint(-1);
+            var window = (nint)(-1);
 
             // 0 が返りさえすれば信頼しているとしてよい
             var code = WinVerifyTrust(window, ref action, ref data);

@@ -32,7 +32,7 @@ internal static class Installer
     private static string StartMenuLink => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "TalreRia.lnk");
 
     /// <summary>The exe currently running.</summary>
-    public static string CurrentExe => Environment.ProcessPath ?? Application.ExecutablePath;
+    public static string CurrentExe => Application.ExecutablePath;
 
     public static bool IsRunningInstalled => string.Equals(Path.GetFullPath(CurrentExe), Path.GetFullPath(InstalledExe), StringComparison.OrdinalIgnoreCase);
 

@@ -32,21 +32,21 @@ internal static class Notifier
             title = r.Status switch
             {
                 SignStatus.Signed          => T.Signed,
-                SignStatus.NeedsPreview    => T.CheckPlace,
-                SignStatus.FlagSigned      => T.CheckDocument,
+                SignStatus.NeedsReview     => T.CheckPlace,
+                SignStatus.RedFlags        => T.CheckDocument,
                 SignStatus.AlreadySigned   => T.AlreadySigned,
-                SignStatus.NotAFileToSign  => T.NotSigned,
-                SignStatus.ColleagueSigned => T.NotSigned,
+                SignStatus.NoJalvivioPlace => T.NotSigned,
+                SignStatus.OtherTeamMember => T.NotSigned,
                 _                          => T.SignError
             };
             icon = r.Status switch
             {
                 SignStatus.Signed => hasWarnings ? ToastKind.Warning : ToastKind.Success,
-                SignStatus.NeedsPreview => ToastKind.Warning,
-                SignStatus.FlagSigned => ToastKind.Error,
+                SignStatus.NeedsReview => ToastKind.Warning,
+                SignStatus.RedFlags => ToastKind.Error,
                 SignStatus.AlreadySigned => ToastKind.Info,
-                SignStatus.NotAFileToSign => ToastKind.Warning,
-                SignStatus.ColleagueSigned => ToastKind.Warning,
+                SignStatus.NoJalvivioPlace => ToastKind.Warning,
+                SignStatus.OtherTeamMember => ToastKind.Warning,
                 _ => ToastKind.Error
             };
             // The title already says what happened, so the text is the
@@ -55,7 +55,7 @@ internal static class Notifier
             text = r.Status switch
             {
                 SignStatus.Signed => System.IO.Path.GetFileName(r.OutputPath) + WarningLine(r),
-                SignStatus.NeedsPreview => System.IO.Path.GetFileName(file) + ": " + Lower(r.Message),
+                SignStatus.NeedsReview => System.IO.Path.GetFileName(file) + ": " + Lower(r.Message),
                 _ => System.IO.Path.GetFileName(file) + ": " + Lower(StripPrefix(r.Message))
             };
 
@@ -66,12 +66,12 @@ internal static class Notifier
                     primary = (T.OpenFolder, () => Reveal(r.OutputPath));
                     secondary = (T.OpenPdf, () => Open(r.OutputPath));
                     break;
-                case SignStatus.NeedsPreview:
-                case SignStatus.FlagSigned:
+                case SignStatus.NeedsReview:
+                case SignStatus.RedFlags:
                     primary = (T.OpenPreview, () => PreviewLauncher.Start(file));
                     break;
-                case SignStatus.NotAFileToSign:
-                case SignStatus.ColleagueSigned:
+                case SignStatus.NoJalvivioPlace:
+                case SignStatus.OtherTeamMember:
                     // Both statuses open the preview as well, under a label that lets the user
                     // sign regardless.
                     primary = (T.SignAnyway, () => PreviewLauncher.Start(file));
@@ -82,22 +82,22 @@ internal static class Notifier
         {
             var signed = results.Where(r => r.Result.Status == SignStatus.Signed).ToList();
             var review = results.Where(r => r.Result.Status
-                is SignStatus.NeedsPreview or SignStatus.FlagSigned).ToList();
+                is SignStatus.NeedsReview or SignStatus.RedFlags).ToList();
             // Anything not signed and not sent to review counts as skipped, including failures, so
             // a new status lands here and shows under the error list.
             var skipped = results.Where(r =>
                 r.Result.Status != SignStatus.Signed
-                && r.Result.Status != SignStatus.NeedsPreview
-                && r.Result.Status != SignStatus.FlagSigned).ToList();
+                && r.Result.Status != SignStatus.NeedsReview
+                && r.Result.Status != SignStatus.RedFlags).ToList();
 
             title = T.SignedNofM(signed.Count, results.Count);
             // One list per kind, most urgent first. The window grows to fit.
             var lines = new List<string>();
-            var flagged = review.Where(r => r.Result.Status == SignStatus.FlagSigned).ToList();
+            var flagged = review.Where(r => r.Result.Status == SignStatus.RedFlags).ToList();
             // Lines are added in a fixed order, red flags first, then previews, then notes; the
             // grouped skip lines below follow in first-seen order of their status.
             if (flagged.Count > 0) lines.Add(T.RedFlagsNotSigned + Names(flagged));
-            var placed = review.Where(r => r.Result.Status == SignStatus.NeedsPreview).ToList();
+            var placed = review.Where(r => r.Result.Status == SignStatus.NeedsReview).ToList();
             if (placed.Count > 0) lines.Add(T.NeedPreview + Names(placed));
             // Signed files with warnings stay in the signed count; they only add a line and turn
             // the icon amber.
@@ -107,8 +107,8 @@ internal static class Notifier
                 lines.Add((g.Key switch
                 {
                     SignStatus.AlreadySigned => T.AlreadySignedList,
-                    SignStatus.NotAFileToSign => T.NoPlaceList(Company),
-                    SignStatus.ColleagueSigned => T.ColleagueSigns,
+                    SignStatus.NoJalvivioPlace => T.NoPlaceList(Company),
+                    SignStatus.OtherTeamMember => T.ColleagueSigns,
                     _ => T.ErrorList
                 }) + Names(g.ToList()));
             // Reached only when every file signed without notes, since any other result adds a
@@ -119,7 +119,7 @@ internal static class Notifier
 
             // The most urgent thing decides the icon.
             icon = flagged.Count > 0 ? ToastKind.Error
-                : skipped.Any(o => o.Result.Status == SignStatus.JobFailed) ? ToastKind.Error
+                : skipped.Any(o => o.Result.Status == SignStatus.Failed) ? ToastKind.Error
                 : review.Count + skipped.Count + noted.Count > 0 ? ToastKind.Warning
                 : ToastKind.Success;
 

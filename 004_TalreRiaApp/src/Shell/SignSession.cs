@@ -47,6 +47,8 @@ internal static class SignSession
         var name = $@"Local\{Id(mode)}";
 
         using var mutex = new Mutex(false, name);
+        // Off Windows a named mutex is the process's own, so a running session is found by its pipe.
+        if (!OperatingSystem.IsWindows() && TrySend(distinct, mode)) return 0;
 
         for (var attempt = 0; attempt < 20; attempt++)
         {
@@ -80,7 +82,7 @@ internal static class SignSession
     {
         try
         {
-            using var pipe = new NamedPipeClientStream(".", Id(mode), PipeDirection.Out, PipeOptions.CurrentUserOnly);
+            using var pipe = new NamedPipeClientStream(".", Id(mode), PipeDirection.Out);
             pipe.Connect(400);
             var data = System.Text.Encoding.UTF8.GetBytes(string.Join('\n', paths) + "\n");
             pipe.Write(data);
@@ -177,7 +179,7 @@ internal static class SignSession
             {
                 var server = new NamedPipeServerStream(
                     Id(mode), PipeDirection.In, NamedPipeServerStream.MaxAllowedServerInstances,
-                    PipeTransmissionMode.Byte, PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly);
+                    PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
 
                 try
                 {

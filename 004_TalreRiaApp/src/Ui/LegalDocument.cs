@@ -5,4 +5,4 @@ namespace TalreRia.App.Ui;
 /// <summary>
 /// Which legal text the form shows.
 /// </summary>
-internal enum LegalDocument { License, Privacy }
+internal enum LegalDocument { Eula, Privacy }

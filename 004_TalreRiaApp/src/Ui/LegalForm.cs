@@ -33,7 +33,7 @@ internal sealed class LegalForm : Form
     {
         // The resource name depends only on the document and on whether the interface language
         // code is "ru"; any other language gets the English text.
-        string name = (doc == LegalDocument.Eula ? "EULA" : "PRIVACY") + (Core.L.Code == "ru" ? ".ru.md" : ".en.md");
+        string name = (doc == LegalDocument.Eula ? "EULA" : "PRIVACY") + (L.Code == "ru" ? ".ru.md" : ".en.md");
         using Stream? s = typeof(LegalForm).Assembly.GetManifestResourceStream(name);
         // A missing resource yields an empty document rather than an exception, so the dialog
         // still opens, just blank.
@@ -131,8 +131,9 @@ internal sealed class LegalForm : Form
     /// items bulleted, the backticks and bold markers of the source dropped.</summary>
     private static void Fill(RichTextBox box, string markdown)
     {
-        using Font heading = Theme.Display(15);
-        using Font sub = Theme.Ui(10.5f, FontStyle.Bold);
+        // Not disposed here: the box goes on measuring and drawing its text with them after Fill.
+        Font heading = Theme.Display(15);
+        Font sub = Theme.Ui(10.5f, FontStyle.Bold);
         // Carriage returns are dropped first so CRLF and LF sources split into the same lines with
         // no stray '\r' at the end.
         foreach (string raw in markdown.Replace("\r", "").Split('\n'))

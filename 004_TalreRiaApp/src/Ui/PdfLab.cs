@@ -326,6 +326,7 @@ internal sealed class PageCanvas : Control
 internal sealed class PdfRenderer : IDisposable
 {
     private nint _doc;
+    private PopplerPdf? _standIn;   // off Windows: the stand-in for Windows.Data.Pdf (stubs/PopplerPdf.cs)
 
     private PdfRenderer(nint doc, int pageCount) { _doc = doc; PageCount = pageCount; }
 
@@ -333,9 +334,10 @@ internal sealed class PdfRenderer : IDisposable
 
     public static async Task<PdfRenderer> OpenAsync(string path, string password)
     {
-        nint doc = nint.Zero;
+        nint doc = IntPtr.Zero;
         try
         {
+            if (!OperatingSystem.IsWindows()) { var p = await PopplerPdf.OpenAsync(path, password).ConfigureAwait(false); return new PdfRenderer(0, p.PageCount) { _standIn = p }; }
             doc = await WinPdf.LoadAsync(Path.GetFullPath(path), password).ConfigureAwait(false);
             return new PdfRenderer(doc, (int)WinPdf.GetPageCount(doc));
         }
@@ -344,15 +346,15 @@ internal sealed class PdfRenderer : IDisposable
             // ERROR_WRONG_PASSWORD: name the situation, not the HRESULT.
             throw new COMException(L.PdfWrongPassword, ex.HResult);
         }
-        catch when (doc != nint.Zero) { WinRT.Release(doc); throw; }
+        catch when (doc != IntPtr.Zero) { WinRT.Release(doc); throw; }
     }
 
     public async Task<Bitmap> RenderAsync(int page, int widthPx)
     {
-        ObjectDisposedException.ThrowIf(_doc == nint.Zero, this);
+        ObjectDisposedException.ThrowIf(_doc == IntPtr.Zero && _standIn is null, this);
         // Page numbers are 1-based here and 0-based for the renderer; the width is raised to at
         // least 16 px.
-        byte[] png = await WinPdf.RenderPageAsync(_doc, (uint)(page - 1), (uint)Math.Max(16, widthPx))
+        byte[] png = await (_standIn?.RenderPageAsync((uint)(page - 1), (uint)Math.Max(16, widthPx)) ?? WinPdf.RenderPageAsync(_doc, (uint)(page - 1), (uint)Math.Max(16, widthPx)))
             .ConfigureAwait(false);
         using MemoryStream ms = new(png, false);
         using Bitmap loaded = new(ms);
@@ -365,9 +367,9 @@ internal sealed class PdfRenderer : IDisposable
     {
         // Exchange zeroes the handle atomically, so a second Dispose releases zero instead of the
         // same handle twice.
-        WinRT.Release(Interlocked.Exchange(ref _doc, nint.Zero));
+        if (_standIn is null) WinRT.Release(Interlocked.Exchange(ref _doc, IntPtr.Zero));
         GC.SuppressFinalize(this);
     }
 
-    ~PdfRenderer() { WinRT.Release(_doc); }
+    ~PdfRenderer() { if (_standIn is null) WinRT.Release(_doc); }
 }

@@ -193,7 +193,7 @@ internal sealed class PreviewForm : Form
             _analysis = await Task.Run(() => _engine.Analyze(_pdf, new SignOptions { Password = _password }));
             // Throwing here sends a password problem through the same path as an open error.
             if (_analysis.PasswordProblem) throw new PasswordNeededException();
-            if (_analysis.Status == SignStatus.Refused) throw new InvalidOperationException(_analysis.Message);
+            if (_analysis.Status == SignStatus.Failed) throw new InvalidOperationException(_analysis.Message);
             _renderer = await PdfRenderer.OpenAsync(_pdf, _password);
 
             var def = _engine.Profile.ResolveSignatureImage(null);
@@ -206,7 +206,7 @@ internal sealed class PreviewForm : Form
             // one.
             if (_analysis.ExpectedSigners.Count > 0 && !_analysis.Message.Contains(_analysis.ExpectedSigners[0]))
                 _reasons.Text += (_reasons.Text.Length > 0 ? "\n" : "") + T.SignedByLine + string.Join("; ", _analysis.ExpectedSigners);
-            if (_analysis.Status is SignStatus.Chosen or SignStatus.Suggested)
+            if (_analysis.Status is SignStatus.Signed or SignStatus.NeedsReview)
                 _reasons.Text += (_reasons.Text.Length > 0 ? "\n\n" : "") + T.DragThenSave;
             ShowFlags(_analysis.Review?.Flags ?? Array.Empty<RedFlag>());
             // This is not awaited: the review runs while the window is in use, and the flags shown
@@ -220,7 +220,7 @@ internal sealed class PreviewForm : Form
                 // Page numbers start at 1, and the analysis pages are indexed from 0.
                 var page = _analysis.Pages[c.Page - 1];
                 _canvas.Candidates.Add(new CandidateMark(c.Page, page.ToView(c.SignatureRect),
-                    (c.Owner == PlaceOwner.Signer) && !c.Occupied, c.SignerHint ?? ""));
+                    (c.Owner == PlaceOwner.Me) && !c.Occupied, c.SignerHint ?? ""));
             }
             // A suggested signature stamp is added only if a default image was loaded above. Text
             // stamps are always added.
@@ -255,7 +255,7 @@ internal sealed class PreviewForm : Form
             // A short delay lets layout and painting settle before the picture is taken.
             await Task.Delay(400);
             using var bmp = new Bitmap(Width, Height);
-            DrawToBitmap(bmp, new Rectangle(0, 0, Width, Height));
+            if (OperatingSystem.IsWindows()) DrawToBitmap(bmp, new Rectangle(0, 0, Width, Height)); else WindowCapture.DrawToBitmap(this, bmp);
             bmp.Save(ScreenshotPath, System.Drawing.Imaging.ImageFormat.Png);
             if (AcceptOnLoad) Save(); else Close();
         }
@@ -360,7 +360,7 @@ internal sealed class PreviewForm : Form
         if (!_pages.TryGetValue(page, out var bmp))
         {
             // Render at the panel's width scaled for the display, within fixed bounds.
-            var width = (int)Math.Min(2400, Math.Max(1400, _scroll.ClientSize.Width * (double)DeviceDpi / 96 * 1.5));
+            var width = (int)Math.Min(2400, Math.Max(1400, _scroll.ClientSize.Width * (double)Dpi / 96 * 1.5));
             bmp = await _renderer.RenderAsync(page, width);
             // Rendered pages are cached by page number, so going back to a page does not render it
             // again.
@@ -379,6 +379,15 @@ internal sealed class PreviewForm : Form
             _scroll.AutoScrollPosition = new Point(0, Math.Max(0, y));
         }
     }
+
+    /// <summary>
+    /// The window's DPI. Off Windows the program runs on Mono's Windows Forms, which has no
+    /// DeviceDpi and whose screens are at 96; DeviceDpi is read in a method of its own because
+    /// Mono refuses a whole method that names a member it lacks.
+    /// </summary>
+    private int Dpi => OperatingSystem.IsWindows() ? WindowDpi() : 96;
+
+    private int WindowDpi() => DeviceDpi;
 
     /// <summary>The page is at the width of the panel; no horizontal bar is ever drawn.</summary>
     private void LayoutCanvas()

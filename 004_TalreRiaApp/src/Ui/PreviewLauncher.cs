@@ -72,15 +72,15 @@ internal static class PreviewLauncher
             // password; the loop ends only on a signature, a cancel, or a declined prompt.
             while (true)
             {
-                using var form = new PreviewForm(prepared.PdfPath, password);
-                form.ScreenshotPath = screenshot; form.AcceptOnLoad = accept; form.SourceDocument = prepared.SourceDocument;
+                using var form = new PreviewForm(prepared.PdfPath, password)
+                    { ScreenshotPath = screenshot, AcceptOnLoad = accept, SourceDocument = prepared.SourceDocument };
                 Application.Run(form);
                 if (form.Result is { } result)
                 {
                     Telemetry.Track("preview", ("result", "signed"), ("kind", kind), ("ms", clock.Elapsed), ("password", password is not null));
                     // The telemetry record is one per document signing in either mode.
                     Telemetry.Track(Core.Telemetry.UsageEvent.ForSign(result, pdf, clock.Elapsed, "preview"));
-                    if (notify) Notifier.ShowResults((pdf, result));
+                    if (notify) Notifier.ShowResults([(pdf, result)]);
                     return 0;
                 }
                 // No result and no password request means the user closed the preview, which is

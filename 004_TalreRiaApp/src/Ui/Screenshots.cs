@@ -19,7 +19,7 @@ internal static class Screenshots
     {
         var count = Task.Run(async () =>
         {
-            var renderer = await PdfRenderer.OpenAsync(pdf);
+            var renderer = await PdfRenderer.OpenAsync(pdf, "");
             for (int page = 1; page <= Math.Min(renderer.PageCount, 12); page++)
             {
                 using var bmp = await renderer.RenderAsync(page, 1000);
@@ -43,7 +43,7 @@ internal static class Screenshots
         {
             "settings" => new SetupForm(isSettings: true) { StartPage = Page() },
             "setup" => new SetupForm(isSettings: false) { StartPage = Page() },
-            "legal" => new LegalForm(Page() == 1 ? LegalDocument.Licence : LegalDocument.Privacy),
+            "legal" => new LegalForm(Page() == 1 ? LegalDocument.Eula : LegalDocument.Privacy),
             "not-set-up" => new ToastWindow(ToastKind.Warning, T.NotSetUpTitle, T.NotSetUpText, (T.OpenSettings, () => { })),
             "uninstall" => new UninstallForm(),
             "toast" => new ToastWindow(ToastKind.Success, T.Signed, "Invoice 014-2026 (signed with Jalvivio).pdf", (T.OpenFolder, () => { }), (T.OpenPdf, () => { })),
@@ -57,7 +57,7 @@ internal static class Screenshots
             await Task.Delay(500);
             window.Opacity = 1;
             using var bmp = new Bitmap(window.Width, window.Height);
-            window.DrawToBitmap(bmp, new Rectangle(0, 0, window.Width, window.Height));
+            if (OperatingSystem.IsWindows()) window.DrawToBitmap(bmp, new Rectangle(0, 0, window.Width, window.Height)); else WindowCapture.DrawToBitmap(window, bmp);
             bmp.Save(output, ImageFormat.Png);
             window.Close();
         };

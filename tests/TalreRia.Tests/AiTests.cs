@@ -1,0 +1,152 @@
+using TalreRia.Ai;
+using TalreRia.Core;
+using TalreRia.Core.Detection;
+using TalreRia.Stubs;
+using TalreRia.Tests.Helpers;
+using Xunit;
+
+namespace TalreRia.Tests;
+
+/// <summary>The Claude review and placement advisor, against the Claude API stand-in.</summary>
+public sealed class AiTests : IDisposable
+{
+    private readonly ClaudeApiServer _claude = new();
+    private readonly string _dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "ai-" + Guid.NewGuid().ToString("N"))).FullName;
+
+    public AiTests()
+    {
+        Environment.SetEnvironmentVariable("ANTHROPIC_BASE_URL", _claude.BaseUrl);
+        Environment.SetEnvironmentVariable("ANTHROPIC_API_KEY", null);
+    }
+
+    public void Dispose()
+    {
+        _claude.Dispose();
+        Directory.Delete(_dir, true);
+    }
+
+    [Fact]
+    public void Parse_ReadsEveryField()
+    {
+        var flags = ReviewJson.Parse("""
+            {"flags":[
+              {"severity":"critical","category":"iban","message":" The IBAN differs. ","quote":"PL61 1090","page":2},
+              {"severity":"warning","category":"x","message":"Due before issue.","quote":"","page":1},
+              {"severity":"other","category":"x","message":"Odd.","quote":"q","page":0}]}
+            """);
+
+        Assert.Equal([FlagSeverity.Critical, FlagSeverity.Warning, FlagSeverity.Info], flags.Select(f => f.Severity));
+        Assert.Equal(("The IBAN differs.", "PL61 1090", 2, "ai", "ai"), (flags[0].Message, flags[0].Quote, flags[0].Page, flags[0].Category, flags[0].Source));
+        Assert.Null(flags[1].Quote);
+    }
+
+    [Fact]
+    public void Parse_KeepsWhatCameBeforeABrokenEntry()
+    {
+        var flags = ReviewJson.Parse("""
+            {"flags":[{"message":"Only a message."},{"severity":"warning","quote":"no message"},"broken",{"severity":"critical","message":"Not reached."}]}
+            """);
+
+        var flag = Assert.Single(flags);
+        Assert.Equal((FlagSeverity.Info, "Only a message.", null, 0), (flag.Severity, flag.Message, flag.Quote, flag.Page));
+    }
+
+    [Theory]
+    [InlineData("""{"flags":[{"severity":"critical","message":"cut off""")]
+    [InlineData("""["not an object"]""")]
+    [InlineData("""{"flags":{"message":"not a list"}}""")]
+    public void Parse_MalformedGivesNoFlags(string json) => Assert.Empty(ReviewJson.Parse(json));
+
+    [Fact]
+    public async Task SignAsync_AddsTheModelsFlagWithItsQuote()
+    {
+        var engine = new SignEngine(Profile(ai: true)) { Reviewer = new ClaudeReviewer(new ClaudeApi("test-key")) };
+
+        var result = await engine.SignAsync(Agreement("Payment is URGENT."), null!, Options());
+
+        Assert.Equal(SignStatus.Signed, result.Status);
+        var flag = Assert.Single(result.Analysis!.Review!.Flags, f => f.Source == "ai");
+        Assert.Equal((FlagSeverity.Warning, "URGENT", 1), (flag.Severity, flag.Quote, flag.Page));
+    }
+
+    [Fact]
+    public async Task ReviewAsync_CleanDocumentGivesNoFlags()
+    {
+        var pdf = Agreement("Payment within 30 days.");
+        var analysis = new DocumentAnalysis { SourcePath = pdf, Status = SignStatus.Signed, Message = "" };
+
+        var flags = await new ClaudeReviewer(new ClaudeApi("test-key"))
+            .ReviewAsync(pdf, analysis, new ReviewResult { Flags = [], Facts = new DocumentFacts() }, default);
+
+        Assert.Empty(flags);
+    }
+
+    [Fact]
+    public async Task SignAsync_WithoutKey_TheApiErrorBecomesAnInfoFlag()
+    {
+        var engine = new SignEngine(Profile(ai: true)) { Reviewer = new ClaudeReviewer() };
+
+        var result = await engine.SignAsync(Agreement("Payment within 30 days."), null!, Options());
+
+        var flag = Assert.Single(result.Analysis!.Review!.Flags, f => f.Source == "ai");
+        Assert.Equal(FlagSeverity.Info, flag.Severity);
+        Assert.Contains("x-api-key header is required", flag.Message);
+    }
+
+    [Fact]
+    public async Task SignAsync_SignsWhereTheAdvisorChose()
+    {
+        var pdf = Path.Combine(_dir, "unclear.pdf");
+        TestPdf.Write(pdf, new TestPdf.Line[] {
+            new(60, 740, "The parties sign below."),
+            new(60, 600, "________________________"),
+            new(320, 600, "________________________"),
+        });
+        var profile = Profile(ai: false);
+        var engine = new SignEngine(profile);
+        Assert.Equal(SignStatus.NeedsReview, engine.Analyze(pdf).Status);
+
+        var result = await engine.SignAsync(pdf, new ClaudePlacementAdvisor(profile, new ClaudeApi("test-key")), Options());
+
+        var pick = result.Analysis!.Candidates.First(c => c.Owner is PlaceOwner.Me or PlaceOwner.Unknown && !c.Occupied);
+        Assert.Equal(SignStatus.Signed, result.Status);
+        Assert.Same(pick, result.Analysis.Chosen);
+        Assert.Equal(Localizer.PlaceChosenByAi(pick.Page), result.Analysis.Message);
+        Assert.True(File.Exists(result.OutputPath));
+    }
+
+    private SignerProfile Profile(bool ai)
+    {
+        var image = Path.Combine(_dir, "signature.png");
+        File.WriteAllBytes(image, Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAIAAAABCAAAAADRSSBWAAAAC0lEQVR4nGNgYAAAAAMAAbitOmMAAAAASUVORK5CYII="));
+        return new SignerProfile
+        {
+            Company = "Acme Trading sp. z o.o.",
+            CompanyNames = CompanyNames.Expand("Acme Trading sp. z o.o."),
+            Signatory = new TeamMember { Name = "Jan Kowalski" },
+            SignatureImagePath = image,
+            Review = new ReviewSettings { Ai = ai, AiPlacement = !ai },
+        };
+    }
+
+    private SignOptions Options() => new() { OutputPath = Path.Combine(_dir, "signed-" + Guid.NewGuid().ToString("N") + ".pdf") };
+
+    /// <summary>An agreement with our company's place, and one more line of text.</summary>
+    private string Agreement(string line)
+    {
+        var path = Path.Combine(_dir, Guid.NewGuid().ToString("N") + ".pdf");
+        TestPdf.Write(path, new TestPdf.Line[] {
+            new(60, 740, "This agreement is made between Acme Trading sp. z o.o. and Beta Industries Ltd."),
+            new(60, 720, line),
+            new(60, 600, "For the Provider:"),
+            new(60, 585, "Acme Trading sp. z o.o."),
+            new(60, 540, "________________________"),
+            new(60, 525, "Jan Kowalski"),
+            new(60, 420, "For the Customer:"),
+            new(60, 405, "Beta Industries Ltd"),
+            new(60, 360, "________________________"),
+            new(60, 345, "Anna Nowak"),
+        });
+        return path;
+    }
+}

@@ -1,0 +1,143 @@
+using System.Diagnostics;
+using TalreRia.Core;
+using TalreRia.Core.Detection;
+using TalreRia.Core.Pdf;
+using TalreRia.Tests.Helpers;
+using Xunit;
+
+namespace TalreRia.Tests;
+
+/// <summary>Core, part 1: reading a PDF (pages, encodings, encryption) and finding our signature place.</summary>
+public sealed class CoreAnalyzeTests : IDisposable
+{
+    private readonly string _dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "talreria-analyze-" + Guid.NewGuid().ToString("N"))).FullName;
+
+    public void Dispose() => Directory.Delete(_dir, true);
+
+    private static SignEngine Engine() => new(new SignerProfile
+    {
+        Company = "Acme Trading sp. z o.o.",
+        CompanyNames = CompanyNames.Expand("Acme Trading sp. z o.o."),
+        TaxIds = ["525-000-11-22"],
+        Signatory = new TeamMember { Name = "Jan Kowalski" },
+    });
+
+    /// <summary>An agreement with our block (company, line, signatory) above the other party's.</summary>
+    private string Agreement()
+    {
+        var path = Path.Combine(_dir, "agreement.pdf");
+        TestPdf.Write(path, new TestPdf.Line[]
+        {
+            new(200, 780, "SERVICE AGREEMENT", 14),
+            new(60, 740, "Made between Acme Trading sp. z o.o., NIP 525-000-11-22, and Beta Industries Ltd."),
+            new(60, 600, "For the Provider:"),
+            new(60, 585, "Acme Trading sp. z o.o."),
+            new(60, 540, "________________________"),
+            new(60, 525, "Jan Kowalski"),
+            new(60, 420, "For the Customer:"),
+            new(60, 405, "Beta Industries Ltd, VAT ID PL 9876543210"),
+            new(60, 360, "________________________"),
+            new(60, 345, "Anna Nowak"),
+        });
+        return path;
+    }
+
+    private static void AssertOurLine(DocumentAnalysis a)
+    {
+        Assert.Equal(SignStatus.Signed, a.Status);
+        Assert.Equal(PlaceOwner.Me, a.Chosen!.Owner);
+        var stamp = Assert.Single(a.Stamps);
+        Assert.Equal(1, stamp.Page);
+        // resting on our line (y 540), inside its ends (x 60 to about 207)
+        Assert.InRange(540, stamp.Rect.Bottom, stamp.Rect.Top);
+        Assert.True(stamp.Rect.Left >= 60 && stamp.Rect.Right <= 210, stamp.Rect.ToString());
+    }
+
+    [Fact]
+    public void Analyze_PlacesTheSignatureOnOurLineAndNotTheOtherParty()
+    {
+        var a = Engine().Analyze(Agreement());
+
+        AssertOurLine(a);
+        Assert.Equal(595, Assert.Single(a.Pages).ViewWidth);
+        Assert.Contains(a.Candidates, c => c.Owner == PlaceOwner.Other && c.SignatureRect.Top < 420);
+        Assert.Equal("Beta Industries Ltd, VAT ID PL 9876543210", a.Counterparty);
+        // the other side's tax number is a key; ours is left out
+        Assert.Equal(["tax:pl9876543210"], a.CounterpartyKeys);
+    }
+
+    [Theory]
+    [InlineData("256", "user", true)]                   // AES-256, revision 6, user password
+    [InlineData("128 --use-aes=y", "owner", true)]      // AES-128, revision 4, owner password
+    [InlineData("128 --use-aes=n", "user", true)]       // RC4-128, revision 3
+    [InlineData("256", "wrong", false)]
+    [InlineData("128 --use-aes=n", null, false)]
+    public void Analyze_OpensAnEncryptedPdfOnlyWithItsPassword(string encryption, string? password, bool opens)
+    {
+        var encrypted = Path.Combine(_dir, "encrypted.pdf");
+        var qpdf = new ProcessStartInfo("qpdf", $"--allow-weak-crypto --object-streams=generate --encrypt user owner {encryption} -- \"{Agreement()}\" \"{encrypted}\"") { UseShellExecute = false };
+        using (var p = Process.Start(qpdf)!) { p.WaitForExit(); Assert.Equal(0, p.ExitCode); }
+
+        var a = Engine().Analyze(encrypted, new SignOptions { Password = password });
+
+        if (opens) AssertOurLine(a);
+        else
+        {
+            Assert.True(a.PasswordProblem);
+            Assert.Equal(SignStatus.Failed, a.Status);
+            Assert.Equal(password == null ? Localizer.PdfNeedsPassword : Localizer.PdfWrongPassword, a.Message);
+        }
+    }
+
+    [Theory]
+    [InlineData(0, 10, 320)]   // the corner shown top-left: user (left, top) at no rotation
+    [InlineData(90, 10, 20)]   // turned clockwise: (left, bottom)
+    [InlineData(180, 210, 20)]
+    [InlineData(270, 210, 320)]
+    public void PageInfo_MapsUserSpaceToTheShownPageAndBack(int rotation, double cornerX, double cornerY)
+    {
+        var crop = new PdfRect(10, 20, 200, 300);
+        var info = new PageInfo(1, new PdfRect(0, 0, 612, 792), crop, rotation);
+
+        Assert.Equal(rotation is 90 or 270 ? (300, 200) : (200, 300), (info.ViewWidth, info.ViewHeight));
+        var (x, y) = info.ToView(cornerX, cornerY);
+        Assert.Equal((0, 0), (Math.Round(x, 6), Math.Round(y, 6)));
+        var r = new PdfRect(30, 50, 40, 25);
+        var back = info.FromView(info.ToView(r));
+        Assert.Equal((r.Left, r.Bottom, r.Width, r.Height), (Math.Round(back.Left, 6), Math.Round(back.Bottom, 6), Math.Round(back.Width, 6), Math.Round(back.Height, 6)));
+    }
+
+    /// <summary>Encryption dictionaries and an encrypted /Title ("Jalvivio", object 2) written by qpdf 11.3 with user "user" and owner "owner".</summary>
+    [Theory]
+    [InlineData("/V 2 /R 3 /Length 128 /P -4 /O <0ba3835f88f90388e74e54584125ce142be0de24c6b0d37746e075b891756671> /U <d798239dd347dc3afe3dd10515bb58430122456a91bae5134273a6db134c87c4>",
+        "7c83ca09bb203bef")]
+    [InlineData("/V 5 /R 6 /Length 256 /P -4 /CF << /StdCF << /CFM /AESV3 /Length 32 >> >> /StmF /StdCF /StrF /StdCF " +
+                "/O <8af81a1149eb955509655625455ff7925c82ad8272dac8a21ea1906a418c78a535b514c4a23c8a1028f59ec25124fed5> " +
+                "/U <4a0ac4a593c7d617ed8280a023a94b1d48bedd8045ca157be6a6d0c468c652a001721ec4f9928c9ac2ba5c493625b857> " +
+                "/OE <5fe368e50d10b122c917a1d321451a6b83d979591441ea374fc654bf9a4f35fb> /UE <6e1b56c9c23757aa80a2bd6602d4806aea0a1ea552e26743839501b5662ba496>",
+        "baa35aa813a37bf0d7ca054e700ee8af02dda6c5b75c6b521fce097e4f367ba9")]
+    public void PdfSecurity_DerivesTheFileKeyOfAKnownVector(string entries, string title)
+    {
+        var encrypt = (PdfDict)new PdfParser(System.Text.Encoding.ASCII.GetBytes($"<< /Filter /Standard {entries} >>")).ReadObject()!;
+        byte[] id = [0x00, 0x11, 0x22, 0x33, 0x44, 0x55, 0x66, 0x77, 0x88, 0x99, 0xaa, 0xbb, 0xcc, 0xdd, 0xee, 0xff];
+        byte[] cipher = Enumerable.Range(0, title.Length / 2).Select(i => Convert.ToByte(title.Substring(2 * i, 2), 16)).ToArray();
+
+        foreach (var password in new[] { "user", "owner" })
+        {
+            var security = PdfSecurity.Create(encrypt, id, password, o => o);
+            Assert.Equal("Jalvivio", System.Text.Encoding.ASCII.GetString(security.DecryptString(cipher, 2, 0)));
+        }
+        Assert.Throws<PdfPasswordException>(() => PdfSecurity.Create(encrypt, id, "guess", o => o));
+    }
+
+    [Theory]
+    [InlineData("Eacute", "É")]
+    [InlineData("zdotaccent", "ż")]
+    [InlineData("afii10071", "ё")]
+    [InlineData("uni00410308", "A\u0308")]
+    [InlineData("u1F600", "\U0001F600")]
+    [InlineData("f_i.alt", "fi")]
+    [InlineData("g123", null)]
+    public void PdfEncodings_ReadsGlyphNamesByTheAdobeGlyphListRules(string name, string? text) =>
+        Assert.Equal(text, PdfEncodings.FromGlyphName(name));
+}

@@ -1,0 +1,127 @@
+using System.Diagnostics;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+using Xunit;
+
+namespace TalreRia.Tests.Helpers;
+
+/// <summary>
+/// Runs the built TalreRia.exe under Mono on a display of its own (an Xvfb started for the run and
+/// ended after it), with the profile in <c>home</c>, local application data beside it, statistics
+/// off and the API and Claude addresses on 127.0.0.1. Every process the run left behind (an agent,
+/// a preview) is ended by its id afterwards.
+/// </summary>
+internal static class AppRunner
+{
+    /// <summary>
+    /// The exe beside the tests when the App was built into the same folder (its native stand-ins
+    /// are there too), otherwise the App's own build output.
+    /// </summary>
+    public static string Exe
+    {
+        get
+        {
+            var here = AppContext.BaseDirectory;
+            if (File.Exists(Path.Combine(here, "TalreRia.exe")) && File.Exists(Path.Combine(here, "libole32.so")))
+                return Path.Combine(here, "TalreRia.exe");
+            var configuration = new DirectoryInfo(here).Parent!.Name;   // bin/<Configuration>/net48
+            return Path.Combine(RepoDir(), "004_TalreRiaApp", "bin", configuration, "net48", "TalreRia.exe");
+        }
+    }
+
+    /// <summary>
+    /// Runs the program and returns its exit code. <paramref name="pressEnter"/> presses Return
+    /// on the display every second while it runs (to answer a message box).
+    /// </summary>
+    public static int Run(string home, string[] args, bool pressEnter = false,
+        IReadOnlyDictionary<string, string>? env = null, int timeoutMs = 180_000, string? exe = null, Action? afterExit = null)
+    {
+        Assert.True(File.Exists(Exe), "not built: " + Exe);
+        using var xvfb = Process.Start(new ProcessStartInfo("Xvfb", "-displayfd 1 -screen 0 1280x1024x24 -nolisten tcp")
+        { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true })!;
+        xvfb.ErrorDataReceived += (_, _) => { };
+        xvfb.BeginErrorReadLine();
+        var display = ":" + xvfb.StandardOutput.ReadLine()!.Trim();
+        try
+        {
+            var psi = new ProcessStartInfo("mono", string.Join(" ", new[] { exe ?? Exe }.Concat(args).Select(a => "\"" + a + "\"")))
+            { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+            psi.EnvironmentVariables["DISPLAY"] = display;
+            psi.EnvironmentVariables["LD_LIBRARY_PATH"] = Path.GetDirectoryName(Exe);
+            psi.EnvironmentVariables["TALRERIA_HOME"] = home;
+            psi.EnvironmentVariables["XDG_DATA_HOME"] = Path.Combine(home, "local");
+            psi.EnvironmentVariables["TALRERIA_TELEMETRY"] = "0";
+            psi.EnvironmentVariables["TALRERIA_API"] = "http://127.0.0.1:9/";
+            psi.EnvironmentVariables["ANTHROPIC_BASE_URL"] = "http://127.0.0.1:9/";
+            foreach (var setting in env ?? new Dictionary<string, string>())
+                psi.EnvironmentVariables[setting.Key] = setting.Value;
+            using var app = Process.Start(psi)!;
+            app.OutputDataReceived += (_, _) => { };
+            app.ErrorDataReceived += (_, _) => { };
+            app.BeginOutputReadLine();
+            app.BeginErrorReadLine();
+            var deadline = DateTime.UtcNow.AddMilliseconds(timeoutMs);
+            while (!app.WaitForExit(1000))
+            {
+                if (DateTime.UtcNow > deadline)
+                {
+                    app.Kill();
+                    app.WaitForExit();
+                    Assert.Fail($"TalreRia {string.Join(" ", args)} did not end within {timeoutMs} ms");
+                }
+                if (pressEnter) PressReturn(display);
+            }
+            afterExit?.Invoke();
+            // No second WaitForExit(): it would wait for the end of the output, which an agent the
+            // run started (holding the same pipes) keeps open.
+            return app.ExitCode;
+        }
+        finally
+        {
+            EndLeftovers(home);
+            xvfb.Kill();
+            xvfb.WaitForExit();
+        }
+    }
+
+    /// <summary>Ends the processes still running with this run's TALRERIA_HOME, each by its id.</summary>
+    private static void EndLeftovers(string home)
+    {
+        var mark = "\0TALRERIA_HOME=" + home + "\0";
+        foreach (var dir in Directory.GetDirectories("/proc"))
+        {
+            if (!int.TryParse(Path.GetFileName(dir), out var pid) || pid == Environment.ProcessId) continue;
+            try
+            {
+                if (!("\0" + File.ReadAllText(Path.Combine(dir, "environ"))).Contains(mark)) continue;
+                using var p = Process.GetProcessById(pid);
+                p.Kill();
+                p.WaitForExit(5000);
+            }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException or ArgumentException or InvalidOperationException) { }
+        }
+    }
+
+    /// <summary>Presses and releases Return on <paramref name="display"/> through the XTest extension.</summary>
+    private static void PressReturn(string display)
+    {
+        var d = XOpenDisplay(display);
+        if (d == IntPtr.Zero) return;
+        var key = XKeysymToKeycode(d, 0xff0d);
+        XTestFakeKeyEvent(d, key, true, 0);
+        XTestFakeKeyEvent(d, key, false, 0);
+        XFlush(d);
+        XCloseDisplay(d);
+    }
+
+    /// <summary>The repository's folder.</summary>
+    public static string Repo => RepoDir();
+
+    private static string RepoDir([CallerFilePath] string here = "") => Path.GetFullPath(Path.Combine(Path.GetDirectoryName(here)!, "..", "..", ".."));
+
+    [DllImport("libX11.so.6")] private static extern IntPtr XOpenDisplay(string name);
+    [DllImport("libX11.so.6")] private static extern byte XKeysymToKeycode(IntPtr display, ulong keysym);
+    [DllImport("libX11.so.6")] private static extern int XFlush(IntPtr display);
+    [DllImport("libX11.so.6")] private static extern int XCloseDisplay(IntPtr display);
+    [DllImport("libXtst.so.6")] private static extern int XTestFakeKeyEvent(IntPtr display, uint keycode, bool isPress, ulong delay);
+}
