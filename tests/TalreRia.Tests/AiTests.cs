@@ -1,6 +1,5 @@
 using TalreRia.Ai;
 using TalreRia.Core;
-using TalreRia.Core.Detection;
 using TalreRia.Stubs;
 using TalreRia.Tests.Helpers;
 using Xunit;
@@ -8,10 +7,9 @@ using Xunit;
 namespace TalreRia.Tests;
 
 /// <summary>The Claude review and placement advisor, against the Claude API stand-in.</summary>
-public sealed class AiTests : IDisposable
+public sealed class AiTests : TempFolder
 {
     private readonly ClaudeApiServer _claude = new();
-    private readonly string _dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "ai-" + Guid.NewGuid().ToString("N"))).FullName;
 
     public AiTests()
     {
@@ -19,10 +17,10 @@ public sealed class AiTests : IDisposable
         Environment.SetEnvironmentVariable("ANTHROPIC_API_KEY", null);
     }
 
-    public void Dispose()
+    public override void Dispose()
     {
         _claude.Dispose();
-        Directory.Delete(_dir, true);
+        base.Dispose();
     }
 
     [Fact]
@@ -96,8 +94,7 @@ public sealed class AiTests : IDisposable
     [Fact]
     public async Task SignAsync_SignsWhereTheAdvisorChose()
     {
-        var pdf = Path.Combine(_dir, "unclear.pdf");
-        TestPdf.Write(pdf, new TestPdf.Line[] {
+        var pdf = TestPdf.Write(P("unclear.pdf"), new TestPdf.Line[] {
             new(60, 740, "The parties sign below."),
             new(60, 600, "________________________"),
             new(320, 600, "________________________"),
@@ -117,36 +114,13 @@ public sealed class AiTests : IDisposable
 
     private SignerProfile Profile(bool ai)
     {
-        var image = Path.Combine(_dir, "signature.png");
-        File.WriteAllBytes(image, Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAIAAAABCAAAAADRSSBWAAAAC0lEQVR4nGNgYAAAAAMAAbitOmMAAAAASUVORK5CYII="));
-        return new SignerProfile
-        {
-            Company = "Acme Trading sp. z o.o.",
-            CompanyNames = CompanyNames.Expand("Acme Trading sp. z o.o."),
-            Signatory = new TeamMember { Name = "Jan Kowalski" },
-            SignatureImagePath = image,
-            Review = new ReviewSettings { Ai = ai, AiPlacement = !ai },
-        };
+        var profile = TestProfile.Acme(P("signature.png"));
+        profile.Review = new ReviewSettings { Ai = ai, AiPlacement = !ai };
+        return profile;
     }
 
     private SignOptions Options() => new() { OutputPath = Path.Combine(_dir, "signed-" + Guid.NewGuid().ToString("N") + ".pdf") };
 
     /// <summary>An agreement with our company's place, and one more line of text.</summary>
-    private string Agreement(string line)
-    {
-        var path = Path.Combine(_dir, Guid.NewGuid().ToString("N") + ".pdf");
-        TestPdf.Write(path, new TestPdf.Line[] {
-            new(60, 740, "This agreement is made between Acme Trading sp. z o.o. and Beta Industries Ltd."),
-            new(60, 720, line),
-            new(60, 600, "For the Provider:"),
-            new(60, 585, "Acme Trading sp. z o.o."),
-            new(60, 540, "________________________"),
-            new(60, 525, "Jan Kowalski"),
-            new(60, 420, "For the Customer:"),
-            new(60, 405, "Beta Industries Ltd"),
-            new(60, 360, "________________________"),
-            new(60, 345, "Anna Nowak"),
-        });
-        return path;
-    }
+    private string Agreement(string line) => TestPdf.Write(P(Guid.NewGuid().ToString("N") + ".pdf"), TestPdf.Agreement(extra: new TestPdf.Line(60, 720, line)));
 }

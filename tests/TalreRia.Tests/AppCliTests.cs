@@ -1,6 +1,4 @@
-using System.IO.Compression;
 using TalreRia.Core;
-using TalreRia.Core.Detection;
 using TalreRia.Core.Telemetry;
 using TalreRia.Tests.Helpers;
 using Xunit;
@@ -11,52 +9,17 @@ namespace TalreRia.Tests;
 /// "App, part 1": the built TalreRia.exe from the command line (sign, topdf, probe, an unknown
 /// command) with a temp profile, and the usage events' redaction.
 /// </summary>
-public sealed class AppCliTests : IClassFixture<ConversionEngines>, IDisposable
+[Collection("sign session")]   // one sign session per user: runs of `sign` must not meet
+public sealed class AppCliTests : TempFolder, IClassFixture<ConversionEngines>
 {
-    private readonly string _dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "tr-app1-" + Guid.NewGuid().ToString("N"))).FullName;
-
-    private string Home => Path.Combine(_dir, "home");
-
-    public void Dispose() => Directory.Delete(_dir, true);
-
-    /// <summary>A set-up profile: a signatory, a company and signature.png (a dark stroke) beside it.</summary>
-    private void SetUp()
-    {
-        new SignerProfile
-        {
-            Company = "Acme Trading sp. z o.o.",
-            CompanyNames = CompanyNames.Expand("Acme Trading sp. z o.o."),
-            Signatory = new TeamMember { Name = "Jan Kowalski" },
-        }.Save(Path.Combine(Home, "profile.json"));
-        var rgba = new byte[60 * 20 * 4];
-        for (int i = 0; i < rgba.Length; i += 4) rgba[i + 3] = (byte)(i / 4 / 60 == 10 ? 255 : 0);
-        File.WriteAllBytes(Path.Combine(Home, "signature.png"), new SignatureImage(60, 20, rgba).ToPng());
-    }
-
-    private string Agreement(string name)
-    {
-        var path = Path.Combine(_dir, name);
-        TestPdf.Write(path, new TestPdf.Line[] {
-            new(200, 780, "SERVICE AGREEMENT", 14),
-            new(60, 740, "This agreement is made between Acme Trading sp. z o.o. and Beta Industries Ltd."),
-            new(60, 600, "For the Provider:"),
-            new(60, 585, "Acme Trading sp. z o.o."),
-            new(60, 540, "________________________"),
-            new(60, 525, "Jan Kowalski"),
-            new(60, 420, "For the Customer:"),
-            new(60, 405, "Beta Industries Ltd"),
-            new(60, 360, "________________________"),
-            new(60, 345, "Anna Nowak"),
-        });
-        return path;
-    }
+    private string Agreement(string name) => TestPdf.Write(P(name), TestPdf.Agreement());
 
     private string Signed(string name) => Path.Combine(_dir, Path.GetFileNameWithoutExtension(name) + " (signed with Jalvivio).pdf");
 
     [Fact]
     public void SignOfTwoPdfsWritesBothCopies()
     {
-        SetUp();
+        TestProfile.SetUp(Home);
         Assert.Equal(0, AppRunner.Run(Home, ["sign", Agreement("a.pdf"), Agreement("b.pdf"), "--no-notify"]));
         Assert.True(File.Exists(Signed("a.pdf")) && File.Exists(Signed("b.pdf")));
     }
@@ -64,7 +27,7 @@ public sealed class AppCliTests : IClassFixture<ConversionEngines>, IDisposable
     [Fact]
     public void SignWithAFileThatFailsExits10()
     {
-        SetUp();
+        TestProfile.SetUp(Home);
         Assert.Equal(10, AppRunner.Run(Home, ["sign", Agreement("a.pdf"), Path.Combine(_dir, "missing.pdf"), "--no-notify"]));
         Assert.True(File.Exists(Signed("a.pdf")));
     }
@@ -79,14 +42,7 @@ public sealed class AppCliTests : IClassFixture<ConversionEngines>, IDisposable
     [Fact]
     public void TopdfWritesThePdfBesideTheDocument()
     {
-        var docx = Path.Combine(_dir, "contract.docx");
-        using (var zip = ZipFile.Open(docx, ZipArchiveMode.Create))
-        {
-            void Put(string name, string xml) { using var w = new StreamWriter(zip.CreateEntry(name).Open()); w.Write(xml); }
-            Put("[Content_Types].xml", """<Types xmlns="http://schemas.openxmlformats.org/package/2006/content-types"><Default Extension="rels" ContentType="application/vnd.openxmlformats-package.relationships+xml"/><Default Extension="xml" ContentType="application/xml"/><Override PartName="/word/document.xml" ContentType="application/vnd.openxmlformats-officedocument.wordprocessingml.document.main+xml"/></Types>""");
-            Put("_rels/.rels", """<Relationships xmlns="http://schemas.openxmlformats.org/package/2006/relationships"><Relationship Id="rId1" Type="http://schemas.openxmlformats.org/officeDocument/2006/relationships/officeDocument" Target="word/document.xml"/></Relationships>""");
-            Put("word/document.xml", """<w:document xmlns:w="http://schemas.openxmlformats.org/wordprocessingml/2006/main"><w:body><w:p><w:r><w:t>Supply Agreement</w:t></w:r></w:p></w:body></w:document>""");
-        }
+        var docx = TestDocx.Write(P("contract.docx"));
         Assert.Equal(0, AppRunner.Run(Home, ["topdf", docx, "--no-notify"]));
         Assert.StartsWith("%PDF", File.ReadAllText(Path.Combine(_dir, "contract.pdf")));
     }

@@ -5,14 +5,8 @@ using Xunit;
 namespace TalreRia.Tests;
 
 /// <summary>"App, part 5": the developer commands <c>screenshot</c> and <c>selftest</c> of the built TalreRia.exe.</summary>
-public sealed class AppDevCommandTests : IDisposable
+public sealed class AppDevCommandTests : TempFolder
 {
-    private readonly string _dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "tr-app5-" + Guid.NewGuid().ToString("N"))).FullName;
-
-    private string Home => Path.Combine(_dir, "home");
-
-    public void Dispose() => Directory.Delete(_dir, true);
-
     /// <summary>The PNG covers the window (settings: 600×600 inside its frame; toast: 380 wide, no frame) and shows its content, not one flat colour.</summary>
     [Theory]
     [InlineData("settings", 600, 600)]

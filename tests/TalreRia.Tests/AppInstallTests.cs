@@ -16,11 +16,8 @@ namespace TalreRia.Tests;
 /// local application data, Mono's registry under a temp HOME, the shortcuts in a temp working
 /// folder, as Mono has no Send To or Start-menu folder), and the Claude key's store.
 /// </summary>
-public sealed class AppInstallTests : IDisposable
+public sealed class AppInstallTests : TempFolder
 {
-    private readonly string _dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "tr-app2-" + Guid.NewGuid().ToString("N"))).FullName;
-
-    private string Home => Path.Combine(_dir, "home");
     private string UnixHome => Path.Combine(_dir, "unix");
     private string WorkDir => Directory.CreateDirectory(Path.Combine(_dir, "wd")).FullName;
     private string InstalledExe => Path.Combine(Home, "local", "Programs", "TalreRia", "TalreRia.exe");
@@ -34,8 +31,6 @@ public sealed class AppInstallTests : IDisposable
         foreach (var lib in new[] { "libole32.so", "libcrypt32.so", "libkernel32.so" })
             dlopen(Path.Combine(Path.GetDirectoryName(AppRunner.Exe)!, lib), 2);   // RTLD_NOW
     }
-
-    public void Dispose() => Directory.Delete(_dir, true);
 
     /// <summary>Runs the exe in the working folder, with Mono's registry under the temp HOME and a temp TMPDIR.</summary>
     private int Run(params string[] args)
@@ -63,13 +58,8 @@ public sealed class AppInstallTests : IDisposable
     [Fact]
     public void QuietSetupInstallsAndQuietUninstallRemovesAllButTheProfile()
     {
-        var image = Path.Combine(_dir, "sig.png");
-        var rgba = new byte[40 * 10 * 4];
-        for (int i = 3; i < rgba.Length; i += 4) rgba[i] = 255;
-        File.WriteAllBytes(image, new SignatureImage(40, 10, rgba).ToPng());
-
         Assert.Equal(0, Run("setup", "--quiet", "--name", "Jan Kowalski", "--company", "Acme Trading sp. z o.o.",
-            "--image", image, "--lang", "pl", "--accept-license"));
+            "--image", TestProfile.Signature(P("sig.png")), "--lang", "pl", "--accept-license"));
 
         var profile = SignerProfile.LoadOrDefault(Path.Combine(Home, "profile.json"));
         Assert.Equal(("Jan Kowalski", "Acme Trading sp. z o.o.", "pl", "1.0"), (profile.Signatory.Name, profile.Company, profile.Language, profile.AcceptedLicense));

@@ -1,6 +1,4 @@
-using System.Diagnostics;
 using TalreRia.Core;
-using TalreRia.Core.Detection;
 using TalreRia.Tests.Helpers;
 using Xunit;
 
@@ -10,62 +8,15 @@ namespace TalreRia.Tests;
 /// "App, part 3": the signing preview and the page renderer, through the built TalreRia.exe with
 /// a temp profile (on this machine the renderer is its poppler-utils stand-in).
 /// </summary>
-public sealed class AppPreviewTests : IDisposable
+public sealed class AppPreviewTests : TempFolder
 {
-    private readonly string _dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "tr-app3-" + Guid.NewGuid().ToString("N"))).FullName;
-
-    private string Home => Path.Combine(_dir, "home");
-
-    public void Dispose() => Directory.Delete(_dir, true);
-
-    /// <summary>A set-up profile whose signature.png is one dark stroke across the middle.</summary>
-    private void SetUp()
-    {
-        new SignerProfile
-        {
-            Company = "Acme Trading sp. z o.o.",
-            CompanyNames = CompanyNames.Expand("Acme Trading sp. z o.o."),
-            Signatory = new TeamMember { Name = "Jan Kowalski" },
-        }.Save(Path.Combine(Home, "profile.json"));
-        var rgba = new byte[60 * 20 * 4];
-        for (int i = 0; i < rgba.Length; i += 4) rgba[i + 3] = (byte)(i / 4 / 60 == 10 ? 255 : 0);
-        File.WriteAllBytes(Path.Combine(Home, "signature.png"), new SignatureImage(60, 20, rgba).ToPng());
-    }
-
-    /// <summary>Our line: "________" at x 60, baseline 540 (PDF points), over "Jan Kowalski".</summary>
-    private static readonly TestPdf.Line[] AgreementPage =
-    [
-        new(200, 780, "SERVICE AGREEMENT", 14),
-        new(60, 740, "This agreement is made between Acme Trading sp. z o.o. and Beta Industries Ltd."),
-        new(60, 600, "For the Provider:"),
-        new(60, 585, "Acme Trading sp. z o.o."),
-        new(60, 540, "________________________"),
-        new(60, 525, "Jan Kowalski"),
-        new(60, 420, "For the Customer:"),
-        new(60, 405, "Beta Industries Ltd"),
-        new(60, 360, "________________________"),
-        new(60, 345, "Anna Nowak"),
-    ];
-
-    private string Pdf(string name, params TestPdf.Line[][] pages)
-    {
-        var path = Path.Combine(_dir, name);
-        TestPdf.Write(path, pages);
-        return path;
-    }
-
-    private static void Run(string tool, params string[] args)
-    {
-        using var p = Process.Start(new ProcessStartInfo(tool, string.Join(" ", args.Select(a => "\"" + a + "\""))) { UseShellExecute = false })!;
-        p.WaitForExit();
-        Assert.Equal(0, p.ExitCode);
-    }
+    private string Pdf(string name, params TestPdf.Line[][] pages) => TestPdf.Write(P(name), pages);
 
     /// <summary>The first page at 72 dpi (one pixel a point), decoded by Core's PNG reader.</summary>
     private SignatureImage Page(string pdf)
     {
         var prefix = Path.Combine(_dir, Path.GetFileNameWithoutExtension(pdf) + "-render");
-        Run("pdftoppm", "-png", "-r", "72", "-f", "1", "-l", "1", "-singlefile", pdf, prefix);
+        Tool.Run("pdftoppm", $"-png -r 72 -f 1 -l 1 -singlefile \"{pdf}\" \"{prefix}\"");
         return SignatureImage.Load(prefix + ".png");
     }
 
@@ -78,8 +29,8 @@ public sealed class AppPreviewTests : IDisposable
     [Fact]
     public void AcceptedPreviewSignsAtTheSuggestedPlace()
     {
-        SetUp();
-        var pdf = Pdf("a.pdf", AgreementPage);
+        TestProfile.SetUp(Home);
+        var pdf = Pdf("a.pdf", TestPdf.Agreement());
         var shot = Path.Combine(_dir, "shot.png");
         Assert.Equal(0, AppRunner.Run(Home, ["preview", pdf, "--accept", "--screenshot", shot, "--no-notify"]));
 
@@ -107,9 +58,9 @@ public sealed class AppPreviewTests : IDisposable
     [Fact]
     public void PasswordPdfWithoutItsPasswordIsNotSigned()
     {
-        SetUp();
+        TestProfile.SetUp(Home);
         var locked = Path.Combine(_dir, "locked.pdf");
-        Run("qpdf", "--encrypt", "secret", "secret", "256", "--", Pdf("open.pdf", AgreementPage), locked);
+        Tool.Run("qpdf", $"--encrypt secret secret 256 -- \"{Pdf("open.pdf", TestPdf.Agreement())}\" \"{locked}\"");
         // The password prompt comes up; Return on its empty box declines it.
         Assert.Equal(1, AppRunner.Run(Home, ["preview", locked, "--accept", "--screenshot", Path.Combine(_dir, "shot.png"), "--no-notify"], pressEnter: true));
         Assert.False(File.Exists(Path.Combine(_dir, "locked (signed with Jalvivio).pdf")));
@@ -118,14 +69,14 @@ public sealed class AppPreviewTests : IDisposable
     [Fact]
     public void PreviewWithoutAProfileExits12()
     {
-        Assert.Equal(12, AppRunner.Run(Home, ["preview", Pdf("a.pdf", AgreementPage), "--no-notify"]));
+        Assert.Equal(12, AppRunner.Run(Home, ["preview", Pdf("a.pdf", TestPdf.Agreement()), "--no-notify"]));
     }
 
     [Fact]
     public void RendererCountsThePagesAndDrawsThemAtTheAskedWidth()
     {
         var prefix = Path.Combine(_dir, "page");
-        Assert.Equal(0, AppRunner.Run(Home, ["screenshot", "pages", Pdf("two.pdf", AgreementPage, [new(60, 700, "Annex 1")]), prefix]));
+        Assert.Equal(0, AppRunner.Run(Home, ["screenshot", "pages", Pdf("two.pdf", TestPdf.Agreement(), [new(60, 700, "Annex 1")]), prefix]));
         Assert.Equal(1000, PngWidth(prefix + "-1.png"));
         Assert.Equal(1000, PngWidth(prefix + "-2.png"));
         Assert.False(File.Exists(prefix + "-3.png"));

@@ -1,7 +1,4 @@
-using System.Diagnostics;
 using System.Security.Cryptography;
-using TalreRia.Core;
-using TalreRia.Core.Detection;
 using TalreRia.Stubs;
 using TalreRia.Tests.Helpers;
 using Xunit;
@@ -12,22 +9,10 @@ namespace TalreRia.Tests;
 /// "App, part 4": the self-update of an installed, signed copy through the program and the API
 /// stand-in, the agent it restarts, and the delivery of usage statistics.
 /// </summary>
-public sealed class AppUpdateTests : IDisposable
+[Collection("sign session")]   // one sign session per user: runs of `sign` must not meet
+public sealed class AppUpdateTests : TempFolder
 {
-    private readonly string _dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "tr-app4-" + Guid.NewGuid().ToString("N"))).FullName;
-
-    public void Dispose() => Directory.Delete(_dir, true);
-
-    private string Tool(string file, string args)
-    {
-        var psi = new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = _dir };
-        using var p = Process.Start(psi)!;
-        var output = p.StandardOutput.ReadToEndAsync();
-        var error = p.StandardError.ReadToEnd();
-        p.WaitForExit();
-        Assert.True(p.ExitCode == 0, $"{file} {args}: {output.Result}{error}");
-        return output.Result;
-    }
+    private string Tool(string file, string args) => Helpers.Tool.Run(file, args, _dir);
 
     /// <summary>A root of our own and a code-signing certificate under it.</summary>
     private void MakeCertificates()
@@ -99,18 +84,10 @@ public sealed class AppUpdateTests : IDisposable
         var env = new Dictionary<string, string> { ["TALRERIA_API"] = api.BaseUrl, ["TALRERIA_TELEMETRY"] = "1" };
         foreach (bool on in new[] { false, true })
         {
-            string home = Path.Combine(_dir, on ? "on" : "off"), pdf = Path.Combine(_dir, "a.pdf");
-            new SignerProfile
-            {
-                Company = "Acme Trading sp. z o.o.",
-                CompanyNames = CompanyNames.Expand("Acme Trading sp. z o.o."),
-                Signatory = new TeamMember { Name = "Jan Kowalski" },
-                UsageStats = on,
-            }.Save(Path.Combine(home, "profile.json"));
-            var rgba = new byte[40 * 10 * 4];
-            for (int i = 3; i < rgba.Length; i += 4) rgba[i] = 255;
-            File.WriteAllBytes(Path.Combine(home, "signature.png"), new SignatureImage(40, 10, rgba).ToPng());
-            TestPdf.Write(pdf, new TestPdf.Line[] { new(60, 600, "For the Provider: Acme Trading sp. z o.o."), new(60, 540, "________________________"), new(60, 525, "Jan Kowalski") });
+            string home = Path.Combine(_dir, on ? "on" : "off"), pdf = TestPdf.Write(P("a.pdf"), TestPdf.Agreement());
+            var profile = TestProfile.Acme();
+            profile.UsageStats = on;
+            TestProfile.SetUp(home, profile);
 
             AppRunner.Run(home, ["sign", pdf, "--no-notify"], env: env);
             Assert.Equal(2, AppRunner.Run(home, ["update", "--quiet"], env: env));   // flushes, then finds it is no installed copy

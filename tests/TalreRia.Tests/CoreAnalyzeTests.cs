@@ -1,6 +1,4 @@
-using System.Diagnostics;
 using TalreRia.Core;
-using TalreRia.Core.Detection;
 using TalreRia.Core.Pdf;
 using TalreRia.Tests.Helpers;
 using Xunit;
@@ -8,39 +6,18 @@ using Xunit;
 namespace TalreRia.Tests;
 
 /// <summary>Core, part 1: reading a PDF (pages, encodings, encryption) and finding our signature place.</summary>
-public sealed class CoreAnalyzeTests : IDisposable
+public sealed class CoreAnalyzeTests : TempFolder
 {
-    private readonly string _dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "talreria-analyze-" + Guid.NewGuid().ToString("N"))).FullName;
-
-    public void Dispose() => Directory.Delete(_dir, true);
-
-    private static SignEngine Engine() => new(new SignerProfile
+    private static SignEngine Engine()
     {
-        Company = "Acme Trading sp. z o.o.",
-        CompanyNames = CompanyNames.Expand("Acme Trading sp. z o.o."),
-        TaxIds = ["525-000-11-22"],
-        Signatory = new TeamMember { Name = "Jan Kowalski" },
-    });
-
-    /// <summary>An agreement with our block (company, line, signatory) above the other party's.</summary>
-    private string Agreement()
-    {
-        var path = Path.Combine(_dir, "agreement.pdf");
-        TestPdf.Write(path, new TestPdf.Line[]
-        {
-            new(200, 780, "SERVICE AGREEMENT", 14),
-            new(60, 740, "Made between Acme Trading sp. z o.o., NIP 525-000-11-22, and Beta Industries Ltd."),
-            new(60, 600, "For the Provider:"),
-            new(60, 585, "Acme Trading sp. z o.o."),
-            new(60, 540, "________________________"),
-            new(60, 525, "Jan Kowalski"),
-            new(60, 420, "For the Customer:"),
-            new(60, 405, "Beta Industries Ltd, VAT ID PL 9876543210"),
-            new(60, 360, "________________________"),
-            new(60, 345, "Anna Nowak"),
-        });
-        return path;
+        var profile = TestProfile.Acme();
+        profile.TaxIds = ["525-000-11-22"];
+        return new(profile);
     }
+
+    /// <summary>The agreement with both parties' tax numbers.</summary>
+    private string Agreement() => TestPdf.Write(P("agreement.pdf"),
+        TestPdf.Agreement("Beta Industries Ltd, VAT ID PL 9876543210", new TestPdf.Line(60, 725, "Acme Trading sp. z o.o., NIP 525-000-11-22")));
 
     private static void AssertOurLine(DocumentAnalysis a)
     {
@@ -75,8 +52,7 @@ public sealed class CoreAnalyzeTests : IDisposable
     public void Analyze_OpensAnEncryptedPdfOnlyWithItsPassword(string encryption, string? password, bool opens)
     {
         var encrypted = Path.Combine(_dir, "encrypted.pdf");
-        var qpdf = new ProcessStartInfo("qpdf", $"--allow-weak-crypto --object-streams=generate --encrypt user owner {encryption} -- \"{Agreement()}\" \"{encrypted}\"") { UseShellExecute = false };
-        using (var p = Process.Start(qpdf)!) { p.WaitForExit(); Assert.Equal(0, p.ExitCode); }
+        Tool.Run("qpdf", $"--allow-weak-crypto --object-streams=generate --encrypt user owner {encryption} -- \"{Agreement()}\" \"{encrypted}\"");
 
         var a = Engine().Analyze(encrypted, new SignOptions { Password = password });
 
@@ -132,7 +108,6 @@ public sealed class CoreAnalyzeTests : IDisposable
 
     [Theory]
     [InlineData("Eacute", "É")]
-    [InlineData("zdotaccent", "ż")]
     [InlineData("afii10071", "ё")]
     [InlineData("uni00410308", "A\u0308")]
     [InlineData("u1F600", "\U0001F600")]

@@ -1,53 +1,15 @@
 namespace TalreRia.Tests;
 
-using System.Diagnostics;
-using System.IO.Compression;
-using System.Runtime.CompilerServices;
 using TalreRia.Core;
 using TalreRia.Core.Conversion;
 using TalreRia.Core.Pdf;
+using TalreRia.Tests.Helpers;
 using Xunit;
 
-/// <summary>
-/// DocumentConverter finds LibreOffice and the browser only through the registry: runs the one step
-/// that registers them (stubs/engines/register-engines.sh, which .ci/run runs first) when it has not run.
-/// </summary>
-public sealed class ConversionEngines
+public sealed class CoreConversionTests : TempFolder, IClassFixture<ConversionEngines>
 {
-    public ConversionEngines()
-    {
-        if (DocumentConverter.FindBrowser() is not null) return;
-        using var step = Process.Start(new ProcessStartInfo("sh", $"\"{Path.Combine(RepoDir(), "stubs", "engines", "register-engines.sh")}\"") { UseShellExecute = false })!;
-        step.WaitForExit();
-        Assert.NotNull(DocumentConverter.FindBrowser());
-    }
-
-    private static string RepoDir([CallerFilePath] string here = "") => Path.GetFullPath(Path.Combine(Path.GetDirectoryName(here)!, "..", ".."));
-}
-
-public sealed class CoreConversionTests : IClassFixture<ConversionEngines>, IDisposable
-{
-    private readonly string _dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "tr-conv-" + Guid.NewGuid().ToString("N"))).FullName;
-
-    public void Dispose() => Directory.Delete(_dir, true);
-
     // A title in bold 18pt, a red run, an "auto" coloured run, a hidden run and a table.
-    private string Docx()
-    {
-        var path = Path.Combine(_dir, "contract.docx");
-        using var zip = ZipFile.Open(path, ZipArchiveMode.Create);
-        void Put(string name, string xml) { using var w = new StreamWriter(zip.CreateEntry(name).Open()); w.Write(xml); }
-        Put("[Content_Types].xml", """<Types xmlns="http://schemas.openxmlformats.org/package/2006/content-types"><Default Extension="rels" ContentType="application/vnd.openxmlformats-package.relationships+xml"/><Default Extension="xml" ContentType="application/xml"/><Override PartName="/word/document.xml" ContentType="application/vnd.openxmlformats-officedocument.wordprocessingml.document.main+xml"/></Types>""");
-        Put("_rels/.rels", """<Relationships xmlns="http://schemas.openxmlformats.org/package/2006/relationships"><Relationship Id="rId1" Type="http://schemas.openxmlformats.org/officeDocument/2006/relationships/officeDocument" Target="word/document.xml"/></Relationships>""");
-        Put("word/document.xml", """
-            <w:document xmlns:w="http://schemas.openxmlformats.org/wordprocessingml/2006/main"><w:body>
-            <w:p><w:r><w:rPr><w:b/><w:sz w:val="36"/></w:rPr><w:t>Supply Agreement</w:t></w:r></w:p>
-            <w:p><w:r><w:rPr><w:color w:val="c00000"/></w:rPr><w:t xml:space="preserve">Red terms </w:t></w:r><w:r><w:rPr><w:color w:val="auto"/></w:rPr><w:t>plain</w:t></w:r><w:r><w:rPr><w:vanish/></w:rPr><w:t>Hidden note</w:t></w:r></w:p>
-            <w:tbl><w:tr><w:tc><w:p><w:r><w:t>Supplier</w:t></w:r></w:p></w:tc><w:tc><w:p><w:r><w:t>Buyer</w:t></w:r></w:p></w:tc></w:tr></w:tbl>
-            </w:body></w:document>
-            """);
-        return path;
-    }
+    private string Docx() => TestDocx.Write(P("contract.docx"));
 
     // The first page's text as Core's own parser reads it, without spaces.
     private static string PageText(string pdf)
@@ -75,9 +37,7 @@ public sealed class CoreConversionTests : IClassFixture<ConversionEngines>, IDis
     public void OldWordFileIsPreparedThroughLibreOfficeInAFolderOfItsOwn()
     {
         // The .doc is made from the .docx by LibreOffice itself, with a throw-away profile.
-        using (var lo = Process.Start(new ProcessStartInfo("soffice",
-            $"-env:UserInstallation={new Uri(Path.Combine(_dir, "lo") + "/").AbsoluteUri} --headless --convert-to doc --outdir \"{_dir}\" \"{Docx()}\"") { UseShellExecute = false })!)
-            lo.WaitForExit();
+        Tool.Run("soffice", $"-env:UserInstallation={new Uri(Path.Combine(_dir, "lo") + "/").AbsoluteUri} --headless --convert-to doc --outdir \"{_dir}\" \"{Docx()}\"");
         string pdf;
         using (var prepared = DocumentConverter.Prepare(Path.Combine(_dir, "contract.doc")))
         {

@@ -6,13 +6,9 @@ using Xunit;
 namespace TalreRia.Tests;
 
 /// <summary>Core, part 3: the rules review (facts, amounts in words, red flags) through SignEngine.Analyze.</summary>
-public sealed class CoreReviewTests : IDisposable
+public sealed class CoreReviewTests : TempFolder
 {
     private const string OurIban = "PL61 1090 1014 0000 0712 1981 2874";
-
-    private readonly string _dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "talreria-review-" + Guid.NewGuid().ToString("N"))).FullName;
-
-    public void Dispose() => Directory.Delete(_dir, true);
 
     private SignEngine Engine() => new(new SignerProfile
     {

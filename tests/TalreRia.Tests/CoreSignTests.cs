@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Text;
 using TalreRia.Core;
 using TalreRia.Core.Pdf;
@@ -7,47 +6,15 @@ using Xunit;
 
 namespace TalreRia.Tests;
 
-public sealed class CoreSignTests : IDisposable
+public sealed class CoreSignTests : TempFolder
 {
-    private readonly string _dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "coresign-" + Guid.NewGuid().ToString("N"))).FullName;
+    /// <summary>An engine whose profile, templates and history live in the temp folder.</summary>
+    private SignEngine Engine() =>
+        new(TestProfile.Acme(P("sig.png")), new TemplateStore(P("templates.json")), new SigningHistory(P("history.jsonl")));
 
-    public void Dispose() => Directory.Delete(_dir, true);
-
-    private string P(string name) => Path.Combine(_dir, name);
-
-    /// <summary>An engine whose profile, templates and history live in the temp folder; the signature is a small dark-blue PNG.</summary>
-    private SignEngine Engine()
-    {
-        var rgba = new byte[40 * 16 * 4];
-        for (int i = 0; i < rgba.Length; i += 4) (rgba[i], rgba[i + 1], rgba[i + 2], rgba[i + 3]) = (20, 30, 140, (byte)(i % 12 == 0 ? 0 : 255));
-        File.WriteAllBytes(P("sig.png"), new SignatureImage(40, 16, rgba).ToPng());
-        var profile = new SignerProfile
-        {
-            Company = "Acme Trading sp. z o.o.",
-            CompanyNames = ["Acme Trading sp. z o.o."],
-            Signatory = new TeamMember { Name = "Jan Kowalski" },
-            SignatureImagePath = P("sig.png"),
-        };
-        return new SignEngine(profile, new TemplateStore(P("templates.json")), new SigningHistory(P("history.jsonl")));
-    }
-
-    private string Agreement(string name = "agreement.pdf")
-    {
-        TestPdf.Write(P(name), new TestPdf.Line[] {
-            new(200, 780, "SERVICE AGREEMENT", 14),
-            new(60, 740, "This agreement is made between Acme Trading sp. z o.o. and Beta Industries Ltd."),
-            new(60, 600, "For the Provider:"),
-            new(60, 585, "Acme Trading sp. z o.o."),
-            new(60, 540, "________________________"),
-            new(60, 525, "Jan Kowalski"),
-            new(60, 505, "Date: ______________"),
-            new(60, 420, "For the Customer:"),
-            new(60, 405, "Beta Industries Ltd"),
-            new(60, 360, "________________________"),
-            new(60, 345, "Anna Nowak"),
-        });
-        return P(name);
-    }
+    /// <summary>The agreement with a date line under our signatory.</summary>
+    private string Agreement(string name = "agreement.pdf") =>
+        TestPdf.Write(P(name), TestPdf.Agreement("Beta Industries Ltd", new TestPdf.Line(60, 505, "Date: ______________")));
 
     private static readonly SignOptions Options = new() { NoReview = true, Date = new DateOnly(2025, 3, 12) };
 
@@ -174,7 +141,7 @@ public sealed class CoreSignTests : IDisposable
     {
         var pdf = Agreement();
         AddDigitalSignature(pdf);
-        if (xrefStream) Run("qpdf", $"--object-streams=generate --replace-input \"{pdf}\"");
+        if (xrefStream) Tool.Run("qpdf", $"--object-streams=generate --replace-input \"{pdf}\"");
         var r = Engine().Sign(pdf, Options);
 
         Assert.Equal(SignStatus.Signed, r.Status);
@@ -196,7 +163,7 @@ public sealed class CoreSignTests : IDisposable
     {
         var pdf = Agreement("plain.pdf");
         if (digitallySigned) AddDigitalSignature(pdf);
-        Run("qpdf", $"--encrypt user owner 128 --use-aes=y -- \"{pdf}\" \"{P("locked.pdf")}\"");
+        Tool.Run("qpdf", $"--encrypt user owner 128 --use-aes=y -- \"{pdf}\" \"{P("locked.pdf")}\"");
         var r = Engine().Sign(P("locked.pdf"), Options with { Password = "user" });
 
         Assert.Equal(SignStatus.Signed, r.Status);
@@ -232,14 +199,14 @@ public sealed class CoreSignTests : IDisposable
     public void SignatureImage_DecodesPngVariants(string how)
     {
         // a 32×12 plasma whose left quarter is transparent; filter 5 lets each row pick its own filter
-        Run("convert", $"-size 32x12 -seed 7 plasma:fractal -alpha set -region 8x12+0+0 -alpha transparent +region PNG32:\"{P("src.png")}\"");
-        Run("convert", $"\"{P("src.png")}\" -define png:compression-filter=5 {how}\"{P("v.png")}\"");
+        Tool.Run("convert", $"-size 32x12 -seed 7 plasma:fractal -alpha set -region 8x12+0+0 -alpha transparent +region PNG32:\"{P("src.png")}\"");
+        Tool.Run("convert", $"\"{P("src.png")}\" -define png:compression-filter=5 {how}\"{P("v.png")}\"");
         if (how.StartsWith("-interlace"))
         {
             Assert.Equal(Localizer.ImageInterlaced, Assert.Throws<InvalidDataException>(() => SignatureImage.Load(P("v.png"))).Message);
             return;
         }
-        Run("convert", $"\"{P("v.png")}\" -depth 8 \"rgba:{P("v.rgba")}\"");
+        Tool.Run("convert", $"\"{P("v.png")}\" -depth 8 \"rgba:{P("v.rgba")}\"");
         var expected = File.ReadAllBytes(P("v.rgba"));
         var image = SignatureImage.Load(P("v.png"));
 
@@ -249,13 +216,5 @@ public sealed class CoreSignTests : IDisposable
         for (int i = 0; i < expected.Length; i += 4)
             for (int k = expected[i + 3] == 0 ? 3 : 0; k < 4; k++)
                 Assert.InRange(image.Rgba[i + k] - expected[i + k], -1, 1);
-    }
-
-    private static void Run(string file, string args)
-    {
-        using var p = Process.Start(new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardError = true })!;
-        p.StandardError.ReadToEnd();
-        p.WaitForExit();
-        Assert.Equal(0, p.ExitCode);
     }
 }

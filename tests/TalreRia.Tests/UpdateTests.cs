@@ -4,18 +4,18 @@ using System.Net;
 using System.Net.Http;
 using System.Text;
 using TalreRia.Stubs;
+using TalreRia.Tests.Helpers;
 using TalreRia.Update;
 using Xunit;
 
-public sealed class UpdateTests : IDisposable
+public sealed class UpdateTests : TempFolder
 {
-    private readonly string _dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "tr-upd-" + Guid.NewGuid().ToString("N"))).FullName;
     private readonly HttpClient _http = new();
 
-    public void Dispose()
+    public override void Dispose()
     {
         _http.Dispose();
-        Directory.Delete(_dir, true);
+        base.Dispose();
     }
 
     private string Release(string name, string content)

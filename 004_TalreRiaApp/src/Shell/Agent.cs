@@ -113,12 +113,16 @@ internal static class Agent
         if (!IsRunning) Start();
     }
 
-    /// <summary>The program's own exe with <c>agent …</c>, detached and without a window.</summary>
+    /// <summary>
+    /// The program's own exe with <c>agent …</c>, detached and without a window: the installed copy
+    /// when there is one, since that is the copy the updater replaces.
+    /// </summary>
     public static void Start(params string[] args)
     {
         try
         {
-            var psi = new ProcessStartInfo(Installer.CurrentExe) { UseShellExecute = false, CreateNoWindow = true };
+            var exe = File.Exists(Installer.InstalledExe) ? Installer.InstalledExe : Installer.CurrentExe;
+            var psi = new ProcessStartInfo(exe) { UseShellExecute = false, CreateNoWindow = true };
             psi.ArgumentList.Add("agent");
             foreach (var a in args) psi.ArgumentList.Add(a);
             Process.Start(psi)?.Dispose();

@@ -9,11 +9,31 @@ internal static class TestPdf
     /// <summary>One line of text: its start in PDF points (origin bottom-left) and its font size; <paramref name="Ops"/> are graphics/text state operators for this line alone (e.g. "1 1 1 rg", "3 Tr").</summary>
     public sealed record Line(double X, double Y, string Text, double Size = 11, string Ops = "");
 
-    /// <summary>Writes a PDF with one page per array of lines.</summary>
-    public static void Write(string path, params Line[][] pages) => Write(path, "", pages);
+    /// <summary>
+    /// An agreement page: our block ("For the Provider:", Acme Trading sp. z o.o., a line at x 60,
+    /// baseline 540, over "Jan Kowalski") above the customer's (<paramref name="customer"/>, a line,
+    /// "Anna Nowak"), and <paramref name="extra"/> lines.
+    /// </summary>
+    public static Line[] Agreement(string customer = "Beta Industries Ltd", params Line[] extra) =>
+    [
+        new(200, 780, "SERVICE AGREEMENT", 14),
+        new(60, 740, "This agreement is made between Acme Trading sp. z o.o. and Beta Industries Ltd."),
+        new(60, 600, "For the Provider:"),
+        new(60, 585, "Acme Trading sp. z o.o."),
+        new(60, 540, "________________________"),
+        new(60, 525, "Jan Kowalski"),
+        new(60, 420, "For the Customer:"),
+        new(60, 405, customer),
+        new(60, 360, "________________________"),
+        new(60, 345, "Anna Nowak"),
+        .. extra,
+    ];
 
-    /// <summary>Writes a PDF with one page per array of lines and extra catalog entries (e.g. "/OpenAction ...").</summary>
-    public static void Write(string path, string catalog, params Line[][] pages)
+    /// <summary>Writes a PDF with one page per array of lines; returns its path.</summary>
+    public static string Write(string path, params Line[][] pages) => Write(path, "", pages);
+
+    /// <summary>Writes a PDF with one page per array of lines and extra catalog entries (e.g. "/OpenAction ..."); returns its path.</summary>
+    public static string Write(string path, string catalog, params Line[][] pages)
     {
         // objects: 1 catalog, 2 page tree, 3 font, then a page and its content per page
         var objects = new List<string>
@@ -43,6 +63,7 @@ internal static class TestPdf
         foreach (var o in offsets) pdf.Append(o.ToString("D10", CultureInfo.InvariantCulture)).Append(" 00000 n \n");
         pdf.Append($"trailer\n<< /Size {objects.Count + 1} /Root 1 0 R >>\nstartxref\n{xref}\n%%EOF\n");
         File.WriteAllBytes(path, Latin1.GetBytes(pdf.ToString()));
+        return path;
     }
 
     private static readonly Encoding Latin1 = Encoding.GetEncoding(28591);
