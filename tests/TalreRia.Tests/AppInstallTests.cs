@@ -18,7 +18,7 @@ namespace TalreRia.Tests;
 /// </summary>
 public sealed class AppInstallTests : TempFolder
 {
-    private string UnixHome => Path.Combine(_dir, "unix");
+    private string UnixHome => Path.Combine(Home, "user");
     private string WorkDir => Directory.CreateDirectory(Path.Combine(_dir, "wd")).FullName;
     private string InstalledExe => Path.Combine(Home, "local", "Programs", "TalreRia", "TalreRia.exe");
 
@@ -32,14 +32,11 @@ public sealed class AppInstallTests : TempFolder
             dlopen(Path.Combine(Path.GetDirectoryName(AppRunner.Exe)!, lib), 2);   // RTLD_NOW
     }
 
-    /// <summary>Runs the exe in the working folder, with Mono's registry under the temp HOME and a temp TMPDIR.</summary>
+    /// <summary>Runs the exe in the working folder, with a temp TMPDIR.</summary>
     private int Run(params string[] args)
     {
-        var env = new Dictionary<string, string> { ["HOME"] = UnixHome, ["TMPDIR"] = Directory.CreateDirectory(Path.Combine(_dir, "tmp")).FullName };
-        string before = Environment.CurrentDirectory;
-        Environment.CurrentDirectory = WorkDir;
-        try { return AppRunner.Run(Home, args, env: env); }
-        finally { Environment.CurrentDirectory = before; }
+        var env = new Dictionary<string, string> { ["TMPDIR"] = Directory.CreateDirectory(Path.Combine(_dir, "tmp")).FullName };
+        return AppRunner.Run(Home, args, env: env, workDir: WorkDir);
     }
 
     /// <summary>A value of the run's HKCU key, read from Mono's registry store; null when absent.</summary>

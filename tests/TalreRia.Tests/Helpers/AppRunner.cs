@@ -34,9 +34,14 @@ internal static class AppRunner
     /// on the display every second while it runs (to answer a message box).
     /// </summary>
     public static int Run(string home, string[] args, bool pressEnter = false,
-        IReadOnlyDictionary<string, string>? env = null, int timeoutMs = 180_000, string? exe = null, Action? afterExit = null)
+        IReadOnlyDictionary<string, string>? env = null, int timeoutMs = 180_000, string? exe = null, Action? afterExit = null, string? workDir = null)
     {
         Assert.True(File.Exists(Exe), "not built: " + Exe);
+        // Mono's registry (HKCU) lives under HOME: a home of the run's own, with the conversion
+        // engines registered in it, keeps the real one untouched; shortcuts land in the work folder.
+        var user = Path.Combine(home, "user");
+        if (!Directory.Exists(Path.Combine(user, ".mono")))
+            Tool.Run("sh", $"\"{Path.Combine(Repo, "stubs", "engines", "register-engines.sh")}\"", Directory.CreateDirectory(user).FullName, ("HOME", user));
         using var xvfb = Process.Start(new ProcessStartInfo("Xvfb", "-displayfd 1 -screen 0 1280x1024x24 -nolisten tcp")
         { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true })!;
         xvfb.ErrorDataReceived += (_, _) => { };
@@ -45,7 +50,9 @@ internal static class AppRunner
         try
         {
             var psi = new ProcessStartInfo("mono", string.Join(" ", new[] { exe ?? Exe }.Concat(args).Select(a => "\"" + a + "\"")))
-            { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+            { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true,
+              WorkingDirectory = workDir ?? Directory.CreateDirectory(Path.Combine(home, "wd")).FullName };
+            psi.EnvironmentVariables["HOME"] = user;
             psi.EnvironmentVariables["DISPLAY"] = display;
             psi.EnvironmentVariables["LD_LIBRARY_PATH"] = Path.GetDirectoryName(Exe);
             psi.EnvironmentVariables["TALRERIA_HOME"] = home;

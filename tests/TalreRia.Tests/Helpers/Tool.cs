@@ -7,9 +7,11 @@ namespace TalreRia.Tests.Helpers;
 internal static class Tool
 {
     /// <summary>Returns the tool's output; fails the test when it exits non-zero.</summary>
-    public static string Run(string file, string args, string dir = "")
+    public static string Run(string file, string args, string dir = "", params (string Key, string Value)[] env)
     {
-        using var p = Process.Start(new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = dir })!;
+        var psi = new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = dir };
+        foreach (var (key, value) in env) psi.EnvironmentVariables[key] = value;
+        using var p = Process.Start(psi)!;
         var output = p.StandardOutput.ReadToEndAsync();
         var error = p.StandardError.ReadToEnd();
         p.WaitForExit();
