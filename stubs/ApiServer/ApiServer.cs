@@ -6,30 +6,19 @@ namespace TalreRia.Stubs;
 
 using System.IO.Compression;
 using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 
 public sealed class ApiServer : IDisposable
 {
-    private readonly HttpListener _listener = new();
+    private readonly HttpListener _listener;
     private readonly string _releases;
 
     public ApiServer(string releasesFolder, int port = 0)
     {
         _releases = releasesFolder;
-        if (port == 0)
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-        }
-
-        BaseUrl = $"http://127.0.0.1:{port}/";
-        _listener.Prefixes.Add(BaseUrl);
-        _listener.Start();
-        _ = Task.Run(Serve);
+        _listener = Loopback.Listen(port, Serve, out var baseUrl);
+        BaseUrl = baseUrl;
     }
 
     public string BaseUrl { get; }
@@ -46,32 +35,19 @@ public sealed class ApiServer : IDisposable
 
     public void Dispose() => _listener.Close();
 
-    private async Task Serve()
+    private void Serve(HttpListenerContext ctx)
     {
-        while (_listener.IsListening)
+        try
         {
-            HttpListenerContext ctx;
-            try
-            {
-                ctx = await _listener.GetContextAsync();
-            }
-            catch (Exception) when (!_listener.IsListening)
-            {
-                return;
-            }
-
-            try
-            {
-                Handle(ctx);
-            }
-            catch (Exception ex)
-            {
-                ctx.Response.StatusCode = 500;
-                Console.Error.WriteLine(ex);
-            }
-
-            ctx.Response.Close();
+            Handle(ctx);
         }
+        catch (Exception ex)
+        {
+            ctx.Response.StatusCode = 500;
+            Console.Error.WriteLine(ex);
+        }
+
+        ctx.Response.Close();
     }
 
     private void Handle(HttpListenerContext ctx)

@@ -7,7 +7,6 @@
 // Command line: mono ClaudeApi.exe <port>   (then ANTHROPIC_BASE_URL=http://127.0.0.1:<port>/)
 using System.Diagnostics;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
@@ -19,23 +18,13 @@ public sealed class ClaudeApiServer : IDisposable
     private static readonly string[] PressurePhrases =
         ["urgent", "today only", "immediately", "last chance", "act now", "without delay"];
 
-    private readonly HttpListener _listener = new();
+    private readonly HttpListener _listener;
 
     /// <summary>Starts listening at once; port 0 picks a free one.</summary>
     public ClaudeApiServer(int port = 0)
     {
-        if (port == 0)
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-        }
-
-        BaseUrl = $"http://127.0.0.1:{port}/";
-        _listener.Prefixes.Add(BaseUrl);
-        _listener.Start();
-        _ = Task.Run(Serve);
+        _listener = Loopback.Listen(port, Handle, out var baseUrl);
+        BaseUrl = baseUrl;
     }
 
     public string BaseUrl { get; }
@@ -48,17 +37,6 @@ public sealed class ClaudeApiServer : IDisposable
     }
 
     public void Dispose() => _listener.Close();
-
-    private async Task Serve()
-    {
-        while (_listener.IsListening)
-        {
-            HttpListenerContext context;
-            try { context = await _listener.GetContextAsync(); }
-            catch (Exception) when (!_listener.IsListening) { return; }
-            _ = Task.Run(() => Handle(context));
-        }
-    }
 
     private static void Handle(HttpListenerContext context)
     {
