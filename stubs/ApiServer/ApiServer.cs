@@ -64,11 +64,7 @@ public sealed class ApiServer : IDisposable
             }
 
             byte[] data = File.ReadAllBytes(newest.File);
-            string sha;
-            using (var hash = SHA256.Create())
-            {
-                sha = BitConverter.ToString(hash.ComputeHash(data)).Replace("-", "").ToLowerInvariant();
-            }
+            string sha = Convert.ToHexStringLower(SHA256.HashData(data));
 
             string url = BaseUrl + "v1/download/" + Uri.EscapeDataString(Path.GetFileName(newest.File));
             Write(ctx, "application/json", Encoding.UTF8.GetBytes(

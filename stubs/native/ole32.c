@@ -44,7 +44,7 @@ typedef struct ShellLink {
 
 #define FROM_FILE(p) ((ShellLink *)((char *)(p) - offsetof(ShellLink, file_vtbl)))
 
-static size_t len16(const uint16_t *s) { size_t n = 0; while (s && s[n]) n++; return n; }
+#include "utf16.h"
 
 static uint16_t *dup16(const uint16_t *s)
 {
@@ -161,25 +161,6 @@ static uint16_t *read16(FILE *f)
     }
     s[n] = 0;
     return s;
-}
-
-/* A UTF-16 file name as UTF-8 for fopen. */
-static char *utf8(const uint16_t *s)
-{
-    size_t n = len16(s);
-    char *out = malloc(n * 3 + 1), *p = out;
-    if (!out) return NULL;
-    for (size_t i = 0; i < n; i++) {
-        uint32_t c = s[i];
-        if (c >= 0xD800 && c < 0xDC00 && i + 1 < n && s[i + 1] >= 0xDC00 && s[i + 1] < 0xE000)
-            c = 0x10000 + ((c - 0xD800) << 10) + (s[++i] - 0xDC00);
-        if (c < 0x80) *p++ = (char)c;
-        else if (c < 0x800) { *p++ = (char)(0xC0 | c >> 6); *p++ = (char)(0x80 | (c & 0x3F)); }
-        else if (c < 0x10000) { *p++ = (char)(0xE0 | c >> 12); *p++ = (char)(0x80 | (c >> 6 & 0x3F)); *p++ = (char)(0x80 | (c & 0x3F)); }
-        else { *p++ = (char)(0xF0 | c >> 18); *p++ = (char)(0x80 | (c >> 12 & 0x3F)); *p++ = (char)(0x80 | (c >> 6 & 0x3F)); *p++ = (char)(0x80 | (c & 0x3F)); }
-    }
-    *p = 0;
-    return out;
 }
 
 static HRESULT F_QueryInterface(void *t, const GUID *iid, void **ppv) { return qi(FROM_FILE(t), iid, ppv); }

@@ -9,6 +9,7 @@
 #include <string.h>
 #include <sys/wait.h>
 #include <unistd.h>
+#include "utf16.h"
 
 #define TRUST_E_NOSIGNATURE 0x800B0100u
 #define TRUST_E_SUBJECT_NOT_TRUSTED 0x800B0004u
@@ -19,33 +20,18 @@ typedef struct {
     FileInfo *file; uint32_t stateAction;
 } TrustData;
 
-/* UTF-16 to UTF-8, without surrogate pairs beyond the BMP being needed for paths here. */
-static void to_utf8(const uint16_t *s, char *out, size_t max)
-{
-    size_t n = 0;
-    for (; *s && n + 4 < max; s++) {
-        uint32_t c = *s;
-        if (c >= 0xD800 && c < 0xDC00 && s[1] >= 0xDC00 && s[1] < 0xE000) { c = 0x10000 + ((c - 0xD800) << 10) + (s[1] - 0xDC00); s++; }
-        if (c < 0x80) out[n++] = (char)c;
-        else if (c < 0x800) { out[n++] = 0xC0 | (c >> 6); out[n++] = 0x80 | (c & 0x3F); }
-        else if (c < 0x10000) { out[n++] = 0xE0 | (c >> 12); out[n++] = 0x80 | ((c >> 6) & 0x3F); out[n++] = 0x80 | (c & 0x3F); }
-        else { out[n++] = 0xF0 | (c >> 18); out[n++] = 0x80 | ((c >> 12) & 0x3F); out[n++] = 0x80 | ((c >> 6) & 0x3F); out[n++] = 0x80 | (c & 0x3F); }
-    }
-    out[n] = 0;
-}
-
 int32_t WinVerifyTrust(void *hwnd, void *action, TrustData *data)
 {
     (void)hwnd; (void)action;
     if (data->stateAction == 2 || !data->file || !data->file->path) return 0;
 
-    char path[4096], report[4096];
-    to_utf8(data->file->path, path, sizeof path);
+    char report[4096], *path = utf8(data->file->path);
+    if (!path) return (int32_t)TRUST_E_SUBJECT_NOT_TRUSTED;
     const char *roots = getenv("TALRERIA_TRUSTED_ROOTS");
     if (!roots || !*roots) roots = "/etc/ssl/certs/ca-certificates.crt";
 
     int pipefd[2];
-    if (pipe(pipefd) != 0) return (int32_t)TRUST_E_SUBJECT_NOT_TRUSTED;
+    if (pipe(pipefd) != 0) { free(path); return (int32_t)TRUST_E_SUBJECT_NOT_TRUSTED; }
     pid_t pid = fork();
     if (pid == 0) {
         dup2(pipefd[1], 1); dup2(pipefd[1], 2); close(pipefd[0]); close(pipefd[1]);
@@ -53,6 +39,7 @@ int32_t WinVerifyTrust(void *hwnd, void *action, TrustData *data)
         _exit(127);
     }
     close(pipefd[1]);
+    free(path);
     size_t len = 0; ssize_t r; char rest[512];
     while ((r = len < sizeof report - 1 ? read(pipefd[0], report + len, sizeof report - 1 - len)
                                         : read(pipefd[0], rest, sizeof rest)) > 0)

@@ -18,7 +18,7 @@ namespace TalreRia.Tests;
 /// </summary>
 public sealed class AppInstallTests : TempFolder
 {
-    private string UnixHome => Path.Combine(Home, "user");
+    private string UnixHome => AppRunner.UserHome(Home);
     private string WorkDir => Directory.CreateDirectory(Path.Combine(_dir, "wd")).FullName;
     private string InstalledExe => Path.Combine(Home, "local", "Programs", "TalreRia", "TalreRia.exe");
 

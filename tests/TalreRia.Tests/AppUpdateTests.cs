@@ -1,4 +1,4 @@
-using System.Security.Cryptography;
+using TalreRia.Core;
 using TalreRia.Stubs;
 using TalreRia.Tests.Helpers;
 using Xunit;
@@ -31,19 +31,11 @@ public sealed class AppUpdateTests : TempFolder
         return output;
     }
 
-    private static string Hash(string file)
-    {
-        using var sha = SHA256.Create();
-        return BitConverter.ToString(sha.ComputeHash(File.ReadAllBytes(file))).Replace("-", "").ToLowerInvariant();
-    }
-
     /// <summary>Whether an agent started with <c>--updated-from version</c> shows up within a few seconds.</summary>
     private static bool AgentUpdatedFrom(string version)
     {
         for (int i = 0; i < 40; i++, Thread.Sleep(250))
-            foreach (var dir in Directory.GetDirectories("/proc"))
-                try { if (File.ReadAllText(Path.Combine(dir, "cmdline")).Contains("\0agent\0--updated-from\0" + version)) return true; }
-                catch (IOException) { }
+            if (AppRunner.Processes("cmdline", "\0agent\0--updated-from\0" + version).Any()) return true;
         return false;
     }
 
@@ -51,30 +43,30 @@ public sealed class AppUpdateTests : TempFolder
     public void UpdateReplacesTheInstalledCopyOnlyWithATrustedNewerBuild()
     {
         MakeCertificates();
-        string home = Path.Combine(_dir, "home"), releases = Directory.CreateDirectory(Path.Combine(_dir, "releases")).FullName;
+        string releases = Directory.CreateDirectory(Path.Combine(_dir, "releases")).FullName;
         string build = Path.Combine(_dir, "build");
         Tool("dotnet", $"build \"{Path.Combine(AppRunner.Repo, "004_TalreRiaApp", "TalreRia.App.csproj")}\" --no-restore -nodeReuse:false " +
                        $"-p:Version=1.0.1 -p:IntermediateOutputPath={build}/obj/ -p:OutputPath={build}/bin/");
         string v101 = Sign(Path.Combine(build, "bin", "TalreRia.exe"), Path.Combine(releases, "TalreRia-1.0.1.exe"));
         string v100 = Sign(AppRunner.Exe, Path.Combine(_dir, "TalreRia.exe"));
-        string installed = Path.Combine(home, "local", "Programs", "TalreRia", "TalreRia.exe");
+        string installed = Path.Combine(Home, "local", "Programs", "TalreRia", "TalreRia.exe");
         using var api = new ApiServer(releases);
         var env = new Dictionary<string, string> { ["TALRERIA_API"] = api.BaseUrl, ["TALRERIA_TRUSTED_ROOTS"] = Path.Combine(_dir, "root.pem") };
 
-        Assert.Equal(0, AppRunner.Run(home, ["setup", "--quiet", "--name", "Jan Kowalski", "--company", "Acme", "--accept-license"], env: env, exe: v100));
-        Assert.Equal(2, AppRunner.Run(home, ["update", "--quiet"], env: env, exe: v100));   // not the installed copy
+        Assert.Equal(0, AppRunner.Run(Home, ["setup", "--quiet", "--name", "Jan Kowalski", "--company", "Acme", "--accept-license"], env: env, exe: v100));
+        Assert.Equal(2, AppRunner.Run(Home, ["update", "--quiet"], env: env, exe: v100));   // not the installed copy
 
         bool restarted = false;
-        Assert.Equal(0, AppRunner.Run(home, ["update", "--quiet"], env: env, exe: installed, afterExit: () => restarted = AgentUpdatedFrom("1.0.0")));
-        Assert.Equal(Hash(v101), Hash(installed));
+        Assert.Equal(0, AppRunner.Run(Home, ["update", "--quiet"], env: env, exe: installed, afterExit: () => restarted = AgentUpdatedFrom("1.0.0")));
+        Assert.Equal(SigningHistory.Sha256Of(v101), SigningHistory.Sha256Of(installed));
         Assert.True(restarted);
 
         // An unsigned 1.0.2 is downloaded, rejected for good, and the installed copy stays.
         string v102 = Path.Combine(releases, "TalreRia-1.0.2.exe");
         File.Copy(Path.Combine(build, "bin", "TalreRia.exe"), v102);
-        Assert.Equal(1, AppRunner.Run(home, ["update", "--quiet"], env: env, exe: installed));
-        Assert.Equal(Hash(v101), Hash(installed));
-        Assert.Contains(Hash(v102), File.ReadAllText(Path.Combine(home, "state.json")));
+        Assert.Equal(1, AppRunner.Run(Home, ["update", "--quiet"], env: env, exe: installed));
+        Assert.Equal(SigningHistory.Sha256Of(v101), SigningHistory.Sha256Of(installed));
+        Assert.Contains(SigningHistory.Sha256Of(v102), File.ReadAllText(Path.Combine(Home, "state.json")));
     }
 
     [Fact]

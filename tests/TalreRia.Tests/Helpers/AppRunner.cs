@@ -39,9 +39,9 @@ internal static class AppRunner
         Assert.True(File.Exists(Exe), "not built: " + Exe);
         // Mono's registry (HKCU) lives under HOME: a home of the run's own, with the conversion
         // engines registered in it, keeps the real one untouched; shortcuts land in the work folder.
-        var user = Path.Combine(home, "user");
+        var user = UserHome(home);
         if (!Directory.Exists(Path.Combine(user, ".mono")))
-            Tool.Run("sh", $"\"{Path.Combine(Repo, "stubs", "engines", "register-engines.sh")}\"", Directory.CreateDirectory(user).FullName, ("HOME", user));
+            ConversionEngines.Register(Directory.CreateDirectory(user).FullName);
         using var xvfb = Process.Start(new ProcessStartInfo("Xvfb", "-displayfd 1 -screen 0 1280x1024x24 -nolisten tcp")
         { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true })!;
         xvfb.ErrorDataReceived += (_, _) => { };
@@ -94,18 +94,31 @@ internal static class AppRunner
     /// <summary>Ends the processes still running with this run's TALRERIA_HOME, each by its id.</summary>
     private static void EndLeftovers(string home)
     {
-        var mark = "\0TALRERIA_HOME=" + home + "\0";
-        foreach (var dir in Directory.GetDirectories("/proc"))
+        foreach (var pid in Processes("environ", "\0TALRERIA_HOME=" + home + "\0"))
         {
-            if (!int.TryParse(Path.GetFileName(dir), out var pid) || pid == Environment.ProcessId) continue;
             try
             {
-                if (!("\0" + File.ReadAllText(Path.Combine(dir, "environ"))).Contains(mark)) continue;
                 using var p = Process.GetProcessById(pid);
                 p.Kill();
                 p.WaitForExit(5000);
             }
-            catch (Exception e) when (e is IOException or UnauthorizedAccessException or ArgumentException or InvalidOperationException) { }
+            catch (Exception e) when (e is ArgumentException or InvalidOperationException) { }
+        }
+    }
+
+    /// <summary>
+    /// The other processes whose /proc/&lt;id&gt;/<paramref name="file"/> (environ, cmdline: NUL-separated)
+    /// holds <paramref name="mark"/>, where a NUL stands before the first entry too.
+    /// </summary>
+    public static IEnumerable<int> Processes(string file, string mark)
+    {
+        foreach (var dir in Directory.GetDirectories("/proc"))
+        {
+            if (!int.TryParse(Path.GetFileName(dir), out var pid) || pid == Environment.ProcessId) continue;
+            string text;
+            try { text = "\0" + File.ReadAllText(Path.Combine(dir, file)); }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException) { continue; }
+            if (text.Contains(mark)) yield return pid;
         }
     }
 
@@ -120,6 +133,9 @@ internal static class AppRunner
         XFlush(d);
         XCloseDisplay(d);
     }
+
+    /// <summary>The HOME of the runs with profile folder <paramref name="home"/> (Mono's registry lives there).</summary>
+    public static string UserHome(string home) => Path.Combine(home, "user");
 
     /// <summary>The repository's folder.</summary>
     public static string Repo => RepoDir();

@@ -12,7 +12,12 @@ public sealed class ConversionEngines
     public ConversionEngines()
     {
         if (DocumentConverter.FindBrowser() is not null) return;
-        Tool.Run("sh", $"\"{Path.Combine(AppRunner.Repo, "stubs", "engines", "register-engines.sh")}\"");
+        Register();
         Assert.NotNull(DocumentConverter.FindBrowser());
     }
+
+    /// <summary>Runs the step for the user whose home is <paramref name="home"/> (this one's when null).</summary>
+    public static void Register(string? home = null) =>
+        Tool.Run("sh", $"\"{Path.Combine(AppRunner.Repo, "stubs", "engines", "register-engines.sh")}\"", home ?? "",
+            home is null ? [] : [("HOME", home)]);
 }
