@@ -1,5 +1,6 @@
 using System.IO.Compression;
 using System.Text;
+using TalreRia.Core.Pdf;
 using TalreRia.Core.Writing;
 
 namespace TalreRia.Core;
@@ -89,7 +90,7 @@ public sealed class SignatureImage
                     1 => x + a,
                     2 => x + b,
                     3 => x + (a + b) / 2,
-                    4 => x + Paeth(a, b, c),
+                    4 => x + PdfFilters.Paeth(a, b, c),
                     _ => throw new InvalidDataException(),
                 });
             }
@@ -128,11 +129,6 @@ public sealed class SignatureImage
         return (width, height, rgba);
     }
 
-    private static int Paeth(int a, int b, int c)
-    {
-        int p = a + b - c, pa = Math.Abs(p - a), pb = Math.Abs(p - b), pc = Math.Abs(p - c);
-        return pa <= pb && pa <= pc ? a : pb <= pc ? b : c;
-    }
 
     /// <summary>The index-th sample of a row packed at 1, 2 or 4 bits, most significant bits first.</summary>
     private static int Bits(byte[] row, int index, int depth) => (row[index * depth / 8] >> (8 - depth - index * depth % 8)) & ((1 << depth) - 1);

@@ -45,7 +45,6 @@ internal static partial class T
         "Её привычные написания (с организационно-правовой формой и без) тоже распознаются.",
         "Jej zwykłe zapisy (z formą prawną i bez) również są rozpoznawane.");
 
-    public static string SetupImage => Localizer.Pick("Signature image", "Зображення підпису", "Картинка подписи", "Obraz podpisu");
 
     public static string SetupChooseImage => Localizer.Pick("Choose image…", "Обрати зображення…", "Выбрать картинку…", "Wybierz obraz…");
 

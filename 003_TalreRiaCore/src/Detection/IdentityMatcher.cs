@@ -13,6 +13,7 @@ internal sealed partial class IdentityMatcher
     private readonly HashSet<string> _keywords;
     private readonly List<string> _taxIds;
     private readonly List<string> _ibans;
+    private readonly List<string> _addresses;
 
     /// <summary>Everyone this user answers to, and how a contract might call them.</summary>
     private readonly List<(TeamMember Member, List<string> Words)> _people;
@@ -29,6 +30,8 @@ internal sealed partial class IdentityMatcher
         // IBANs are compared with spaces removed and in upper case. Values shorter than ten
         // characters are ignored.
         _ibans = profile.Ibans.Select(i => i.Replace(" ", "").ToUpperInvariant()).Where(i => i.Length >= 10).ToList();
+        // Compacted addresses shorter than eight characters are too unspecific to count.
+        _addresses = profile.Addresses.Select(Vocabulary.Compact).Where(a => a.Length >= 8).ToList();
 
         _people = [];
         // The signatory is listed before teammates, so Person reports the signatory when both
@@ -76,7 +79,7 @@ internal sealed partial class IdentityMatcher
             return Localizer.EvidenceTaxId;
         var upper = text.Replace(" ", "").ToUpperInvariant();
         if (_ibans.Any(upper.Contains)) return Localizer.EvidenceAccount;
-        if (_p.Addresses.Select(Vocabulary.Compact).Any(a => a.Length >= 8 && compact.Contains(a)))
+        if (_addresses.Any(compact.Contains))
             return Localizer.EvidenceAddress;
         return null;
     }

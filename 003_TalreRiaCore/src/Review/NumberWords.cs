@@ -1,4 +1,5 @@
 using System.Text;
+using TalreRia.Core.Detection;
 
 namespace TalreRia.Core.Review;
 
@@ -38,20 +39,8 @@ internal static class NumberWords
     /// The lower-cased words and digit runs of a text, Polish letters and "ё" folded to their plain
     /// forms and apostrophes dropped ("п'ять", "pięć" and "piec" read alike).
     /// </summary>
-    private static IEnumerable<string> Words(string text)
-    {
-        var sb = new StringBuilder();
-        foreach (var c in Fold(text) + " ")
-        {
-            if (c is '\'' or '’' or 'ʼ' or '`') continue;
-            if (char.IsLetterOrDigit(c)) sb.Append(c);
-            else if (sb.Length > 0)
-            {
-                yield return sb.ToString();
-                sb.Clear();
-            }
-        }
-    }
+    private static IEnumerable<string> Words(string text) =>
+        Vocabulary.Tokens(new string(Fold(text).Where(c => c is not ('\'' or '’' or 'ʼ' or '`')).ToArray()));
 
     private static string Fold(string text)
     {

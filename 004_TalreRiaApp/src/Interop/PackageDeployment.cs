@@ -140,8 +140,7 @@ internal static class PackageDeployment
     /// </summary>
     private static unsafe string? Finish(nint operation)
     {
-        const int Completed = 1;
-        if (WinRT.Wait(operation) == Completed) return null;
+        if (WinRT.Wait(operation) == WinRT.AsyncStatus.Completed) return null;
         string text = "";
         if (WinRT.TryGetOperationResult(operation, VtDeploymentGetResults, out var result) >= 0 && result != 0)
         {
@@ -327,7 +326,7 @@ internal static partial class WinRT
     // IAsyncOperation<T>.GetResults
     private const int VtIAsyncOperationGetResults = 8;
 
-    private static class AsyncStatus
+    internal static class AsyncStatus
     {
         public const int Started = 0;
         public const int Completed = 1;

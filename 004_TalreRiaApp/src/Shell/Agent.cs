@@ -40,8 +40,11 @@ internal static class Agent
     public static int Run(Flags flags)
     {
         // A restarted agent waits for the one it replaces to finish.
-        for (int i = 0; i < 20 && IsRunning; i++) Thread.Sleep(500);
-        if (IsRunning) return 0;
+        for (int i = 0; IsRunning; i++)
+        {
+            if (i == 20) return 0;
+            Thread.Sleep(500);
+        }
 
         NamedPipeServerStream server;
         try { server = new NamedPipeServerStream(PipeName, PipeDirection.In, 1); }

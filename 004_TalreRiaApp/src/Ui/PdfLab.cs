@@ -354,7 +354,8 @@ internal sealed class PdfRenderer : IDisposable
         ObjectDisposedException.ThrowIf(_doc == IntPtr.Zero && _standIn is null, this);
         // Page numbers are 1-based here and 0-based for the renderer; the width is raised to at
         // least 16 px.
-        byte[] png = await (_standIn?.RenderPageAsync((uint)(page - 1), (uint)Math.Max(16, widthPx)) ?? WinPdf.RenderPageAsync(_doc, (uint)(page - 1), (uint)Math.Max(16, widthPx)))
+        uint index = (uint)(page - 1), width = (uint)Math.Max(16, widthPx);
+        byte[] png = await (_standIn?.RenderPageAsync(index, width) ?? WinPdf.RenderPageAsync(_doc, index, width))
             .ConfigureAwait(false);
         using MemoryStream ms = new(png, false);
         using Bitmap loaded = new(ms);
@@ -367,6 +368,7 @@ internal sealed class PdfRenderer : IDisposable
     {
         // Exchange zeroes the handle atomically, so a second Dispose releases zero instead of the
         // same handle twice.
+        // With the stand-in, WinRT is never called: Mono cannot compile its function-pointer calls.
         if (_standIn is null) WinRT.Release(Interlocked.Exchange(ref _doc, IntPtr.Zero));
         GC.SuppressFinalize(this);
     }

@@ -96,7 +96,7 @@ internal sealed class SetupForm : Form
         _pages.TabPages.Add(Page(T.SetupPageSignatory,
             Theme.EyebrowLabel(T.SetupName), _name, Gap(),
             Theme.EyebrowLabel(T.SetupCompany), _company, Theme.Text(T.SetupCompanyHint, Wide, small: true), Gap(),
-            Theme.EyebrowLabel(T.SetupImage), _image, Button(T.SetupChooseImage, ChooseImage), Theme.Text(T.SetupImageHint, Wide, small: true), Gap(),
+            Theme.EyebrowLabel(T.EyebrowImage), _image, Button(T.SetupChooseImage, ChooseImage), Theme.Text(T.SetupImageHint, Wide, small: true), Gap(),
             Theme.EyebrowLabel(T.SetupLanguage), _language));
 
         _deleteKey.Click += (_, _) => { KeyStore.Delete(); ShowKeyState(); };
@@ -227,7 +227,7 @@ internal sealed class SetupForm : Form
 
     private void ChooseImage()
     {
-        using var dlg = new OpenFileDialog { Title = T.SetupImage, Filter = T.ImageFilter };
+        using var dlg = new OpenFileDialog { Title = T.EyebrowImage, Filter = T.ImageFilter };
         if (dlg.ShowDialog(this) != DialogResult.OK)
             return;
         try
