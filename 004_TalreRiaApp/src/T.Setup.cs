@@ -49,10 +49,10 @@ internal static partial class T
     public static string SetupChooseImage => Localizer.Pick("Choose image…", "Обрати зображення…", "Выбрать картинку…", "Wybierz obraz…");
 
     public static string SetupImageHint => Localizer.Pick(
-        "A PNG or JPEG of your signature on a white or transparent background. Without one, your name is typed in.",
-        "PNG або JPEG вашого підпису на білому чи прозорому тлі. Без нього вписується ваше ім'я.",
-        "PNG или JPEG вашей подписи на белом или прозрачном фоне. Без неё вписывается ваше имя.",
-        "PNG lub JPEG podpisu na białym lub przezroczystym tle. Bez niego wpisywane jest imię i nazwisko.");
+        "A PNG or JPEG of your signature on a white or transparent background.",
+        "PNG або JPEG вашого підпису на білому чи прозорому тлі.",
+        "PNG или JPEG вашей подписи на белом или прозрачном фоне.",
+        "PNG lub JPEG podpisu na białym lub przezroczystym tle.");
 
     public static string SetupLanguage => Localizer.Pick("Language", "Мова", "Язык", "Język");
 
