@@ -51,7 +51,7 @@ public sealed class AppCliTests : TempFolder, IClassFixture<ConversionEngines>
     public void ProbeExits23() => Assert.Equal(23, AppRunner.Run(Home, ["probe"]));
 
     [Fact]
-    public void AnUnknownCommandExits1() => Assert.Equal(1, AppRunner.Run(Home, ["nonsense"], pressEnter: true));
+    public void AnUnknownCommandExits1() => Assert.Equal(1, AppRunner.Run(Home, ["nonsense"], pressEnterOn: "TalreRia"));
 
     [Fact]
     public void UsageEventsCarryNoFileOrCompanyName()

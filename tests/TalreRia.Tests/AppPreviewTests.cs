@@ -62,7 +62,8 @@ public sealed class AppPreviewTests : TempFolder
         var locked = Path.Combine(_dir, "locked.pdf");
         Tool.Run("qpdf", $"--encrypt secret secret 256 -- \"{Pdf("open.pdf", TestPdf.Agreement())}\" \"{locked}\"");
         // The password prompt comes up; Return on its empty box declines it.
-        Assert.Equal(1, AppRunner.Run(Home, ["preview", locked, "--accept", "--screenshot", Path.Combine(_dir, "shot.png"), "--no-notify"], pressEnter: true));
+        Assert.Equal(1, AppRunner.Run(Home, ["preview", locked, "--accept", "--screenshot", Path.Combine(_dir, "shot.png"), "--no-notify"],
+            pressEnterOn: "PDF password", env: new Dictionary<string, string> { ["TALRERIA_LANG"] = "en" }));
         Assert.False(File.Exists(Path.Combine(_dir, "locked (signed with Jalvivio).pdf")));
     }
 

@@ -30,10 +30,11 @@ internal static class AppRunner
     }
 
     /// <summary>
-    /// Runs the program and returns its exit code. <paramref name="pressEnter"/> presses Return
-    /// on the display every second while it runs (to answer a message box).
+    /// Runs the program and returns its exit code. Every second while it runs, Return is pressed
+    /// when the window under the pointer has the title <paramref name="pressEnterOn"/> (to answer a
+    /// message box, and no window that comes before it).
     /// </summary>
-    public static int Run(string home, string[] args, bool pressEnter = false,
+    public static int Run(string home, string[] args, string? pressEnterOn = null,
         IReadOnlyDictionary<string, string>? env = null, int timeoutMs = 180_000, string? exe = null, Action? afterExit = null, string? workDir = null)
     {
         Assert.True(File.Exists(Exe), "not built: " + Exe);
@@ -76,7 +77,7 @@ internal static class AppRunner
                     app.WaitForExit();
                     Assert.Fail($"TalreRia {string.Join(" ", args)} did not end within {timeoutMs} ms");
                 }
-                if (pressEnter) PressReturn(display);
+                if (pressEnterOn != null) PressReturn(display, pressEnterOn);
             }
             afterExit?.Invoke();
             // No second WaitForExit(): it would wait for the end of the output, which an agent the
@@ -122,15 +123,26 @@ internal static class AppRunner
         }
     }
 
-    /// <summary>Presses and releases Return on <paramref name="display"/> through the XTest extension.</summary>
-    private static void PressReturn(string display)
+    /// <summary>
+    /// Presses and releases Return on <paramref name="display"/> through the XTest extension when the
+    /// window under the pointer, which gets the keys there (no window manager), is titled <paramref name="title"/>.
+    /// </summary>
+    private static void PressReturn(string display, string title)
     {
         var d = XOpenDisplay(display);
         if (d == IntPtr.Zero) return;
-        var key = XKeysymToKeycode(d, 0xff0d);
-        XTestFakeKeyEvent(d, key, true, 0);
-        XTestFakeKeyEvent(d, key, false, 0);
-        XFlush(d);
+        XQueryPointer(d, XDefaultRootWindow(d), out _, out var window, out _, out _, out _, out _, out _);
+        if (window != UIntPtr.Zero && XFetchName(d, window, out var name) != 0)
+        {
+            if (Marshal.PtrToStringAnsi(name) == title)
+            {
+                var key = XKeysymToKeycode(d, 0xff0d);
+                XTestFakeKeyEvent(d, key, true, 0);
+                XTestFakeKeyEvent(d, key, false, 0);
+                XFlush(d);
+            }
+            XFree(name);
+        }
         XCloseDisplay(d);
     }
 
@@ -145,6 +157,11 @@ internal static class AppRunner
     [DllImport("libX11.so.6")] private static extern IntPtr XOpenDisplay(string name);
     [DllImport("libX11.so.6")] private static extern byte XKeysymToKeycode(IntPtr display, ulong keysym);
     [DllImport("libX11.so.6")] private static extern int XFlush(IntPtr display);
+    [DllImport("libX11.so.6")] private static extern UIntPtr XDefaultRootWindow(IntPtr display);
+    [DllImport("libX11.so.6")] private static extern bool XQueryPointer(IntPtr display, UIntPtr window, out UIntPtr root, out UIntPtr child,
+        out int rootX, out int rootY, out int x, out int y, out uint mask);
+    [DllImport("libX11.so.6")] private static extern int XFetchName(IntPtr display, UIntPtr window, out IntPtr name);
+    [DllImport("libX11.so.6")] private static extern int XFree(IntPtr data);
     [DllImport("libX11.so.6")] private static extern int XCloseDisplay(IntPtr display);
     [DllImport("libXtst.so.6")] private static extern int XTestFakeKeyEvent(IntPtr display, uint keycode, bool isPress, ulong delay);
 }
