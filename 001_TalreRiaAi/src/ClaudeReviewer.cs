@@ -108,8 +108,8 @@ public sealed class ClaudeReviewer : IDocumentReviewer
                 Source = "ai",
             }];
 
-        // A malformed or truncated reply never throws here. ReviewJson.Parse returns whatever
-        // flags it collected before the JSON error, which may be none.
+        // A reply that is not JSON, such as one cut off at the token limit, throws a JsonException,
+        // which the callers report as a failed check.
         return ReviewJson.Parse(response.Text);
     }
 
@@ -152,9 +152,9 @@ public static class ReviewJson
         var flags = new List<RedFlag>();
         try
         {
-            // An error from this parse or from later element access (an entry that is not an
-            // object, a page that is not an integer) is swallowed below. Flags already added are
-            // still returned, so a partial result is possible.
+            // An error from element access (an entry that is not an object, a page that is not an
+            // integer) is swallowed below. Flags already added are still returned, so a partial
+            // result is possible. Text that is not JSON throws.
             using var doc = JsonDocument.Parse(json);
             if (!doc.RootElement.TryGetProperty("flags", out var arr) || arr.ValueKind != JsonValueKind.Array)
                 return flags;
@@ -181,7 +181,7 @@ public static class ReviewJson
                 });
             }
         }
-        catch (Exception ex) when (ex is JsonException or InvalidOperationException or FormatException) { }
+        catch (Exception ex) when (ex is InvalidOperationException or FormatException) { }
         return flags;
     }
 

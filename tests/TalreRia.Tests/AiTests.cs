@@ -50,7 +50,6 @@ public sealed class AiTests : TempFolder
     }
 
     [Theory]
-    [InlineData("""{"flags":[{"severity":"critical","message":"cut off""")]
     [InlineData("""["not an object"]""")]
     [InlineData("""{"flags":{"message":"not a list"}}""")]
     public void Parse_MalformedGivesNoFlags(string json) => Assert.Empty(ReviewJson.Parse(json));

@@ -60,13 +60,14 @@ public sealed class AppCliTests : TempFolder, IClassFixture<ConversionEngines>
             new SignResult { Status = SignStatus.NoJalvivioPlace, Message = Localizer.NoPlaceFor("Nova Fintech LLC", "Anna Nowak") },
             "/home/anna/Umowa Kowalski.pdf", TimeSpan.FromSeconds(1), "menu").ToJson();
         Exception problem;
-        try { throw new IOException("\"Nova Fintech\" could not read Umowa.docx nor C:\\Users\\x\\Umowa Kowalski.pdf\nNIP 526-104-08-28"); }
+        try { throw new IOException("\"Nova Fintech\" could not read Umowa.docx nor C:\\Users\\x\\Umowa Kowalski.pdf\nNIP 526-104-08-28 was refused"); }
         catch (Exception e) { problem = e; }
         var error = UsageEvent.ForError("sign", problem).ToJson();
 
         Assert.Contains("\"status\":\"NoJalvivioPlace\"", sign);
         Assert.Contains("\"kind\":\"pdf\"", sign);
         Assert.Contains("could not read", error);
+        Assert.Contains("was refused", error);
         foreach (var secret in new[] { "Umowa", "Kowalski", "Nova", "Anna", "anna", "Users", "526-104" })
             Assert.DoesNotContain(secret, sign + error);
     }

@@ -65,6 +65,42 @@ public sealed class CoreAnalyzeTests : TempFolder
         }
     }
 
+    [Fact]
+    public void Analyze_OpensAnEncryptedPdfWhoseCatalogIsInAnObjectStream()
+    {
+        // qpdf keeps an encrypted file's catalog out of object streams, so the file gets a copy of
+        // the catalog (6 0 R) that qpdf does compress, and its trailer is turned to the copy.
+        Tool.Run("qpdf", $"--json-output \"{Agreement()}\" \"{P("agreement.json")}\"");
+        var json = System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(P("agreement.json")))!;
+        json["qpdf"]![1]!["obj:1 0 R"]!["value"]!["/Copy"] = "6 0 R";
+        json["qpdf"]![1]!["obj:6 0 R"] = System.Text.Json.Nodes.JsonNode.Parse("""{"value":{"/Type":"/Catalog","/Pages":"2 0 R"}}""");
+        File.WriteAllText(P("copy.json"), json.ToJsonString());
+        Tool.Run("qpdf", $"--json-input \"{P("copy.json")}\" --object-streams=generate --encrypt user owner 256 -- \"{P("encrypted.pdf")}\"");
+        var bytes = System.Text.Encoding.Latin1.GetString(File.ReadAllBytes(P("encrypted.pdf")));
+        File.WriteAllBytes(P("encrypted.pdf"), System.Text.Encoding.Latin1.GetBytes(bytes.Replace("/Root 1 0 R", "/Root 6 0 R")));
+
+        AssertOurLine(Engine().Analyze(P("encrypted.pdf"), new SignOptions { Password = "user" }));
+    }
+
+    [Fact]
+    public void Analyze_ALineWithTextWrittenAcrossItIsNoPlace()
+    {
+        var a = Engine().Analyze(TestPdf.Write(P("crossed.pdf"), TestPdf.Agreement("Beta Industries Ltd",
+            new TestPdf.Line(60, 200, "Signature: ________________________"), new TestPdf.Line(150, 203, "not applicable", 7))));
+
+        Assert.DoesNotContain(a.Candidates, c => c.SignatureRect.Bottom < 300);
+    }
+
+    [Theory]
+    [InlineData("Лицензиат:", "Customer", "Customer")]        // the licensor's stem does not take in the licensee
+    [InlineData("Ліцензіар:", "Provider", "Provider")]
+    [InlineData("Замовник зобов'язується", null, "Customer")] // a clause about the customer, not a label
+    public void Vocabulary_TellsTheSideALabelNamesFromTheSidesATextMentions(string text, string? label, string mentioned)
+    {
+        Assert.Equal(label, Core.Detection.Vocabulary.HeadingRole(text)?.Side.ToString());
+        Assert.Equal([mentioned], Core.Detection.Vocabulary.Roles(text).Select(r => r.Side.ToString()));
+    }
+
     [Theory]
     [InlineData(0, 10, 320)]   // the corner shown top-left: user (left, top) at no rotation
     [InlineData(90, 10, 20)]   // turned clockwise: (left, bottom)

@@ -8,7 +8,7 @@ using Xunit;
 
 public sealed class CoreConversionTests : TempFolder, IClassFixture<ConversionEngines>
 {
-    // A title in bold 18pt, a red run, an "auto" coloured run, a hidden run and a table.
+    // A title in bold 18pt, a red run, an "auto" coloured run, a hidden run, a table and a running header.
     private string Docx() => TestDocx.Write(P("contract.docx"));
 
     // The first page's text as Core's own parser reads it, without spaces.
@@ -69,6 +69,7 @@ public sealed class CoreConversionTests : TempFolder, IClassFixture<ConversionEn
         Assert.Contains("font-size:11pt;color:#C00000;\">Red terms </span>", html);
         Assert.Contains("font-size:11pt;\">plain</span>", html); // "auto" is no colour
         Assert.DoesNotContain("Hidden note", html);
+        Assert.Contains("@top-left{content:\"Running header\"", html);
     }
 
     [Fact]

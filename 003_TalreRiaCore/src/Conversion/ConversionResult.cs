@@ -17,9 +17,6 @@ public sealed class ConversionResult
     /// <summary>The engine that produced the PDF.</summary>
     public required ConversionEngine Engine { get; init; }
 
-    /// <summary>
-    /// This is init-only and has no getter, so the value can be set but cannot be read back through
-    /// the property.
-    /// </summary>
-    public TimeSpan Elapsed { init => _elapsed = value; }
+    /// <summary>How long the conversion took.</summary>
+    public TimeSpan Elapsed { get => _elapsed; init => _elapsed = value; }
 }

@@ -138,7 +138,7 @@ public static partial class DocxToHtml
             foreach (var part in new[] { parts.header, parts.footer })
             {
                 var rel = sect?.Elements(W + part.el + "Reference").FirstOrDefault(r => (string?)r.Attribute(W + "type") == type)?.Attribute(R + "id")?.Value;
-                XElement? part_el = rel != null && _rels.TryGetValue(rel, out var hdrTarget) ? Load($"word/{hdrTarget.TrimStart('/')}")?.Root : null;
+                XElement? part_el = rel != null && _rels.TryGetValue(rel, out var hdrTarget) ? Load(hdrTarget.StartsWith('/') ? hdrTarget.TrimStart('/') : "word/" + hdrTarget)?.Root : null;
                 var lines = (part_el?.Elements(W + "p").Select(p => HeaderLine(p)).Where(l => l.Segments.Any(s => s.Length > 0)) ?? []).ToList();
                 string[] aligns = ["left", "center", "right"];
                 for (int col = 0; col < 3; col++)
@@ -544,15 +544,15 @@ public static partial class DocxToHtml
         {
             var key = (string?)abs.Attribute(W + "abstractNumId") ?? "";
             if (!_counters.TryGetValue(key, out var counters))
-                _counters[key] = counters = new int[9];
+                _counters[key] = counters = Enumerable.Repeat(-1, 9).ToArray();
             var lvl = abs.Elements(W + "lvl").FirstOrDefault(l => (int?)l.Attribute(W + "ilvl") == level);
             if (lvl == null) return "";
             int start = (int?)lvl.Element(W + "start")?.Attribute(W + "val") ?? 1;
             // The first use of a level starts at its start value; later uses add one.
-            counters[level] = counters[level] == 0 ? start : counters[level] + 1;
+            counters[level] = counters[level] == -1 ? start : counters[level] + 1;
             // Advancing a level resets all deeper levels so a nested list restarts under each new
             // parent item.
-            for (int i = level + 1; i < counters.Length; i++) counters[i] = 0;
+            for (int i = level + 1; i < counters.Length; i++) counters[i] = -1;
             var fmt = (string?)lvl.Element(W + "numFmt")?.Attribute(W + "val") ?? "decimal";
             var text = (string?)lvl.Element(W + "lvlText")?.Attribute(W + "val") ?? "%1.";
             // Bullet text in the symbol-font private-use range or below space is replaced by a

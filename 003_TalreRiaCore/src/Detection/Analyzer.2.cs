@@ -64,7 +64,7 @@ internal sealed partial class Analyzer
         var obstacles = Obstacles(page, s);
         var best = rect;
         double bestScore = double.MaxValue;
-        double bestCovered = 0;
+        double bestCovered = Overlap(rect, obstacles);
         var dxs = new[] { 0, -8, 8, -16, 16, -24, 24, -36, 36, -48, 48 };
         // Caption slots only move downward, because moving up would cover the caption label
         // itself.

@@ -72,8 +72,8 @@ internal sealed partial class Analyzer
 
         var low = text.ToLowerInvariant();
         // Matches English month names only, on lowercased text.
-        if (Regex.Match(low, @"\b(" + string.Join('|', Months) + @")\s+\d{1,2},\s*\d{4}\b").Success)
-            return "MMMM dd, yyyy";
+        if (Regex.Match(low, @"\b(" + string.Join('|', Months) + @")\s+(\d{1,2}),\s*\d{4}\b") is { Success: true } e)
+            return e.Groups[2].Value.Length == 2 ? "MMMM dd, yyyy" : "MMMM d, yyyy";
         if (Regex.Match(low, @"\b\d{1,2}\s+(" + string.Join('|', Months) + @")\s+\d{4}\b").Success)
             return "d MMMM yyyy";
         return null;

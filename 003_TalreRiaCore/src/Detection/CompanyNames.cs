@@ -94,8 +94,9 @@ public static class CompanyNames
                     Add(bare + " " + form);
 
             // The bare brand is searched on its own only when at least five compacted characters
-            // remain; shorter brands such as "Abc" would match too much text.
-            if (forms is not null && Vocabulary.Compact(bare).Length >= 5)
+            // remain and it is not a common word; shorter brands such as "Abc" and common ones
+            // such as "Holding" would match too much text.
+            if (forms is not null && Vocabulary.Compact(bare).Length >= 5 && !Generic.Contains(bare))
                 Add(bare);
         }
 

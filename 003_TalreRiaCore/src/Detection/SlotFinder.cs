@@ -53,7 +53,7 @@ internal static class SlotFinder
             {
                 // A short caption "written across" the underline on its own line (no
                 // empty space for a value to sit in) isn't asking for a value at all.
-                if (!date || !TextOverRun(page, card))
+                if (!TextOverRun(page, card))
                 {
                     // A form-template field caption isn't an open signature slot
                     // (e.g. "Project No: P23001458").

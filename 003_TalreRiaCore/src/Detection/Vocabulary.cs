@@ -22,7 +22,7 @@ internal static partial class Vocabulary
         "has", "have", "to", "by", "with", "who", "which", "that", "under", "agrees",
         "undertakes", "hereby", "receives", "pays", "should", "does", "and", "or",
         "jest", "ma", "może", "zobowiązuje", "oraz", "lub",
-        "є", "має", "зобов'язується", "та", "і",
+        "є", "має", "зобов", "та", "і",
         "является", "обязуется", "имеет", "и",
     };
 
@@ -296,9 +296,10 @@ internal static partial class Vocabulary
         }
         if (w.Length >= 6 && !w.Contains(' ') && IsCyrillicOrPolish(w))
         {
-            // The stem is the word minus its last letter, with no closing space, so "wykonawca"
-            // also matches "wykonawcę". This applies only to words of six letters or more.
-            return headWithSpaces.StartsWith(" " + w[..^1], StringComparison.Ordinal);
+            // The stem is the word minus a closing vowel or soft sign, with no closing space, so
+            // "wykonawca" also matches "wykonawcę" and "ліцензіар" does not match "ліцензіат".
+            // This applies only to words of six letters or more.
+            return headWithSpaces.StartsWith(" " + Stem(w), StringComparison.Ordinal);
         }
         return false;
     }
@@ -319,10 +320,12 @@ internal static partial class Vocabulary
             // This is the same stem rule as StartsWithWord, but the stem may occur anywhere. With
             // no leading-space anchor on the right side, the stem also matches longer words that
             // start with it.
-            return normalizedWithSpaces.Contains(" " + w[..^1], StringComparison.Ordinal);
+            return normalizedWithSpaces.Contains(" " + Stem(w), StringComparison.Ordinal);
         }
         return false;
     }
+
+    private static string Stem(string w) => "aąeęioóuyаеєиіїоуыэюяь".Contains(w[^1]) ? w[..^1] : w;
 
     /// <summary>Whether a word is Cyrillic or Polish, the words that may match by their stem.</summary>
     private static bool IsCyrillicOrPolish(string w) =>
@@ -349,8 +352,8 @@ internal static partial class Vocabulary
         var lower = text.ToLowerInvariant();
         foreach (var c in lower)
         {
-            // Apostrophes, hyphens and dots split tokens: "зобов'язується" becomes two tokens and
-            // can never equal its entry in SentenceWords.
+            // Apostrophes, hyphens and dots split tokens: "зобов'язується" becomes two tokens, so
+            // SentenceWords holds its first, "зобов".
             if (char.IsLetterOrDigit(c))
             {
                 current.Append(c);

@@ -46,9 +46,10 @@ internal sealed partial class PdfFile
         {
             ReadXrefChain();
             // sanity check: merely having /Root is not enough, the object it points at
-            // actually needs to be readable
-            if (Trailer["Root"] is not PdfRef) throw new InvalidDataException("no /Root");
-            if (Resolve(Trailer["Root"]) is not PdfDict) throw new InvalidDataException("the catalog cannot be read");
+            // actually needs to be readable (an encrypted file's catalog in an object stream can
+            // only be read once the security handler exists)
+            if (Trailer["Root"] is not PdfRef root) throw new InvalidDataException("no /Root");
+            if (!(IsEncrypted && _xref[root.Num].StreamObj != 0) && Resolve(root) is not PdfDict) throw new InvalidDataException("the catalog cannot be read");
         }
         catch (PdfPasswordException) { throw; }
         catch { Rebuild(); }

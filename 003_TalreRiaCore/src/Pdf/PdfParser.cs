@@ -75,6 +75,7 @@ internal sealed class PdfParser
     /// <summary>Read the next direct object or operator. Returns null at end of input.</summary>
     public PdfObject? ReadObject(int depth = 0)
     {
+    next:
         SkipWhitespace();
         if (Position >= _end) return null;
         // The depth cap turns deeply nested arrays or dicts into an exception instead of a stack
@@ -116,7 +117,7 @@ internal sealed class PdfParser
             case (byte)'}':
                 // Unbalanced closing brackets are dropped and reading continues at the same depth.
                 Position++; // stray
-                return ReadObject(depth);
+                goto next;
             default:
             {
                 if (b == '+' || b == '-' || b == '.' || (b >= '0' && b <= '9'))
@@ -151,7 +152,7 @@ internal sealed class PdfParser
                 string? kw = ReadKeyword();
                 // A byte that starts neither a keyword nor any other token is skipped one at a
                 // time.
-                if (kw is null) { Position++; return ReadObject(depth); } // skip unknown byte
+                if (kw is null) { Position++; goto next; } // skip unknown byte
                 return kw switch
                 {
                     "true" => PdfBool.True,

@@ -19,7 +19,7 @@ public static partial class SensitiveDataRedactor
         var keep = Math.Min(4, compact.Length);
         var suffix = keep == 0 ? string.Empty : compact[^keep..];
         var mask = compact.Length <= keep ? string.Empty : new string('*', Math.Min(8, compact.Length - keep));
-        return value[..match.Index] + prefix + mask + suffix;
+        return value[..match.Index] + prefix + mask + suffix + Redact(value[(match.Index + match.Length)..]);
     }
 
     public static bool ContainsPossibleSensitiveIdentifier(string? value) => !string.IsNullOrWhiteSpace(value) && DigitSequenceRegex().IsMatch(value);

@@ -186,7 +186,7 @@ internal static class SignSession
                     await server.WaitForConnectionAsync(ct);
                     using var reader = new StreamReader(server, System.Text.Encoding.UTF8);
 
-                    while (await reader.ReadLineAsync(ct) is { } line)
+                    while (await reader.ReadLineAsync() is { } line)
                     {
                         if (line.Length == 0) continue;
                         queue.Enqueue(line);

@@ -170,7 +170,7 @@ internal static class Telemetry
             {
                 var remaining = deadline - DateTime.UtcNow;
                 if (remaining <= TimeSpan.Zero) break;
-                var before = Queue.Value.Pending(301).Count;
+                var before = Queue.Value.Pending(int.MaxValue).Count;
                 var sent = Queue.Value
                     .SendAsync(ApiEndpoint.Http, ApiEndpoint.Url("v1/events"),
                         "YOUR_TELEMETRY_API_KEY", info, remaining, 300)
@@ -178,7 +178,7 @@ internal static class Telemetry
                 delivered += sent;
                 // No net progress: the endpoint is unreachable. Leave the
                 // rest for the next flusher instead of spinning to timeout.
-                if (Queue.Value.Pending(301).Count >= before) break;
+                if (Queue.Value.Pending(int.MaxValue).Count >= before) break;
             }
             return delivered;
         }
