@@ -67,7 +67,8 @@ public static partial class DocxToHtml
                 {
                     var id = (string?)r.Attribute("Id");
                     var target = (string?)r.Attribute("Target");
-                    if (id != null && target != null) _rels[id] = target;
+                    // A target is relative to word/, or absolute from the package root.
+                    if (id != null && target != null) _rels[id] = target.StartsWith('/') ? target.TrimStart('/') : "word/" + target;
                 }
 
             var numbering = Load("word/numbering.xml")?.Root;
@@ -138,7 +139,7 @@ public static partial class DocxToHtml
             foreach (var part in new[] { parts.header, parts.footer })
             {
                 var rel = sect?.Elements(W + part.el + "Reference").FirstOrDefault(r => (string?)r.Attribute(W + "type") == type)?.Attribute(R + "id")?.Value;
-                XElement? part_el = rel != null && _rels.TryGetValue(rel, out var hdrTarget) ? Load(hdrTarget.StartsWith('/') ? hdrTarget.TrimStart('/') : "word/" + hdrTarget)?.Root : null;
+                XElement? part_el = rel != null && _rels.TryGetValue(rel, out var hdrTarget) ? Load(hdrTarget)?.Root : null;
                 var lines = (part_el?.Elements(W + "p").Select(p => HeaderLine(p)).Where(l => l.Segments.Any(s => s.Length > 0)) ?? []).ToList();
                 string[] aligns = ["left", "center", "right"];
                 for (int col = 0; col < 3; col++)
@@ -597,8 +598,7 @@ public static partial class DocxToHtml
                 var imd = drawing.Descendants(V + "imagedata").FirstOrDefault();
                 if (imd != null) rId = (string?)imd.Attribute(R + "id");
             }
-            if (rId == null || !_rels.TryGetValue(rId, out var mediaTarget)) return;
-            var path = mediaTarget.StartsWith('/') ? mediaTarget.TrimStart('/') : "word/" + mediaTarget;
+            if (rId == null || !_rels.TryGetValue(rId, out var path)) return;
             var entry = _zip.GetEntry(path);
             if (entry == null) return;
             var ext2 = Path.GetExtension(entry.Name).ToLowerInvariant();
