@@ -1,5 +1,5 @@
 // Stand-in for Windows' PDF renderer (Windows.Data.Pdf through WinRT: WinPdf in
-// 004_TalreRiaApp/src/Interop/PackageDeployment.cs), which this Linux machine lacks. PdfRenderer
+// TalreRia.App/src/Interop/PackageDeployment.cs), which this Linux machine lacks. PdfRenderer
 // (Ui/PdfLab.cs) uses it when not on Windows. It hands on to Debian's poppler-utils: the page
 // count from pdfinfo, a page as PNG at the asked width from pdftoppm, the password passed on to
 // both. A wrong or missing password raises a COMException with ERROR_WRONG_PASSWORD, the HRESULT

@@ -45,7 +45,7 @@ public sealed class AppUpdateTests : TempFolder
         MakeCertificates();
         string releases = Directory.CreateDirectory(Path.Combine(_dir, "releases")).FullName;
         string build = Path.Combine(_dir, "build");
-        Tool("dotnet", $"build \"{Path.Combine(AppRunner.Repo, "004_TalreRiaApp", "TalreRia.App.csproj")}\" --no-restore -nodeReuse:false " +
+        Tool("dotnet", $"build \"{Path.Combine(AppRunner.Repo, "TalreRia.App", "TalreRia.App.csproj")}\" --no-restore -nodeReuse:false " +
                        $"-p:Version=1.0.1 -p:IntermediateOutputPath={build}/obj/ -p:OutputPath={build}/bin/");
         string v101 = Sign(Path.Combine(build, "bin", "TalreRia.exe"), Path.Combine(releases, "TalreRia-1.0.1.exe"));
         string v100 = Sign(AppRunner.Exe, Path.Combine(_dir, "TalreRia.exe"));

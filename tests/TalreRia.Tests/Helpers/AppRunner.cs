@@ -25,7 +25,7 @@ internal static class AppRunner
             if (File.Exists(Path.Combine(here, "TalreRia.exe")) && File.Exists(Path.Combine(here, "libole32.so")))
                 return Path.Combine(here, "TalreRia.exe");
             var configuration = new DirectoryInfo(here).Parent!.Name;   // bin/<Configuration>/net48
-            return Path.Combine(RepoDir(), "004_TalreRiaApp", "bin", configuration, "net48", "TalreRia.exe");
+            return Path.Combine(RepoDir(), "TalreRia.App", "bin", configuration, "net48", "TalreRia.exe");
         }
     }
 
