@@ -180,23 +180,23 @@ internal sealed class ContentReader
                     // corners are mapped because rotation can move any of them to an edge.
                     foreach (var (ux, uy) in new[] { (0.0, font.Descent), (w, font.Descent), (0.0, font.Ascent), (w, font.Ascent) })
                     {
-                        var (dx2, dy2) = textToDevice.Apply(ux, uy);
-                        var (vx, vy) = info.ToView(dx2, dy2);
+                        var (px, py) = textToDevice.Apply(ux, uy);
+                        var (vx, vy) = info.ToView(px, py);
                         l = Math.Min(l, vx);
                         t = Math.Min(t, vy);
                         r = Math.Max(r, vx);
                         b = Math.Max(b, vy);
                     }
                     var textToView = tm * gs.Ctm;
-                    var (psx, psy) = info.ToView(sx, sy);
-                    var (sex, sey) = info.ToView(ex, ey);
+                    var (startX, startY) = info.ToView(sx, sy);
+                    var (endX, endY) = info.ToView(ex, ey);
                     result.Glyphs.Add(new TextGlyph
                     {
                         Value = text,
-                        StartX = psx,
-                        StartY = psy,
-                        EndX = sex,
-                        EndY = sey,
+                        StartX = startX,
+                        StartY = startY,
+                        EndX = endX,
+                        EndY = endY,
                         Box = ViewRect.FromEdges(l, t, r, b),
                         Size = Math.Abs(gs.FontSize) * Math.Sqrt(textToView.C * textToView.C + textToView.D * textToView.D),
                         FontName = font.BaseFont,

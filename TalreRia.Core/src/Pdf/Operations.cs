@@ -66,9 +66,9 @@ internal sealed class PathShape
     public (double R, double G, double B)? FillColor { get; init; }
 
     /// <summary>
-    /// PaintedAfter is kept per subpath so a box can be set against the content painted before it.
+    /// Each subpath's bounds with the number of curve segments drawn in it.
     /// </summary>
-    public required List<(ViewRect Bounds, int PaintedAfter)> Subpaths { get; init; }
+    public required List<(ViewRect Bounds, int Curves)> Subpaths { get; init; }
 
     /// <summary>
     /// Null when there are no subpaths; otherwise the union of all subpath bounds.

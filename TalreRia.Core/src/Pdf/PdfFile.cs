@@ -340,11 +340,11 @@ internal sealed partial class PdfFile
         {
             if (off < 0 || off >= _data.Length) continue;
             var p = new PdfParser(_data, (int)off);
-            if (p.ReadObject() is not PdfNumber n1 || p.ReadObject() is not PdfNumber gen) continue;
+            if (p.ReadObject() is not PdfNumber num || p.ReadObject() is not PdfNumber gen) continue;
             if (p.ReadKeyword() != "obj") continue;
             // The number check rejects offsets that land on a different object, which happens when
             // a table is stale.
-            if (expectedNum.HasValue && n1.Int != expectedNum.Value) continue;
+            if (expectedNum.HasValue && num.Int != expectedNum.Value) continue;
 
             PdfObject? obj = p.ReadObject();
             if (obj is PdfOperator { Name: "endobj" }) obj = PdfNull.Instance; // empty object
@@ -359,8 +359,8 @@ internal sealed partial class PdfFile
                 byte[] raw = StreamBytes(d, start);
                 obj = new PdfStream(d, raw);
             }
-            obj = Decrypt(obj, n1.Int, gen.Int);
-            return (n1.Int, obj);
+            obj = Decrypt(obj, num.Int, gen.Int);
+            return (num.Int, obj);
         }
         throw new InvalidDataException($"object {expectedNum} not found at offset {offset}");
     }
@@ -403,7 +403,7 @@ internal sealed partial class PdfFile
 
     private (byte[] data, List<int> nums, List<int> offsets, int first) ObjStmContent(PdfStream st)
     {
-        if (_objStm.TryGetValue(st, out var cachedPair)) return cachedPair;
+        if (_objStm.TryGetValue(st, out var cached)) return cached;
         byte[] data = DecodeStream(st);
         int n = (int)(PdfObjectExtensions.Num(Resolve(st.Dict["N"])) ?? 0);
         int first = (int)(PdfObjectExtensions.Num(Resolve(st.Dict["First"])) ?? 0);

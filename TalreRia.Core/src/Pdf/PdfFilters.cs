@@ -194,7 +194,7 @@ internal static class PdfFilters
 
     private static byte[] RunLength(byte[] data)
     {
-        var RAR = new List<byte>(data.Length * 2);
+        var outBytes = new List<byte>(data.Length * 2);
         int i = 0;
         while (i < data.Length)
         {
@@ -203,16 +203,16 @@ internal static class PdfFilters
             if (len < 128)
             {
                 int count = Math.Min(len + 1, data.Length - i);
-                for (int k = 0; k < count; k++) RAR.Add(data[i + k]);
+                for (int k = 0; k < count; k++) outBytes.Add(data[i + k]);
                 i += count;
             }
             else if (i < data.Length)
             {
                 byte b = data[i++];
-                for (int k = 0; k < 257 - len; k++) RAR.Add(b);
+                for (int k = 0; k < 257 - len; k++) outBytes.Add(b);
             }
         }
-        return RAR.ToArray();
+        return outBytes.ToArray();
     }
 
     private static byte[] Lzw(byte[] data, int earlyChange)

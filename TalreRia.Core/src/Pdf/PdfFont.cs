@@ -242,8 +242,7 @@ internal sealed partial class PdfFont
         if (_composite)
         {
             int cid = _encodingCMap?.Cid(code) ?? code;
-            w = (_cidWidths is not null && _cidWidths.TryGetValue(cid, out double cw) ? cw : _defaultWidth) * 0.001;
-            return w;
+            return (_cidWidths is not null && _cidWidths.TryGetValue(cid, out double cw) ? cw : _defaultWidth) * 0.001;
         }
         if (_widths is { } tbl)
         {

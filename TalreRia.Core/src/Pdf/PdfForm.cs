@@ -46,7 +46,7 @@ internal static class PdfForm
             // nesting.
             if (depth > 32 || file.Resolve(node) is not PdfDict dict || !visited.Add(dict)) return;
             // A field with no /FT of its own takes its parent's type.
-            string? Type = file.Get<PdfName>(dict, "FT")?.Value ?? inheritedType;
+            string? type = file.Get<PdfName>(dict, "FT")?.Value ?? inheritedType;
             string? local = file.Get<PdfString>(dict, "T")?.Text;
             // A node without /T adds nothing to the dotted name; the top-level name has no leading
             // dot.
@@ -60,16 +60,16 @@ internal static class PdfForm
             {
                 // All kids are visited, not just those with /T, and each gets this node's type and
                 // name.
-                foreach (var kid in file.Get<PdfArray>(dict, "Kids")!.Items) Visit(kid, Type, name, depth + 1);
+                foreach (var kid in file.Get<PdfArray>(dict, "Kids")!.Items) Visit(kid, type, name, depth + 1);
                 return;
             }
             // Terminal fields with no type, own or inherited, are left out.
-            if (Type == null) return;
+            if (type == null) return;
 
             var rawValue = file.Resolve(dict["V"]);
             // A missing /V and an explicit null both count as no value.
-            bool HasValue = rawValue != null && rawValue is not PdfNull;
-            string? Text = rawValue is PdfString vs ? vs.Text : null;
+            bool hasValue = rawValue != null && rawValue is not PdfNull;
+            string? text = rawValue is PdfString vs ? vs.Text : null;
 
             //Kids are the field's widgets; a field without kids is merged with its widget.
             var widgets = file.Get<PdfArray>(dict, "Kids")?.Items.Select(file.Resolve).OfType<PdfDict>().ToList() is { Count: > 0 } g
@@ -92,7 +92,7 @@ internal static class PdfForm
 
                 // When the node has no /T, the name is the last dotted part it inherited.
                 string leaf = local ?? (name.Contains('.') ? name[(name.LastIndexOf('.') + 1)..] : name);
-                result.Add(new FormField(Type, leaf, HasValue, Text, page,
+                result.Add(new FormField(type, leaf, hasValue, text, page,
                     PdfRect.FromEdges(e[0], e[1], e[2], e[3])));
             }
         }

@@ -213,19 +213,19 @@ internal sealed class PdfParser
     {
         // assumes current char == '/'
         Position++;
-        var sb = new List<byte>();
+        var buffer = new List<byte>();
         while (Position < _end && IsRegular(_data[Position]))
         {
             byte b = _data[Position++];
             // "#xx" is a hex escape; a '#' without two hex digits after it is kept literally.
             if (b == '#' && Position + 1 < _end && IsHex(_data[Position]) && IsHex(_data[Position + 1]))
             {
-                sb.Add((byte)((HexVal(_data[Position]) << 4) | HexVal(_data[Position + 1])));
+                buffer.Add((byte)((HexVal(_data[Position]) << 4) | HexVal(_data[Position + 1])));
                 Position += 2;
             }
-            else sb.Add(b);
+            else buffer.Add(b);
         }
-        byte[] bytes = sb.ToArray();
+        byte[] bytes = buffer.ToArray();
         string s;
         // Names are tried as strict UTF-8 first and fall back to Latin-1 when the bytes are not
         // valid UTF-8, so decoding never throws.
@@ -264,7 +264,7 @@ internal sealed class PdfParser
     {
         // assumes current char == '('
         Position++;
-        var sb = new List<byte>();
+        var buffer = new List<byte>();
         // Balanced unescaped parentheses are part of the string; only the ')' that brings depth to
         // zero ends it.
         int depth = 1;
@@ -277,11 +277,11 @@ internal sealed class PdfParser
                 byte e = _data[Position++];
                 switch (e)
                 {
-                    case (byte)'n': sb.Add((byte)'\n'); break;
-                    case (byte)'r': sb.Add((byte)'\r'); break;
-                    case (byte)'t': sb.Add((byte)'\t'); break;
-                    case (byte)'b': sb.Add(8); break;
-                    case (byte)'f': sb.Add(12); break;
+                    case (byte)'n': buffer.Add((byte)'\n'); break;
+                    case (byte)'r': buffer.Add((byte)'\r'); break;
+                    case (byte)'t': buffer.Add((byte)'\t'); break;
+                    case (byte)'b': buffer.Add(8); break;
+                    case (byte)'f': buffer.Add(12); break;
                     // Backslash at end of line is a line continuation: CR, LF or CRLF is dropped
                     // entirely.
                     case (byte)'\r':
@@ -296,27 +296,27 @@ internal sealed class PdfParser
                             int octal = e - '0';
                             for (int i = 0; i < 2 && Position < _end && _data[Position] >= '0' && _data[Position] <= '7'; i++)
                                 octal = octal * 8 + (_data[Position++] - '0');
-                            sb.Add((byte)octal);
+                            buffer.Add((byte)octal);
                         }
-                        else sb.Add(e); // backslash before regular char = that char
+                        else buffer.Add(e); // backslash before regular char = that char
                         break;
                 }
                 continue;
             }
-            if (b == '(') { depth++; sb.Add(b); continue; }
-            if (b == ')') { if (--depth == 0) break; sb.Add(b); continue; }
+            if (b == '(') { depth++; buffer.Add(b); continue; }
+            if (b == ')') { if (--depth == 0) break; buffer.Add(b); continue; }
             // Unescaped CR and CRLF inside the string are both normalised to a single LF.
-            if (b == '\r') { if (Position < _end && _data[Position] == '\n') Position++; sb.Add((byte)'\n'); continue; }
-            sb.Add(b);
+            if (b == '\r') { if (Position < _end && _data[Position] == '\n') Position++; buffer.Add((byte)'\n'); continue; }
+            buffer.Add(b);
         }
-        return new PdfString(sb.ToArray(), false);
+        return new PdfString(buffer.ToArray(), false);
     }
 
     private PdfString ReadHexString()
     {
         // assumes current char == '<'
         Position++;
-        var sb = new List<byte>();
+        var buffer = new List<byte>();
         int hi = -1;
         while (Position < _end)
         {
@@ -325,11 +325,11 @@ internal sealed class PdfParser
             if (!IsHex(b)) continue; // ignore whitespace and junk
             int v = HexVal(b);
             if (hi < 0) hi = v;
-            else { sb.Add((byte)((hi << 4) | v)); hi = -1; }
+            else { buffer.Add((byte)((hi << 4) | v)); hi = -1; }
         }
         // An odd digit count pads the last nibble with zero, so "<ABC>" gives bytes AB C0.
-        if (hi >= 0) sb.Add((byte)(hi << 4));
-        return new PdfString(sb.ToArray(), true);
+        if (hi >= 0) buffer.Add((byte)(hi << 4));
+        return new PdfString(buffer.ToArray(), true);
     }
 
     private static bool IsHex(byte b) => b is >= (byte)'0' and <= (byte)'9'
