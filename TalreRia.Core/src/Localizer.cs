@@ -703,8 +703,7 @@ public static class Localizer
 	public static string When(DateTimeOffset t)
 	{
 		// LocalDateTime depends on the machine's time zone, not on the chosen language.
-		DateTime local = t.LocalDateTime;
-		return local.ToString(Code == "en" ? "dd/MM/yyyy HH:mm" : "dd.MM.yyyy HH:mm", CultureInfo.InvariantCulture);
+		return t.LocalDateTime.ToString(Code == "en" ? "dd/MM/yyyy HH:mm" : "dd.MM.yyyy HH:mm", CultureInfo.InvariantCulture);
 	}
 
 	/// <summary>

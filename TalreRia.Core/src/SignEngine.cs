@@ -16,7 +16,7 @@ public sealed class SignEngine
     /// Fallback width-to-height ratio for the signature, used when no signature image resolves or
     /// the image fails to load.
     /// </summary>
-    private const double DefaultAspectRatio = 1.1682242990654206;
+    internal const double DefaultAspectRatio = 1.1682242990654206;
 
     public SignEngine(SignerProfile profile = null, TemplateStore templates = null, SigningHistory history = null)
     {
@@ -103,10 +103,10 @@ public sealed class SignEngine
         var aspect = AspectRatio(options);
 
         var analyzer = new Analyzer(Profile, options, aspect);
-        var r = analyzer.Run(models, formSlots);
+        var result = analyzer.Run(models, formSlots);
 
         var sha = SigningHistory.Sha256Of(pdfPath);
-        var doc0 = Decide(pdfPath, models, r, analyzer, options, warnings, hasDigitalSignature, isScan,
+        var analysis = Decide(pdfPath, models, result, analyzer, options, warnings, hasDigitalSignature, isScan,
             producer, aspect, sha);
 
         // Review runs after Decide because it reads the decided analysis. A review failure becomes
@@ -115,11 +115,11 @@ public sealed class SignEngine
             try
             {
                 var today = options.Today ?? DateOnly.FromDateTime(DateTime.Now);
-                ApplyReview(doc0, RulesReviewer.Run(doc, models, doc0, Profile, History, sha, today), options);
+                ApplyReview(analysis, RulesReviewer.Run(doc, models, analysis, Profile, History, sha, today), options);
             }
             catch (Exception ex) { warnings.Add(Localizer.ReviewFailed(ex.Message)); }
 
-        return new Core(doc0, models, producer);
+        return new Core(analysis, models, producer);
     }
 
 
@@ -261,13 +261,13 @@ public sealed class SignEngine
         return (slots, hasSigned);
     }
 
-    private DocumentAnalysis Decide(string path, IReadOnlyList<PageModel> pages, Analyzer.Result r, Analyzer analyzer,
+    private DocumentAnalysis Decide(string path, IReadOnlyList<PageModel> pages, Analyzer.Result result, Analyzer analyzer,
         SignOptions options, List<string> warnings, bool hasDigitalSignature, bool isScan, string producer,
         double aspect, string sha256)
     {
         var threshold = options.ConfidenceThreshold ?? Profile.ConfidenceThreshold;
         var infos = pages.Select(p => p.Info).ToList();
-        var all = r.SignatureSlots;
+        var all = result.SignatureSlots;
 
         // Mine first, then unknown, colleagues and others; free places before occupied ones.
         var candidates = all.OrderBy(s => s.Owner switch
@@ -285,7 +285,7 @@ public sealed class SignEngine
         double confidence = 0;
         var extra = new List<Slot>();
         var signers = new List<string>();
-        PlacementMethod? ph = null;
+        PlacementMethod? method = null;
         ViewRect? fallback = null;
         int fallbackPage = 0;
 
@@ -295,8 +295,8 @@ public sealed class SignEngine
         var freeMine = mine.Where(s => !s.Occupied).OrderByDescending(s => s.Confidence).ToList();
         var docKeys = TemplateStore.DocumentKeys(new DocumentAnalysis
         {
-            SourcePath = path, Status = SignStatus.Failed, Message = "", CounterpartyKeys = r.CounterpartyKeys,
-            Counterparty = r.Counterparty,
+            SourcePath = path, Status = SignStatus.Failed, Message = "", CounterpartyKeys = result.CounterpartyKeys,
+            Counterparty = result.Counterparty,
         }, producer);
         var template = options.IgnoreTemplates ? null : Templates?.Match(pages, docKeys);
 
@@ -307,10 +307,10 @@ public sealed class SignEngine
             status = SignStatus.Signed;
             fallback = template.Value.Rect;
             fallbackPage = template.Value.Page;
-            // Vendor templates count as 0.95 and own templates as 0.85. Both leave the status
-            // Signed regardless of the threshold.
-            confidence = template.Value.FromVendor ? 0.95 : 0.85;
-            ph = PlacementMethod.Template;
+            // A match by document keys counts as 0.95 and one by producer alone as 0.85. Both leave
+            // the status Signed regardless of the threshold.
+            confidence = template.Value.ByDocument ? 0.95 : 0.85;
+            method = PlacementMethod.Template;
             message = Localizer.ByTemplate(template.Value.Tmpl.Counterparty);
         }
         else if (freeMine.Count == 1 || (freeMine.Count > 1 && freeMine[0].Confidence - freeMine[1].Confidence >= 0.15))
@@ -383,7 +383,7 @@ public sealed class SignEngine
                 else
                 {
                     status = SignStatus.NeedsReview;
-                    ph = PlacementMethod.Fallback;
+                    method = PlacementMethod.Fallback;
                     message = isScan ? Localizer.ScanPlaceByHand : Localizer.NoPlaceFound;
                     confidence = 0.15;
                     // The last page with text or images is used, otherwise the last page. Pages
@@ -426,8 +426,8 @@ public sealed class SignEngine
             {
                 var date = options.Date ?? DateOnly.FromDateTime(DateTime.Now);
                 foreach (var (place, format) in extra.Prepend(chosen)
-                             .SelectMany(place => analyzer.MatchDates(place, r.DateSlots, pages))
-                             .DistinctBy(x => x.Item1))
+                             .SelectMany(place => analyzer.MatchDates(place, result.DateSlots, pages))
+                             .DistinctBy(x => x.Date))
                 {
                     var dtext = Analyzer.FormatDate(date, format);
                     // The date takes the size and serif style of the text on its own line,
@@ -450,8 +450,8 @@ public sealed class SignEngine
                     var w = Math.Max(10, place.X1 - place.X0 - 6);
                     // The text box's top sits 1.6 + size above the line. With LineY 700 and size
                     // 10 that gives 688.4.
-                    var baseline = place.LineY - 1.6 - size;
-                    var datePos = new ViewRect(place.X0 + 3, baseline, w, size);
+                    var top = place.LineY - 1.6 - size;
+                    var datePos = new ViewRect(place.X0 + 3, top, w, size);
                     stamps.Add(new Stamp
                     {
                         Kind = StampKind.Text,
@@ -473,12 +473,12 @@ public sealed class SignEngine
             stamps.Add(new Stamp { Kind = StampKind.Signature, Page = fallbackPage, Rect = fbInfo.FromView(fb) });
             chosenCandidate = new SignatureCandidate
             {
-                Id = ph == PlacementMethod.Template ? "template" : "fallback",
+                Id = method == PlacementMethod.Template ? "template" : "fallback",
                 Page = fallbackPage,
                 Anchor = fbInfo.FromView(fb),
                 SignatureRect = fbInfo.FromView(fb),
-                Method = ph ?? PlacementMethod.Fallback,
-                Owner = ph == PlacementMethod.Template ? PlaceOwner.Me : PlaceOwner.Unknown,
+                Method = method ?? PlacementMethod.Fallback,
+                Owner = method == PlacementMethod.Template ? PlaceOwner.Me : PlaceOwner.Unknown,
                 Confidence = confidence,
                 Reasons = [message],
             };
@@ -495,9 +495,9 @@ public sealed class SignEngine
             DateFills = dateFills,
             Confidence = confidence,
             ExpectedSigners = signers,
-            MyRole = r.MyRole,
-            Counterparty = r.Counterparty,
-            CounterpartyKeys = r.CounterpartyKeys,
+            MyRole = result.MyRole,
+            Counterparty = result.Counterparty,
+            CounterpartyKeys = result.CounterpartyKeys,
             Warnings = warnings,
             HasDigitalSignature = hasDigitalSignature,
             IsScan = isScan,
@@ -540,8 +540,8 @@ public sealed class SignEngine
         SignerHint = s.SignerHint,
         Context = string.Join(" | ",
             new[] { s.Above, s.Left, s.Right, s.Below }
-                .Concat(s.Block.OrderBy(b => b.Up).ThenBy(b => b.Up ? b.Item2 : -b.Item2)
-                    .Select(b => b.Item1.Text.Trim()))
+                .Concat(s.Block.OrderBy(b => b.Up).ThenBy(b => b.Up ? b.Rank : -b.Rank)
+                    .Select(b => b.Seg.Text.Trim()))
                 .Select(t => t.Replace("_", "").Trim())
                 .Where(t => t.Length > 0)
                 .Distinct()),

@@ -115,7 +115,7 @@ public sealed class TemplateStore
         };
     }
 
-    internal (SignTemplate Tmpl, int Page, ViewRect Rect, bool FromVendor)? Match(IReadOnlyList<PageModel> pages, List<string> docKeys)
+    internal (SignTemplate Tmpl, int Page, ViewRect Rect, bool ByDocument)? Match(IReadOnlyList<PageModel> pages, List<string> docKeys)
     {
         foreach (var t in Items.OrderByDescending(t => t.Created))
         {

@@ -13,7 +13,7 @@ internal sealed partial class Analyzer
     public List<(Slot Date, string Format)> MatchDates(Slot chosen, List<Slot> dates, IReadOnlyList<PageModel> pages)
     {
         var result = new List<(Slot, string)>();
-        var best = dates
+        var candidates = dates
             .Where(d => d.Page.Number == chosen.Page.Number)
             .Where(d => d.Anchor.CenterX >= chosen.Column.X && d.Anchor.CenterX <= chosen.Column.Right)
             .Where(d => {
@@ -25,8 +25,8 @@ internal sealed partial class Analyzer
             .OrderBy(d => Math.Abs(d.RefY - chosen.RefY))
             .ToList();
 
-        if (best.Count == 0) return result;
-        var primary = best[0];
+        if (candidates.Count == 0) return result;
+        var primary = candidates[0];
         result.Add((primary, DateFormatFor(primary, pages)));
         return result;
     }

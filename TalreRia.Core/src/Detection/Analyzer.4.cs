@@ -21,12 +21,12 @@ internal sealed partial class Analyzer
             if (t.Length == 0) continue;
             // The lazy title group takes the first " of " in the line, so "Head of Sales of Acme"
             // splits after "Head" only if "Sales of Acme" looks like a company.
-            if (Regex.Match(t, @"^(?<title>[\p{L} \-]{3,40}?)\s+of\s+(?<co>.+)$") is { Success: true } me
-                && Vocabulary.LooksLikeCompany(me.Groups["co"].Value))
+            if (Regex.Match(t, @"^(?<title>[\p{L} \-]{3,40}?)\s+of\s+(?<co>.+)$") is { Success: true } titleOf
+                && Vocabulary.LooksLikeCompany(titleOf.Groups["co"].Value))
             {
                 // "[role] of [company]" -- the organisation is the company, the role belongs to the signatory.
-                company ??= me.Groups["co"].Value.Trim();
-                title ??= me.Groups["title"].Value.Trim();
+                company ??= titleOf.Groups["co"].Value.Trim();
+                title ??= titleOf.Groups["title"].Value.Trim();
                 continue;
             }
             if (Regex.Match(t, @"^(title|position|stanowisko|посада|должность)\s*:\s*(?<t>.+)$", RegexOptions.IgnoreCase) is { Success: true } mt)
@@ -49,23 +49,23 @@ internal sealed partial class Analyzer
         }
 
         // No explicit company or person: fall back to the block's own text.
-        var parts2 = new List<string>();
+        var parts = new List<string>();
         // Sorting by −Rank lists the farthest lines first, so they read top to bottom toward the
         // slot.
         foreach (var text in s.Block.Where(b => !b.Up && b.Rank < 3).OrderBy(b => -b.Rank).Select(b => b.Seg.Text))
         {
-            AddPart(parts2, text);
+            AddPart(parts, text);
         }
 
-        AddPart(parts2, s.Left);
-        AddPart(parts2, s.Right);
-        if (s.OtherName is not null && !parts2.Any(p => p.Contains(s.OtherName))) AddPart(parts2, s.OtherName);
+        AddPart(parts, s.Left);
+        AddPart(parts, s.Right);
+        if (s.OtherName is not null && !parts.Any(p => p.Contains(s.OtherName))) AddPart(parts, s.OtherName);
 
         // Lines just below the slot that read as a person's name.
         foreach (var (seg, _, _) in s.Block.Where(b => b.Up && b.Rank < 2))
-            if (Vocabulary.AsPersonName(seg.Text, isNear: true) is not null) AddPart(parts2, seg.Text);
+            if (Vocabulary.AsPersonName(seg.Text, isNear: true) is not null) AddPart(parts, seg.Text);
 
-        var hint = string.Join(", ", parts2);
+        var hint = string.Join(", ", parts);
         // Hints longer than 140 characters are cut to 140 and followed by an ellipsis.
         return hint.Length == 0 ? null : hint.Length > 140 ? hint[..140] + "…" : hint;
     }

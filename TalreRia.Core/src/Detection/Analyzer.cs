@@ -7,7 +7,7 @@ namespace TalreRia.Core.Detection;
 internal sealed partial class Analyzer
 {
     private readonly SignerProfile _profile;
-    private readonly IdentityMatcher _id;
+    private readonly IdentityMatcher _identity;
     private readonly SignOptions _options;
     private readonly double _sigH;
     private readonly double _aspect;
@@ -15,12 +15,12 @@ internal sealed partial class Analyzer
     public Analyzer(SignerProfile profile, SignOptions options, double aspectRatio)
     {
         _profile = profile;
-        _id = new IdentityMatcher(profile);
+        _identity = new IdentityMatcher(profile);
         _options = options;
         _sigH = profile.SignatureHeightPt;
         // A non-positive or near-zero ratio would give a zero-width signature, so it falls back to
-        // this fixed width-to-height ratio.
-        _aspect = aspectRatio > 0.05 ? aspectRatio : 1.1682242990654206;
+        // the default width-to-height ratio.
+        _aspect = aspectRatio > 0.05 ? aspectRatio : SignEngine.DefaultAspectRatio;
     }
 
     private static readonly bool Debug = Environment.GetEnvironmentVariable("TALRERIA_DEBUG") == "1";
@@ -46,7 +46,7 @@ internal sealed partial class Analyzer
 
         var raw = new List<Slot>();
         foreach (var p in pages)
-            raw.AddRange(SlotFinder.Find(p, _id));
+            raw.AddRange(SlotFinder.Find(p, _identity));
         raw.AddRange(formSlots);
 
         var signatures = raw.Where(s => !s.IsDate).ToList();
@@ -87,7 +87,7 @@ internal sealed partial class Analyzer
         // heading outweighs one defined term, and a tie gives Unknown.
         var provWeight = 0.0; var custWeight = 0.0;
         string? provRole = null; string? custRole = null;
-        var givenByClauses = new Dictionary<Side, string>();
+        var namedByHeadings = new Dictionary<Side, string>();
 
         foreach (var page in pages)
         {
@@ -98,7 +98,7 @@ internal sealed partial class Analyzer
                 if (role is null) continue;
 
                 // Our own company under the heading: the lines just below it, in the same column.
-                var isCompany = _id.IsCompany(seg.Text);
+                var isCompany = _identity.IsCompany(seg.Text);
                 string? first = null;
                 if (!isCompany)
                 {
@@ -116,7 +116,7 @@ internal sealed partial class Analyzer
                             && Math.Abs(below.Box.X - seg.Box.X) >= 40) continue;
                         bottom = Math.Max(bottom, below.Box.Bottom);
                         first ??= below.Text.Trim();
-                        if (_id.IsCompany(below.Text)) { isCompany = true; break; }
+                        if (_identity.IsCompany(below.Text)) { isCompany = true; break; }
                     }
                 }
 
@@ -136,8 +136,8 @@ internal sealed partial class Analyzer
                     var named = !isRole && name.Length >= 3 ? name : first;
                     // The first heading seen for a side wins, and later headings for that side are
                     // ignored.
-                    if (named is not null && !givenByClauses.ContainsKey(role.Value.Side))
-                        givenByClauses[role.Value.Side] = named;
+                    if (named is not null && !namedByHeadings.ContainsKey(role.Value.Side))
+                        namedByHeadings[role.Value.Side] = named;
                 }
             }
 
@@ -145,7 +145,7 @@ internal sealed partial class Analyzer
                 .OrderBy(s => s.Box.Y).ThenBy(s => s.Box.X).Select(s => s.Text));
             foreach (Match m in CompanyMentionRegex().Matches(text))
             {
-                if (!_id.IsCompany(m.Value)) continue;
+                if (!_identity.IsCompany(m.Value)) continue;
                 // Looks at most 220 characters past the mention. The Math.Min keeps Substring
                 // inside the text when the mention is near the end.
                 var after = text.Substring(m.Index + m.Length, Math.Min(220, text.Length - m.Index - m.Length));
@@ -169,11 +169,11 @@ internal sealed partial class Analyzer
                 : Side.Unknown;
         var myRole = side switch { Side.Provider => provRole, Side.Customer => custRole, _ => null };
 
-        string? counterparty = side != Side.Unknown && givenByClauses.TryGetValue(Vocabulary.Opposite(side), out var c) ? c : null;
+        string? counterparty = side != Side.Unknown && namedByHeadings.TryGetValue(Vocabulary.Opposite(side), out var c) ? c : null;
         // With an unknown side, a counterparty is named only when exactly one side had a named
         // heading.
-        if (counterparty is null && givenByClauses.Count == 1 && side == Side.Unknown)
-            counterparty = givenByClauses.Values.First();
+        if (counterparty is null && namedByHeadings.Count == 1 && side == Side.Unknown)
+            counterparty = namedByHeadings.Values.First();
         return (side, myRole is null ? null : CultureInfo.InvariantCulture.TextInfo.ToTitleCase(myRole), counterparty);
     }
 
@@ -187,9 +187,9 @@ internal sealed partial class Analyzer
         foreach (var seg in pages.SelectMany(p => p.Segments))
         {
             foreach (Match m in IbanRegex().Matches(seg.Text))
-                if (!_id.IsCompany(m.Value)) keys.Add("iban:" + m.Value.Replace(" ", "").ToLowerInvariant());
+                if (!_identity.IsCompany(m.Value)) keys.Add("iban:" + m.Value.Replace(" ", "").ToLowerInvariant());
             foreach (Match m in TaxIdRegex().Matches(seg.Text))
-                if (!_id.IsCompany(m.Groups["d"].Value))
+                if (!_identity.IsCompany(m.Groups["d"].Value))
                     keys.Add("tax:" + Regex.Replace(m.Groups["d"].Value, @"[\s\-]", "").ToLowerInvariant());
         }
         return keys.Distinct().ToList();
@@ -360,9 +360,9 @@ internal sealed partial class Analyzer
 
     private void Weigh(Slot s, string text, double w, string where, Side mySide, bool isNear)
     {
-        if (_id.Person(text) is { } person)
+        if (_identity.Person(text) is { } person)
         {
-            if (_id.IsSignatory(person))
+            if (_identity.IsSignatory(person))
             {
                 s.Me += 1.0 * w;
                 s.SignatoryNamed = true;
@@ -377,7 +377,7 @@ internal sealed partial class Analyzer
                 AddReason(s, Localizer.ReasonColleague(where, person.Name));
             }
         }
-        else if (Vocabulary.AsPersonName(text, isNear) is { } other && !_id.IsCompany(text))
+        else if (Vocabulary.AsPersonName(text, isNear) is { } other && !_identity.IsCompany(text))
         {
             // Only count someone else's name where names are expected: a standalone label segment.
             // A paragraph that happens to mention another person is not the signatory of anything.
@@ -389,10 +389,10 @@ internal sealed partial class Analyzer
             }
         }
 
-        if (_id.CompanyEvidence(text) is { } tax)
+        if (_identity.CompanyEvidence(text) is { } evidence)
         {
             s.Me += 0.8 * w;
-            AddReason(s, Localizer.ReasonOurCompany(where, tax));
+            AddReason(s, Localizer.ReasonOurCompany(where, evidence));
         }
 
         if (Vocabulary.OnBehalfRegex().Match(text) is { Success: true } m && m.Groups["who"].Value.Trim().Length > 0)
@@ -417,7 +417,7 @@ internal sealed partial class Analyzer
 
     private void OnBehalf(Slot s, string who, double w)
     {
-        if (_id.IsCompany(who)) return;
+        if (_identity.IsCompany(who)) return;
         s.Other += 0.7 * w;
         // The first company stays even if several "on behalf of" lines add score.
         s.OtherCompany ??= who.TrimEnd(':', ',', ';').Trim();

@@ -96,7 +96,7 @@ public static class CompanyNames
             // The bare brand is searched on its own only when at least five compacted characters
             // remain and it is not a common word; shorter brands such as "Abc" and common ones
             // such as "Holding" would match too much text.
-            if (forms is not null && Vocabulary.Compact(bare).Length >= 5 && !Generic.Contains(bare))
+            if (forms is not null && Vocabulary.Compact(bare).Length >= Vocabulary.MinNameLen && !Generic.Contains(bare))
                 Add(bare);
         }
 
@@ -115,12 +115,10 @@ public static class CompanyNames
     {
         // A trailing form is tried before a leading one, so "Holding Acme sp. z o.o." splits at
         // the suffix and keeps "Holding" as part of the brand.
-        var hit = FormAtEnd(name);
-        if (hit is { } end)
+        if (FormAtEnd(name) is { } end)
             return (TrimQuotes(name[..end.Start].TrimEnd(' ', ',', '.', '-')), end.Forms);
 
-        var start = FormAtStart(name);
-        if (start is { } begin)
+        if (FormAtStart(name) is { } begin)
             return (TrimQuotes(name[(begin.Start + 1)..]), begin.Forms);
 
         return (name, null);
@@ -141,13 +139,11 @@ public static class CompanyNames
     /// </summary>
     public static string KeepFormTogether(string name)
     {
-        var end = FormAtEnd(name);
         // Only the part from the form onward loses its breaking spaces; the brand before it can
         // still wrap.
-        if (end is { } e)
+        if (FormAtEnd(name) is { } e)
             return name[..e.Start] + name[e.Start..].Replace(' ', '\u00A0');
-        var start = FormAtStart(name);
-        if (start is { } s)
+        if (FormAtStart(name) is { } s)
             return name[..s.Start].Replace(' ', '\u00A0') + name[s.Start..];
         return name;
     }

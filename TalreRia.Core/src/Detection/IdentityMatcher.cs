@@ -8,7 +8,7 @@ namespace TalreRia.Core.Detection;
 /// </summary>
 internal sealed partial class IdentityMatcher
 {
-    private readonly SignerProfile _p;
+    private readonly SignerProfile _profile;
     private readonly List<string> _companyCompact;
     private readonly HashSet<string> _keywords;
     private readonly List<string> _taxIds;
@@ -20,10 +20,10 @@ internal sealed partial class IdentityMatcher
 
     public IdentityMatcher(SignerProfile profile)
     {
-        _p = profile;
+        _profile = profile;
         // Compacted names shorter than five characters are dropped so that short names do not
         // match unrelated text.
-        _companyCompact = profile.CompanyNames.Select(Vocabulary.Compact).Where(s => s.Length >= 5).Distinct().ToList();
+        _companyCompact = profile.CompanyNames.Select(Vocabulary.Compact).Where(s => s.Length >= Vocabulary.MinNameLen).Distinct().ToList();
         _keywords = profile.CompanyKeywords.Select(k => k.ToLowerInvariant()).ToHashSet();
         // Tax IDs are reduced to digits, and anything under six digits is discarded.
         _taxIds = profile.TaxIds.Select(Vocabulary.Digits).Where(t => t.Length >= 6).ToList();
@@ -116,7 +116,7 @@ internal sealed partial class IdentityMatcher
     /// This compares references, so only the profile's own signatory object counts, not an equal
     /// copy of it.
     /// </summary>
-    public bool IsSignatory(TeamMember m) => m is not null && ReferenceEquals(m, _p.Signatory);
+    public bool IsSignatory(TeamMember m) => m is not null && ReferenceEquals(m, _profile.Signatory);
 
     private static Regex DigitsRegex() => DigitsRegexPattern;
     private static readonly Regex DigitsRegexPattern = new(@"\d[\d\s\-]{5,}\d");

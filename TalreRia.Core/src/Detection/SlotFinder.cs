@@ -10,7 +10,7 @@ namespace TalreRia.Core.Detection;
 /// </summary>
 internal static class SlotFinder
 {
-    public static List<Slot> Find(PageModel page, IdentityMatcher id)
+    public static List<Slot> Find(PageModel page, IdentityMatcher identity)
     {
         var slots = new List<Slot>();
         // Width never drops below 50, so the ratio tests against content width stay meaningful on
@@ -18,31 +18,31 @@ internal static class SlotFinder
         double contentWidth = Math.Max(50, page.ContentRight - page.ContentLeft);
 
         // 1) Underscore runs.
-        foreach (var card in page.Runs)
+        foreach (var run in page.Runs)
         {
-            Segment run = card.Segment;
-            string left = card.TextBefore;
-            string right = card.TextAfter;
-            var near = new List<Segment> { run };
-            ViewRect span = card.Box.Union(run.Box);
+            Segment segment = run.Segment;
+            string left = run.TextBefore;
+            string right = run.TextAfter;
+            var near = new List<Segment> { segment };
+            ViewRect span = run.Box.Union(segment.Box);
             // Only when the run carries no text of its own is a neighbouring segment borrowed as
             // its label and added to the slot's span.
             if (left.Length == 0)
             {
-                var l = SameLineLeft(page, run, card.X0);
+                var l = SameLineLeft(page, segment, run.X0);
                 if (l != null) { left = l.Text; near.Add(l); span = span.Union(l.Box); }
             }
             if (right.Length == 0)
             {
-                var r = SameLineRight(page, run, card.X1);
+                var r = SameLineRight(page, segment, run.X1);
                 if (r != null) { right = r.Text; near.Add(r); span = span.Union(r.Box); }
             }
 
             // A label longer than a short caption isn't this slot's label.
             if (left.Replace("_", "").Trim().Length > 70) continue;
 
-            string above = ShortTextAbove(page, card.Box, run);
-            string below = ShortTextBelow(page, card.Box, card.LineY, run);
+            string above = ShortTextAbove(page, run.Box, segment);
+            string below = ShortTextBelow(page, run.Box, run.LineY, segment);
 
             bool date = Vocabulary.EndsWithDateLabel(left)
                     || Vocabulary.IsDateCaption(below)
@@ -53,7 +53,7 @@ internal static class SlotFinder
             {
                 // A short caption "written across" the underline on its own line (no
                 // empty space for a value to sit in) isn't asking for a value at all.
-                if (!TextOverRun(page, card))
+                if (!TextOverRun(page, run))
                 {
                     // A form-template field caption isn't an open signature slot
                     // (e.g. "Project No: P23001458").
@@ -64,7 +64,7 @@ internal static class SlotFinder
                         bool looksFilled = left.Length > 0 && left.TrimEnd().EndsWith(':')
                             && !Vocabulary.HasSignatureKeyword(left)
                             && !Vocabulary.HasSignatureKeyword(below)
-                            && id.Person(right) == null
+                            && identity.Person(right) == null
                             && Vocabulary.AsPersonName(right, true) == null;
                         // Date slots are always kept here; the filled-field test only removes
                         // non-date blanks.
@@ -74,8 +74,8 @@ internal static class SlotFinder
                             // below or above text, independent of whether the slot is a date.
                             slots.Add(new Slot
                             {
-                                Page = page, Kind = SlotKind.Underscore, Anchor = card.Box, LineY = card.LineY,
-                                X0 = card.X0, X1 = card.X1, OwnSegment = run, Left = left, Right = right,
+                                Page = page, Kind = SlotKind.Underscore, Anchor = run.Box, LineY = run.LineY,
+                                X0 = run.X0, X1 = run.X1, OwnSegment = segment, Left = left, Right = right,
                                 Above = above, Below = below, NearSegments = near, IsDate = date,
                                 Labelled = Vocabulary.HasSignatureKeyword(left) || Vocabulary.HasSignatureKeyword(below) || Vocabulary.HasSignatureKeyword(above),
                                 Span = span,
@@ -106,7 +106,7 @@ internal static class SlotFinder
 
             bool labelled = Vocabulary.HasSignatureKeyword(left?.Text ?? "") || Vocabulary.HasSignatureKeyword(below) || Vocabulary.HasSignatureKeyword(above);
             bool date = Vocabulary.EndsWithDateLabel(left?.Text ?? "") || Vocabulary.IsDateCaption(below);
-            bool hasName = id.Person(below) != null || id.Person(right?.Text ?? "") != null;
+            bool hasName = identity.Person(below) != null || identity.Person(right?.Text ?? "") != null;
             if (!(labelled || date || hasName)) continue;
             // Here neither keyword nor date is present, so only a name was found; a repeated rule
             // (another line within 3 units at both ends and 60 units vertically) or one wider than
@@ -148,7 +148,7 @@ internal static class SlotFinder
 
             // absorb following fragments of a wrapped title ("Signature and Date" / "Before Contractor Performing Work")
             var near = new List<Segment> { seg };
-            string moreContinuing = "";
+            string continuation = "";
             ViewRect span = seg.Box;
             foreach (var f in page.Segments
                          .Where(s => s.Box.Y >= seg.Box.Y + 1
@@ -161,7 +161,7 @@ internal static class SlotFinder
                 if (f.Text.Trim().Length > 45) break;
                 span = span.Union(f.Box);
                 near.Add(f);
-                moreContinuing = moreContinuing.Length == 0 ? f.Text.Trim() : moreContinuing + " " + f.Text.Trim();
+                continuation = continuation.Length == 0 ? f.Text.Trim() : continuation + " " + f.Text.Trim();
                 // At most two continuation fragments join, so a caption never absorbs a whole
                 // paragraph below it.
                 if (near.Count >= 3) break;
@@ -171,7 +171,7 @@ internal static class SlotFinder
             {
                 Page = page, Kind = SlotKind.Caption, Anchor = seg.Box, LineY = seg.Baseline,
                 X0 = seg.Box.X, X1 = seg.Box.Right, OwnSegment = seg,
-                Left = text, Above = above, Below = moreContinuing,
+                Left = text, Above = above, Below = continuation,
                 NearSegments = near, Labelled = true,
                 // A single-line caption ending in a colon has its value to the right.
                 CaptionRight = text.EndsWith(':') && near.Count == 1,

@@ -35,8 +35,8 @@ internal sealed class PageModel
             // A glyph made only of zero-width space, BOM or soft hyphen becomes empty after
             // stripping and is dropped.
             if (t.Length == 0) continue;
-            var s = g.StartX; var sy = g.StartY; var e = g.EndX; var ey = g.EndY;
-            var ddx = e - s; var ddy = ey - sy;
+            var sx = g.StartX; var sy = g.StartY; var ex = g.EndX; var ey = g.EndY;
+            var ddx = ex - sx; var ddy = ey - sy;
             var zeroAdvance = Math.Abs(ddx) < 1e-6 && Math.Abs(ddy) < 1e-6;
             // 只保留向右水平或接近水平推进的字符；零推进的字符照常保留。
             if (!zeroAdvance && (ddx <= 0 || Math.Abs(ddy) > 0.3 * Math.Abs(ddx))) continue;
@@ -47,11 +47,11 @@ internal sealed class PageModel
             if (size > 200) size = 12.0;
             var box = g.Box;
             if (box.Width <= 0.01 || box.Height <= 0.01 || box.Height > size * 3)
-                box = ViewRect.FromEdges(s, sy - size * 0.8, Math.Max(e, s + size * 0.5), sy + size * 0.2);
+                box = ViewRect.FromEdges(sx, sy - size * 0.8, Math.Max(ex, sx + size * 0.5), sy + size * 0.2);
             // X0/X1 take the wider of the advance and the box, so gap checks see the full ink or
             // advance extent.
-            var x0 = Math.Min(s, box.X);
-            var x1 = Math.Max(e, box.Right);
+            var x0 = Math.Min(sx, box.X);
+            var x1 = Math.Max(ex, box.Right);
             glyphs.Add(new Glyph
             {
                 Value = t,
