@@ -122,8 +122,8 @@ public static class DocumentConverter
     private static FileKind Sniff(string path)
     {
         Span<byte> head = stackalloc byte[8];
-        using (var x = File.OpenRead(path))
-            if (x.Read(head) < 4) return FileKind.Unknown;
+        using (var stream = File.OpenRead(path))
+            if (stream.Read(head) < 4) return FileKind.Unknown;
         // Only the first two bytes are compared, so any zip archive passes as Zip. Whether it
         // really is a DOCX is found out later, when DocxToHtml throws InvalidDataException.
         if (head[0] == 0x50 && head[1] == 0x4B) return FileKind.Zip;
@@ -249,10 +249,10 @@ public static class DocumentConverter
             foreach (var root in new[] { Registry.CurrentUser, Registry.LocalMachine })
             using (var k = root.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\App Paths\" + exe))
             {
-                var dir = k?.GetValue("") as string;
+                var path = k?.GetValue("") as string;
                 // App Paths values may be stored in quotes. The quotes are trimmed both for the
                 // existence check and for the returned path.
-                if (dir is not null && File.Exists(dir.Trim('"'))) return dir.Trim('"');
+                if (path is not null && File.Exists(path.Trim('"'))) return path.Trim('"');
             }
         foreach (var pf in new[] { Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86),
                                    Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles) })

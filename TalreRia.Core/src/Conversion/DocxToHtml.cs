@@ -112,9 +112,8 @@ public static partial class DocxToHtml
 
             var baseProps = MergeRun(null, StyleChain(_defaultParaStyle, "rPr"));
             _html.Append("<!doctype html><html><head><meta charset=\"utf-8\"><meta http-equiv=\"Content-Security-Policy\" content=\"default-src 'none'; img-src data:; style-src 'unsafe-inline'\"><style>");
-            var pgMarEl = sect?.Element(W + "pgMar");
-            double headerDist = pgMarEl != null ? Tw(pgMarEl, "header", 708) : 35.4;
-            double footerDist = pgMarEl != null ? Tw(pgMarEl, "footer", 708) : 35.4;
+            double headerDist = pgMar != null ? Tw(pgMar, "header", 708) : 35.4;
+            double footerDist = pgMar != null ? Tw(pgMar, "footer", 708) : 35.4;
             _html.Append(Inv($"@page {{ size: {pageW:0.##}pt {pageH:0.##}pt; margin: {Math.Abs(mt):0.##}pt {mr:0.##}pt {Math.Abs(mb):0.##}pt {ml:0.##}pt;"));
             // running header/footer as page margin boxes
             _html.Append(HeaderFooterBoxes(sect, "default", headerDist, footerDist, Math.Abs(mt), Math.Abs(mb), false)).Append('}');
@@ -139,8 +138,8 @@ public static partial class DocxToHtml
             foreach (var part in new[] { parts.header, parts.footer })
             {
                 var rel = sect?.Elements(W + part.el + "Reference").FirstOrDefault(r => (string?)r.Attribute(W + "type") == type)?.Attribute(R + "id")?.Value;
-                XElement? part_el = rel != null && _rels.TryGetValue(rel, out var hdrTarget) ? Load(hdrTarget)?.Root : null;
-                var lines = (part_el?.Elements(W + "p").Select(p => HeaderLine(p)).Where(l => l.Segments.Any(s => s.Length > 0)) ?? []).ToList();
+                XElement? partRoot = rel != null && _rels.TryGetValue(rel, out var partName) ? Load(partName)?.Root : null;
+                var lines = (partRoot?.Elements(W + "p").Select(p => HeaderLine(p)).Where(l => l.Segments.Any(s => s.Length > 0)) ?? []).ToList();
                 string[] aligns = ["left", "center", "right"];
                 for (int col = 0; col < 3; col++)
                 {
@@ -187,7 +186,7 @@ public static partial class DocxToHtml
             var pp = ParaPropsOf(p);
             var styleId = (string?)p.Element(W + "pPr")?.Element(W + "pStyle")?.Attribute(W + "val") ?? _defaultParaStyle;
             var dRun = MergeRun(null, StyleChain(styleId, "rPr"));
-            RunProps? firstP = null;
+            RunProps? firstProps = null;
             var segments = new List<string>();
             var current = new StringBuilder();
             var text = new StringBuilder();
@@ -212,10 +211,10 @@ public static partial class DocxToHtml
                     // A complex field runs begin, instruction text, separate, cached result, end;
                     // for a page field the cached result is skipped while inField is set, so the
                     // live counter replaces the number stored in the file.
-                    if (el.Name == W + "fldChar") { var cc = (string?)el.Attribute(W + "fldCharType"); if (cc == "begin"){ instr = ""; }else if (cc == "separate"){ var kw = (instr ?? "").Trim().Split(' ', 2)[0].ToUpperInvariant(); inField = kw is "PAGE" or "NUMPAGES" or "SECTIONPAGES"; if (inField){ Counter(instr!); } instr = null; }else if (cc == "end"){ if (instr != null){ Counter(instr); } instr = null; inField = false; } continue; }
+                    if (el.Name == W + "fldChar") { var charType = (string?)el.Attribute(W + "fldCharType"); if (charType == "begin"){ instr = ""; }else if (charType == "separate"){ var kw = (instr ?? "").Trim().Split(' ', 2)[0].ToUpperInvariant(); inField = kw is "PAGE" or "NUMPAGES" or "SECTIONPAGES"; if (inField){ Counter(instr!); } instr = null; }else if (charType == "end"){ if (instr != null){ Counter(instr); } instr = null; inField = false; } continue; }
                     if (el.Name == W + "instrText" && instr != null){ instr += el.Value; continue; }
                     if (inField || instr != null || props.Hidden){ continue; }
-                    if (el.Name == W + "t") { text.Append(props.Caps ? el.Value.ToUpperInvariant() : el.Value); firstP ??= props; }
+                    if (el.Name == W + "t") { text.Append(props.Caps ? el.Value.ToUpperInvariant() : el.Value); firstProps ??= props; }
                     else if (el.Name == W + "tab") { NextSegment(); }
                 }
             }
@@ -223,7 +222,7 @@ public static partial class DocxToHtml
             // Trailing empty segments from tabs at the line end are dropped so the line keeps its
             // single-segment alignment handling; at least one segment always remains.
             while (segments.Count > 1 && segments[^1].Length == 0){ segments.RemoveAt(segments.Count - 1); }
-            return new HeaderLineInfo(segments, pp.Align, firstP ?? dRun);
+            return new HeaderLineInfo(segments, pp.Align, firstProps ?? dRun);
         }
 
         static string CssString(string s)
@@ -387,7 +386,7 @@ public static partial class DocxToHtml
             var paraRun = MergeRun(null, StyleChain(styleId, "rPr"));
             // Paragraph-mark run properties size and font only the paragraph box and the list
             // label, not the runs, which start from paraRun.
-            var paraRun2 = ApplyRun(paraRun, pPr?.Element(W + "rPr")); // mark for empty paragraphs
+            var markRun = ApplyRun(paraRun, pPr?.Element(W + "rPr")); // mark for empty paragraphs
             // numbering label: computed from the numbering structure and previous paragraphs
             string? label = null;
             XElement? listLevel = null;
@@ -409,16 +408,16 @@ public static partial class DocxToHtml
                 pp.Align != "left" ? $"text-align:{pp.Align};" : null,
                 pp.LineExact is double le ? Inv($"line-height:{le:0.##}pt;") : Inv($"line-height:{(pp.LineMult ?? 1) * 1.17:0.###};"),
                 pp.Shading != null ? $"background:{pp.Shading};" : null,
-                $"font-size:{Pt(paraRun2.Size)};font-family:{FontCss(paraRun2.Font)};"
+                $"font-size:{Pt(markRun.Size)};font-family:{FontCss(markRun.Font)};"
             };
             _html.Append("<p style=\"").Append(string.Concat(css)).Append("\">");
             if (label != null)
             {
-                var lvlRPr2 = ApplyRun(paraRun2, listLevel?.Element(W + "rPr"));
+                var labelRun = ApplyRun(markRun, listLevel?.Element(W + "rPr"));
                 // The label box is at least as wide as the hanging indent so text starts at the
                 // indent; without a hanging indent 18pt is used.
                 double w = pp.FirstLine < 0 ? -pp.FirstLine : 18.0;
-                _html.Append(Inv($"<span style=\"display:inline-block;text-indent:0;min-width:{w:0.##}pt;{RunCss(lvlRPr2)}\">")).Append(Esc(label)).Append("</span>");
+                _html.Append(Inv($"<span style=\"display:inline-block;text-indent:0;min-width:{w:0.##}pt;{RunCss(labelRun)}\">")).Append(Esc(label)).Append("</span>");
             }
             var before = _html.Length;
             Inline(p, paraRun);
@@ -497,10 +496,10 @@ public static partial class DocxToHtml
                     Flush();
                     // The Choice branch is used only when it holds a w:drawing; otherwise the
                     // Fallback's pict or drawing is rendered.
-                    XElement? ch = el.Elements().FirstOrDefault(x => x.Name.LocalName == "Choice")?.Elements().FirstOrDefault(x => x.Name == W + "drawing");
+                    XElement? drawing = el.Elements().FirstOrDefault(x => x.Name.LocalName == "Choice")?.Elements().FirstOrDefault(x => x.Name == W + "drawing");
                     var fallback = el.Elements().FirstOrDefault(x => x.Name.LocalName == "Fallback")?.Elements().FirstOrDefault(x => x.Name == W + "pict" || x.Name == W + "drawing");
-                    ch ??= fallback;
-                    if (ch != null) Drawing(ch);
+                    drawing ??= fallback;
+                    if (drawing != null) Drawing(drawing);
                 }
             }
             Flush();
@@ -589,9 +588,9 @@ public static partial class DocxToHtml
             var blip = drawing.Descendants(A + "blip").FirstOrDefault();
             var rId = (string?)blip?.Attribute(R + "embed");
             double w = 0, h = 0;
-            var ext = drawing.Descendants(WP + "extent").FirstOrDefault();
+            var extent = drawing.Descendants(WP + "extent").FirstOrDefault();
             // Extents are in EMU, 12700 per point, so 914400 gives 72pt.
-            if (ext != null) { w = (double?)ext.Attribute("cx") / 12700 ?? 0; h = (double?)ext.Attribute("cy") / 12700 ?? 0; }
+            if (extent != null) { w = (double?)extent.Attribute("cx") / 12700 ?? 0; h = (double?)extent.Attribute("cy") / 12700 ?? 0; }
             if (rId == null)
             {
                 // VML image (w:pict)
@@ -601,10 +600,10 @@ public static partial class DocxToHtml
             if (rId == null || !_rels.TryGetValue(rId, out var path)) return;
             var entry = _zip.GetEntry(path);
             if (entry == null) return;
-            var ext2 = Path.GetExtension(entry.Name).ToLowerInvariant();
+            var extension = Path.GetExtension(entry.Name).ToLowerInvariant();
             // Only these raster formats are embedded; any other media type is skipped, which also
             // keeps the page within the img-src data: policy.
-            var mime = ext2 switch { ".png" => "image/png", ".jpg" or ".jpeg" => "image/jpeg", ".gif" => "image/gif", ".bmp" => "image/bmp", _ => null };
+            var mime = extension switch { ".png" => "image/png", ".jpg" or ".jpeg" => "image/jpeg", ".gif" => "image/gif", ".bmp" => "image/bmp", _ => null };
             if (mime == null) return;
             using var s = entry.Open();
             using var ms = new MemoryStream();
@@ -620,8 +619,8 @@ public static partial class DocxToHtml
             // The last tblBorders in the ordered style chain is the most derived one; borders set
             // directly on the table replace it as a whole.
             var tblBorders = StyleChain(styleId, "tblPr").Select(t => t.Element(W + "tblBorders")).LastOrDefault(b => b != null);
-            var override_ = tblPr?.Element(W + "tblBorders");
-            if (override_ != null) tblBorders = override_;
+            var direct = tblPr?.Element(W + "tblBorders");
+            if (direct != null) tblBorders = direct;
             // Grid column widths are in twips and converted to points; the table width is their
             // sum.
             var grid = tbl.Element(W + "tblGrid")?.Elements(W + "gridCol").Select(c => Tw(c, "w", 0)).ToList() ?? [];
@@ -642,11 +641,11 @@ public static partial class DocxToHtml
 
             var rows = tbl.Elements(W + "tr").ToList();
             // column index of each cell (accounting gridSpan) is needed for borders/vMerge
-            var grid2 = rows.Select(r => CellsWithColumns(r)).ToList();
+            var rowCells = rows.Select(r => CellsWithColumns(r)).ToList();
             for (int ri = 0; ri < rows.Count; ri++)
             {
                 _html.Append("<tr>");
-                foreach (var (cell, col, span) in grid2[ri])
+                foreach (var (cell, col, span) in rowCells[ri])
                 {
                     var tcPr = cell.Element(W + "tcPr");
                     var vm = tcPr?.Element(W + "vMerge");
@@ -657,7 +656,7 @@ public static partial class DocxToHtml
                     if ((string?)vm?.Attribute(W + "val") == "restart")
                         for (int k = ri + 1; k < rows.Count; k++)
                         {
-                            var below = grid2[k].FirstOrDefault(c => c.col == col);
+                            var below = rowCells[k].FirstOrDefault(c => c.col == col);
                             // Counting stops at the first row whose cell starting in the same grid
                             // column is missing or not a continuation.
                             if (below.el == null || below.el.Element(W + "tcPr")?.Element(W + "vMerge") is not { } v || ((string?)v.Attribute(W + "val") ?? "continue") != "continue") break;

@@ -38,35 +38,35 @@ internal static class RulesReviewer
         try
         {
             var catalog = doc.Catalog;
-            var js = Describe(doc, catalog, 0);
+            var description = Describe(doc, catalog, 0);
             // Matching is on the flattened text from Describe, so a key counts only if it sits
             // within the depth and array limits that Describe walks.
-            if (js.Contains("/JavaScript") || js.Contains("/JS "))
+            if (description.Contains("/JavaScript") || description.Contains("/JS "))
                 flags.Add(new RedFlag { Severity = FlagSeverity.Critical, Category = "javascript", Message = Localizer.FlagJavaScript });
-            if (js.Contains("/Launch"))
+            if (description.Contains("/Launch"))
                 flags.Add(new RedFlag { Severity = FlagSeverity.Critical, Category = "javascript", Message = Localizer.FlagLaunch });
-            if (js.Contains("/EmbeddedFiles"))
+            if (description.Contains("/EmbeddedFiles"))
                 flags.Add(new RedFlag { Severity = FlagSeverity.Warning, Category = "attachment", Message = Localizer.FlagAttachments });
         }
         catch { /* structure scan is best effort */ }
     }
 
     /// <summary>Crude textual rendering of the top of the object graph, enough to spot risky keys.</summary>
-    private static string Describe(PdfFile s, PdfObject? token, int depth)
+    private static string Describe(PdfFile doc, PdfObject? obj, int depth)
     {
         // The depth cap stops reference cycles such as Next chains from recursing without end, and
         // keeps the scan near the top of the graph.
-        if (depth > 4 || token == null) return "";
-        if (token is PdfRef)
+        if (depth > 4 || obj == null) return "";
+        if (obj is PdfRef)
         {
-            try { token = s.Resolve(token); }
+            try { obj = doc.Resolve(obj); }
             catch { return ""; }
         }
         var sb = new System.Text.StringBuilder();
-        switch (token)
+        switch (obj)
         {
             // A stream is judged by its dictionary only; its data is never read.
-            case PdfStream st: return Describe(s, st.Dict, depth);
+            case PdfStream st: return Describe(doc, st.Dict, depth);
             case PdfDict d:
                 foreach (var (key, value) in d.Items)
                 {
@@ -74,12 +74,12 @@ internal static class RulesReviewer
                     // Only these keys are followed, because action, name-tree and attachment
                     // entries hang below them; other keys contribute their names alone.
                     if (key is "OpenAction" or "JavaScript" or "AA" or "Names" or "EmbeddedFiles" or "Next" or "A" or "S")
-                        sb.Append(Describe(s, value, depth + 1)).Append(' ');
+                        sb.Append(Describe(doc, value, depth + 1)).Append(' ');
                 }
                 break;
             case PdfArray a:
                 // At most 32 items per array are read, so a huge array cannot blow up the output.
-                foreach (var item in a.Items.Take(32)) sb.Append(Describe(s, item, depth + 1)).Append(' ');
+                foreach (var item in a.Items.Take(32)) sb.Append(Describe(doc, item, depth + 1)).Append(' ');
                 break;
             case PdfName n: sb.Append('/').Append(n.Value); break;
         }
@@ -126,8 +126,8 @@ internal static class RulesReviewer
         if (f.IssueDate is { } issue && f.DueDate is { } due && due < issue)
             flags.Add(new RedFlag { Severity = FlagSeverity.Warning, Category = "due-date", Message = Localizer.FlagDueBeforeIssue(due, issue) });
         // A one-day margin allows for time-zone differences between the issuer and today.
-        if (f.IssueDate is { } i && i > today.AddDays(1))
-            flags.Add(new RedFlag { Severity = FlagSeverity.Warning, Category = "future-date", Message = Localizer.FlagFutureIssueDate(i) });
+        if (f.IssueDate is { } issued && issued > today.AddDays(1))
+            flags.Add(new RedFlag { Severity = FlagSeverity.Warning, Category = "future-date", Message = Localizer.FlagFutureIssueDate(issued) });
     }
 
     // ---- Counterparty bank details vs the recipient's own ----
