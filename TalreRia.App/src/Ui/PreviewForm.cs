@@ -283,7 +283,7 @@ internal sealed class PreviewForm : Form
                 ActiveLinkColor = color, VisitedLinkColor = color, LinkBehavior = LinkBehavior.HoverUnderline,
                 Margin = new Padding(0, 2, 0, 4), ForeColor = color,
             };
-            if (f.Page > 0) { var p = f.Page; label.LinkClicked += async (_, _) => await ShowPageAsync(p); }
+            if (f.Page > 0) { label.LinkClicked += async (_, _) => await ShowPageAsync(f.Page); }
             _flags.Controls.Add(label);
         }
     }
@@ -447,15 +447,13 @@ internal sealed class PreviewForm : Form
         if (what == "signature")
         {
             if (_signature == null) { MessageBox.Show(this, T.ChooseImageFirst, "TalreRia"); return; }
-            var w = _engine.Profile.SignatureHeightPt;
+            var height = _engine.Profile.SignatureHeightPt;
             // The profile's signature height sets the box height, and the width follows the
             // image's proportions: a height of 40 with a 300 by 100 image gives a width of 120.
-            // Here w holds that height and h the derived width.
-            var h = w * _signature.Width / _signature.Height;
+            var width = height * _signature.Width / _signature.Height;
             var existing = _items.FirstOrDefault(i => i.Kind == StampKind.Signature);
-            // The box is centred on the point where the drag was released, in view coordinates:
-            // its width is h and its height is w.
-            var rect = new ViewRect(vx - h / 2, vy - w / 2, h, w);
+            // The box is centred on the point where the drag was released, in view coordinates.
+            var rect = new ViewRect(vx - width / 2, vy - height / 2, width, height);
             // Only a suggested mark that is on the page shown and has not been moved yet is
             // reused. Otherwise the drop adds a further mark, so one already placed by hand is
             // never moved.

@@ -60,9 +60,9 @@ internal static class SelfTest
             Expect(!text.Contains("\\u04"), "Cyrillic is escaped");
             // The user's real profile is only compared, never overwritten. All writes go to the
             // self-test folder.
-            var saved = File.Exists(SignerProfile.DefaultPath) && File.ReadAllText(SignerProfile.DefaultPath) == text;
+            var sameAsCurrent = File.Exists(SignerProfile.DefaultPath) && File.ReadAllText(SignerProfile.DefaultPath) == text;
             return $"{loaded.Signatory.Name}, {loaded.CompanyNames.Count} company names; " +
-                $"same text as the current profile.json: {(saved ? "yes" : "no")}";
+                $"same text as the current profile.json: {(sameAsCurrent ? "yes" : "no")}";
         });
         Step("templates JSON", () =>
         {
