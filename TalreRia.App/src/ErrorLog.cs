@@ -103,7 +103,7 @@ static class ErrorLog
                 // limit.
                 if (fi.Exists && fi.Length > 1_048_576) File.Move(FilePath, Path.Combine(Directory, "error.old.log"), true);
                 File.AppendAllText(FilePath,
-                    $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff}] TalreRia {TalreRia.App.Shell.Telemetry.AppVersion}, pid {Environment.ProcessId}, {where}: {ex}" +
+                    $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff}] TalreRia {Telemetry.AppVersion}, pid {Environment.ProcessId}, {where}: {ex}" +
                         (stack != null ? "\r\n" + "   at (thrown from)\r\n" + stack : "") + "\r\n\r\n");
             }
         }

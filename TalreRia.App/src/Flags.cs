@@ -5,7 +5,7 @@ namespace TalreRia.App;
 /// </summary>
 sealed class Flags
 {
-    readonly Dictionary<string, string?> _d = new(StringComparer.OrdinalIgnoreCase);
+    readonly Dictionary<string, string?> _values = new(StringComparer.OrdinalIgnoreCase);
 
     public static Flags Parse(string[] args)
     {
@@ -22,11 +22,11 @@ sealed class Flags
             if (i + 1 < args.Length && !args[i + 1].StartsWith("--"))
                 value = args[++i];
             // A repeated flag keeps its last value.
-            f._d[name] = value;
+            f._values[name] = value;
         }
         return f;
     }
 
-    public bool Has(string key) => _d.ContainsKey(key);
-    public string? Get(string key) => _d.TryGetValue(key, out var v) ? v : null;
+    public bool Has(string key) => _values.ContainsKey(key);
+    public string? Get(string key) => _values.TryGetValue(key, out var v) ? v : null;
 }

@@ -60,15 +60,15 @@ static class Program
                     return AndKeepUpdating(SignSession.Run(rest.Where(a => !a.StartsWith("--")).ToArray(), !rest.Contains("--no-notify"), SessionMode.ToPdf, rest.Contains("--all")));
 
                 case "preview":
-                    var pf = Flags.Parse(rest);
-                    if (pf.Has("screenshot") || pf.Has("accept"))
+                    var flags = Flags.Parse(rest);
+                    if (flags.Has("screenshot") || flags.Has("accept"))
                         TestDisplay.Enable();
                     // Flags.Parse treats the token after a flag as that flag's value, so the
                     // screenshot path would otherwise count as the PDF. Only the screenshot value
                     // is excluded: in "--accept a.pdf", a.pdf is still found. With no bare
                     // argument, the path is null.
-                    return AndKeepUpdating(PreviewLauncher.Open(rest.FirstOrDefault(a => !a.StartsWith("--") && a != pf.Get("screenshot")),
-                                        pf.Get("screenshot"), pf.Has("accept"), !pf.Has("no-notify")));
+                    return AndKeepUpdating(PreviewLauncher.Open(rest.FirstOrDefault(a => !a.StartsWith("--") && a != flags.Get("screenshot")),
+                                        flags.Get("screenshot"), flags.Has("accept"), !flags.Has("no-notify")));
 
                 case "update":
                     return Updater.RunCommand(Flags.Parse(rest));

@@ -24,12 +24,12 @@ internal static class Notifier
 
         if (results.Count == 1)
         {
-            var (file, r) = results[0];
+            var (file, result) = results[0];
             // A clean sign is green; a plain one that still came
             // back with notes is amber, so the queue doesn't read
             // as a wall of green when something was off.
-            bool hasWarnings = r.Analysis?.Review?.HasWarnings == true;
-            title = r.Status switch
+            bool hasWarnings = result.Analysis?.Review?.HasWarnings == true;
+            title = result.Status switch
             {
                 SignStatus.Signed          => T.Signed,
                 SignStatus.NeedsReview     => T.CheckPlace,
@@ -39,7 +39,7 @@ internal static class Notifier
                 SignStatus.OtherTeamMember => T.NotSigned,
                 _                          => T.SignError
             };
-            icon = r.Status switch
+            icon = result.Status switch
             {
                 SignStatus.Signed => hasWarnings ? ToastKind.Warning : ToastKind.Success,
                 SignStatus.NeedsReview => ToastKind.Warning,
@@ -52,19 +52,19 @@ internal static class Notifier
             // The title already says what happened, so the text is the
             // file name followed by the reason with its first letter in
             // lower case and any status prefix removed.
-            text = r.Status switch
+            text = result.Status switch
             {
-                SignStatus.Signed => System.IO.Path.GetFileName(r.OutputPath) + WarningLine(r),
-                SignStatus.NeedsReview => System.IO.Path.GetFileName(file) + ": " + Lower(r.Message),
-                _ => System.IO.Path.GetFileName(file) + ": " + Lower(StripPrefix(r.Message))
+                SignStatus.Signed => System.IO.Path.GetFileName(result.OutputPath) + WarningLine(result),
+                SignStatus.NeedsReview => System.IO.Path.GetFileName(file) + ": " + Lower(result.Message),
+                _ => System.IO.Path.GetFileName(file) + ": " + Lower(StripPrefix(result.Message))
             };
 
             // Already-signed and failed results get no button.
-            switch (r.Status)
+            switch (result.Status)
             {
                 case SignStatus.Signed:
-                    primary = (T.OpenFolder, () => Reveal(r.OutputPath));
-                    secondary = (T.OpenPdf, () => Open(r.OutputPath));
+                    primary = (T.OpenFolder, () => Reveal(result.OutputPath));
+                    secondary = (T.OpenPdf, () => Open(result.OutputPath));
                     break;
                 case SignStatus.NeedsReview:
                 case SignStatus.RedFlags:

@@ -5,9 +5,6 @@ using TalreRia.App.Ui;
 using TalreRia.Core;
 using TalreRia.Core.Telemetry;
 
-using CoreSignResult = TalreRia.Core.SignResult;
-using CoreSignStatus = TalreRia.Core.SignStatus;
-
 namespace TalreRia.App.Shell;
 
 /// <summary>
@@ -210,7 +207,7 @@ internal static class SignSession
         }
     }
 
-    public static CoreSignResult Sign(SignEngine engine, string file,
+    public static SignResult Sign(SignEngine engine, string file,
         IPlacementAdvisor? advisor = null, bool useAsync = false)
     {
         Core.Conversion.PreparedPdf prepared;
@@ -221,9 +218,9 @@ internal static class SignSession
         catch (InvalidOperationException ex)
         {
             // No conversion engine is available or conversion failed.
-            return new CoreSignResult
+            return new SignResult
             {
-                Status = CoreSignStatus.Failed,
+                Status = SignStatus.Failed,
                 Message = L.NotSignedPrefix + ex.Message
             };
         }
@@ -251,7 +248,7 @@ internal static class SignSession
     {
         private readonly SignEngine _engine = SignEngine.CreateDefault();
 
-        private readonly List<(string File, CoreSignResult Result)> _results = new();
+        private readonly List<(string File, SignResult Result)> _results = new();
 
         private readonly List<TimeSpan> _elapsed = new();
 
@@ -280,7 +277,7 @@ internal static class SignSession
                 return;
             }
 
-            CoreSignResult result;
+            SignResult result;
             var sw = System.Diagnostics.Stopwatch.StartNew();
             try
             {
@@ -289,7 +286,7 @@ internal static class SignSession
             }
             catch (Exception ex) // safety net: one bad file must not abort the rest
             {
-                result = new CoreSignResult { Status = CoreSignStatus.Failed, Message = ex.Message };
+                result = new SignResult { Status = SignStatus.Failed, Message = ex.Message };
                 Telemetry.TrackError("sign", ex);
             }
             _results.Add((file, result));
@@ -311,7 +308,7 @@ internal static class SignSession
 
             if (notify) Notifier.ShowResults(_results);
 
-            return _results.All(r => r.Result.Status == CoreSignStatus.Signed) ? 0 : 10;
+            return _results.All(r => r.Result.Status == SignStatus.Signed) ? 0 : 10;
         }
     }
 

@@ -40,8 +40,7 @@ internal static class Telemetry
             try
             {
                 // The answer is read once and cached until Reset.
-                var current = SignerProfile.LoadOrDefault().UsageStats;
-                _enabled = current;
+                _enabled = SignerProfile.LoadOrDefault().UsageStats;
             }
             catch
             {
