@@ -3,7 +3,7 @@
 // (Ui/PdfLab.cs) uses it when not on Windows. It hands on to Debian's poppler-utils: the page
 // count from pdfinfo, a page as PNG at the asked width from pdftoppm, the password passed on to
 // both. A wrong or missing password raises a COMException with ERROR_WRONG_PASSWORD, the HRESULT
-// Windows.Data.Pdf fails with, which PdfRenderer already turns into L.PdfWrongPassword.
+// Windows.Data.Pdf fails with, which PdfRenderer already turns into Localizer.PdfWrongPassword.
 
 using System.Diagnostics;
 using System.Runtime.InteropServices;

@@ -26,7 +26,7 @@ public sealed class ClaudeReviewer : IDocumentReviewer
 
     /// <summary>
     /// This is a getter, so the language substitution runs on every access and follows the current
-    /// L.LanguageNameForAi value.
+    /// Localizer.LanguageNameForAi value.
     /// </summary>
     private static string SystemPrompt => """
         You review a PDF that a company is about to sign (usually an invoice, an act of acceptance, a contract or a power of attorney).
@@ -44,7 +44,7 @@ public sealed class ClaudeReviewer : IDocumentReviewer
         Do not report missing signatures, the signature block, normal formatting, or things that are fine.
         Write each message in {LANGUAGE}, one sentence. Quote the exact words from the document in "quote" (in the original language).
         If nothing is wrong, return an empty list.
-        """.Replace("{LANGUAGE}", L.LanguageNameForAi);
+        """.Replace("{LANGUAGE}", Localizer.LanguageNameForAi);
 
     public async Task<IReadOnlyList<RedFlag>> ReviewAsync(string pdfPath, DocumentAnalysis analysis,
         ReviewResult rules, CancellationToken cancellationToken)
@@ -104,7 +104,7 @@ public sealed class ClaudeReviewer : IDocumentReviewer
             {
                 Severity = FlagSeverity.Info,
                 Category = "ai",
-                Message = L.AiDeclined,
+                Message = Localizer.AiDeclined,
                 Source = "ai",
             }];
 

@@ -63,8 +63,8 @@ internal static class Installer
                 p.SignatureImagePath = StoreSignatureImage(img);
             if (flags.Get("lang") is { } lang)
             {
-                p.Language = L.Normalize(lang);
-                L.Set(p.Language);
+                p.Language = Localizer.Normalize(lang);
+                Localizer.Set(p.Language);
             }
             if (flags.Get("stats") is { } stats)
             {

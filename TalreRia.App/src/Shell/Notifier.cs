@@ -230,7 +230,7 @@ internal static class Notifier
     {
         // The longer check prefix is tried before the plain one, since the first match wins and a
         // shorter prefix matched first would leave part of the longer one in the text.
-        foreach (var p in new[] { L.NotSignedCheckPrefix,L.NotSignedPrefix, L.AlreadySignedPrefix })
+        foreach (var p in new[] { Localizer.NotSignedCheckPrefix,Localizer.NotSignedPrefix, Localizer.AlreadySignedPrefix })
             if (message.StartsWith(p))
                 return message[p.Length..];
         return message;

@@ -221,7 +221,7 @@ internal static class SignSession
             return new SignResult
             {
                 Status = SignStatus.Failed,
-                Message = L.NotSignedPrefix + ex.Message
+                Message = Localizer.NotSignedPrefix + ex.Message
             };
         }
         using (prepared)
@@ -326,7 +326,7 @@ internal static class SignSession
             {
                 if (!Core.Conversion.DocumentConverter.CanConvert(file))
                     throw new InvalidOperationException(
-                        L.NotAWordFile(Path.GetFileName(file)));
+                        Localizer.NotAWordFile(Path.GetFileName(file)));
 
                 var result = Core.Conversion.DocumentConverter.ToPdf(
                     file, Core.Conversion.DocumentConverter.PdfPathFor(file));

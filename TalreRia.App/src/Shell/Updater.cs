@@ -274,7 +274,7 @@ internal static class Updater
             // Today and yesterday are shown as words; older dates use the date format.
             var when = local.Date == DateTime.Today ? T.Today :
                        local.Date == DateTime.Today.AddDays(-1) ? T.Yesterday :
-                                                                  L.Date(DateOnly.FromDateTime(local.Date));
+                                                                  Localizer.Date(DateOnly.FromDateTime(local.Date));
             parts.Add(T.LastChecked(when, local.ToString("HH:mm")));
         }
 

@@ -22,7 +22,7 @@ internal static class ImageLoader
 
         Bitmap jpeg;
         try { jpeg = new Bitmap(path); }
-        catch (Exception e) when (e is ArgumentException or OutOfMemoryException) { throw new InvalidDataException(L.ImageBroken); }
+        catch (Exception e) when (e is ArgumentException or OutOfMemoryException) { throw new InvalidDataException(Localizer.ImageBroken); }
         using (jpeg)
         {
             int w = jpeg.Width, h = jpeg.Height;

@@ -4,6 +4,7 @@ using System.IO;
 using System.Reflection;
 using System.Windows.Forms;
 using TalreRia.App.Shell;
+using TalreRia.Core;
 
 namespace TalreRia.App.Ui;
 
@@ -33,7 +34,7 @@ internal sealed class LegalForm : Form
     {
         // The resource name depends only on the document and on whether the interface language
         // code is "ru"; any other language gets the English text.
-        string name = (doc == LegalDocument.Eula ? "EULA" : "PRIVACY") + (L.Code == "ru" ? ".ru.md" : ".en.md");
+        string name = (doc == LegalDocument.Eula ? "EULA" : "PRIVACY") + (Localizer.Code == "ru" ? ".ru.md" : ".en.md");
         using Stream? s = typeof(LegalForm).Assembly.GetManifestResourceStream(name);
         // A missing resource yields an empty document rather than an exception, so the dialog
         // still opens, just blank.

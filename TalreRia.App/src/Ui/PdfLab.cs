@@ -344,7 +344,7 @@ internal sealed class PdfRenderer : IDisposable
         catch (Exception ex) when (ex.HResult == unchecked((int)0x8007052B))
         {
             // ERROR_WRONG_PASSWORD: name the situation, not the HRESULT.
-            throw new COMException(L.PdfWrongPassword, ex.HResult);
+            throw new COMException(Localizer.PdfWrongPassword, ex.HResult);
         }
         catch when (doc != IntPtr.Zero) { WinRT.Release(doc); throw; }
     }

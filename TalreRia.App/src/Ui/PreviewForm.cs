@@ -275,8 +275,8 @@ internal sealed class PreviewForm : Form
         {
             var color = f.Severity switch { FlagSeverity.Critical => Theme.Danger, FlagSeverity.Warning => Theme.Warning, _ => Theme.Muted };
             var mark = f.Severity == FlagSeverity.Critical ? "● " : f.Severity == FlagSeverity.Warning ? "▲ " : "• ";
-            var text = mark + f.Message + (f.Quote != null && f.Category is "hidden-text" or "ai" ? " " + L.Quote(f.Quote) : "")
-                       + (f.Page > 0 ? " (" + L.Page(f.Page) + ")" : "") + (f.Source == "ai" ? T.AiMark : "");
+            var text = mark + f.Message + (f.Quote != null && f.Category is "hidden-text" or "ai" ? " " + Localizer.Quote(f.Quote) : "")
+                       + (f.Page > 0 ? " (" + Localizer.Page(f.Page) + ")" : "") + (f.Source == "ai" ? T.AiMark : "");
             var label = new LinkLabel
             {
                 Text = text, AutoSize = true, MaximumSize = new Size(266, 0), LinkColor = color,

@@ -47,7 +47,7 @@ internal static class Screenshots
             "not-set-up" => new ToastWindow(ToastKind.Warning, T.NotSetUpTitle, T.NotSetUpText, (T.OpenSettings, () => { })),
             "uninstall" => new UninstallForm(),
             "toast" => new ToastWindow(ToastKind.Success, T.Signed, "Invoice 014-2026 (signed with Jalvivio).pdf", (T.OpenFolder, () => { }), (T.OpenPdf, () => { })),
-            "toast-warning" => new ToastWindow(ToastKind.Error, T.CheckDocument, "invoice-117.pdf: " + L.FlagCounterpartyIbanChanged("Acme Trading LLC", "DE89…3000", "GB33…5555"), (T.OpenPreview, () => { })),
+            "toast-warning" => new ToastWindow(ToastKind.Error, T.CheckDocument, "invoice-117.pdf: " + Localizer.FlagCounterpartyIbanChanged("Acme Trading LLC", "DE89…3000", "GB33…5555"), (T.OpenPreview, () => { })),
             _ => throw new ArgumentException("settings[:page] | setup[:page] | uninstall | legal | toast | toast-warning | not-set-up"),
         };
         // The capture waits half a second after showing, then forces full opacity before drawing,

@@ -73,7 +73,7 @@ internal sealed class SetupForm : Form
         ShowImage(p.ResolveSignatureImage());
         foreach (var (_, name) in Localizer.Languages)
             _language.Items.Add(name);
-        _language.SelectedIndex = Math.Max(0, Localizer.Languages.ToList().FindIndex(l => l.Code == L.Code));
+        _language.SelectedIndex = Math.Max(0, Localizer.Languages.ToList().FindIndex(l => l.Code == Localizer.Code));
         _rules.Checked = p.Review.Rules;
         _ai.Checked = p.Review.Ai;
         _aiPlacement.Checked = p.Review.AiPlacement;
@@ -249,12 +249,12 @@ internal sealed class SetupForm : Form
     private void ChangeLanguage()
     {
         string code = Localizer.Languages[_language.SelectedIndex].Code;
-        if (code == L.Code)
+        if (code == Localizer.Code)
             return;
         var p = SignerProfile.LoadOrDefault();
         p.Language = code;
         p.Save();
-        L.Set(code);
+        Localizer.Set(code);
         Installer.ApplyLanguage();
         Reopen = new SetupForm(_isSettings, this) { StartPage = _pages.SelectedIndex };
         Close();

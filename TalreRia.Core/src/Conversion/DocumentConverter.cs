@@ -47,9 +47,9 @@ public static class DocumentConverter
     {
         source = Path.GetFullPath(source);
         outputPdf = Path.GetFullPath(outputPdf);
-        if (!File.Exists(source)) throw new InvalidOperationException(Messages.FileNotFound(source));
+        if (!File.Exists(source)) throw new InvalidOperationException(Localizer.FileNotFound(source));
         var kind = Sniff(source);
-        if (kind == FileKind.Unknown) throw new InvalidOperationException(Messages.NotAWordFile(Path.GetFileName(source)));
+        if (kind == FileKind.Unknown) throw new InvalidOperationException(Localizer.NotAWordFile(Path.GetFileName(source)));
         // A single timeout applies to each external process separately, not to the whole chain.
         // With the default of 90 s, both LibreOffice and the browser could each take up to 90 s.
         var budget = timeout ?? TimeSpan.FromSeconds(90);
@@ -79,15 +79,15 @@ public static class DocumentConverter
 
         // These checks run only after every engine has failed. A password-protected DOCX is
         // reported as such even if some engine threw for a different reason.
-        if (kind == FileKind.Encrypted) throw new InvalidOperationException(Messages.WordPasswordProtected(Path.GetFileName(source)));
+        if (kind == FileKind.Encrypted) throw new InvalidOperationException(Localizer.WordPasswordProtected(Path.GetFileName(source)));
         // An old-format or RTF file with neither Word nor LibreOffice installed could never have
         // been converted, because the built-in reader takes only zip-based files. That case gets
         // its own message instead of the last engine error.
         if (kind != FileKind.Zip && !HasWord && FindSoffice() is null)
-            throw new InvalidOperationException(Messages.OldWordFormat(Path.GetFileName(source), Path.GetExtension(source)));
+            throw new InvalidOperationException(Localizer.OldWordFormat(Path.GetFileName(source), Path.GetExtension(source)));
         // Only the last recorded error is shown. With the default order that is the built-in
         // engine, for example "BuiltIn: no Microsoft Edge to print to PDF".
-        throw new InvalidOperationException(Messages.ConversionFailed(Path.GetFileName(source), errors.Count > 0 ? errors[^1] : null));
+        throw new InvalidOperationException(Localizer.ConversionFailed(Path.GetFileName(source), errors.Count > 0 ? errors[^1] : null));
     }
 
     /// <summary>Make a PDF ready for signing: a PDF goes straight in, a Word file gets converted first.</summary>
