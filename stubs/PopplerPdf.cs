@@ -1,6 +1,6 @@
 // Stand-in for Windows' PDF renderer (Windows.Data.Pdf through WinRT: WinPdf in
 // TalreRia.App/src/Interop/PackageDeployment.cs), which this Linux machine lacks. PdfRenderer
-// (Ui/PdfLab.cs) uses it when not on Windows. It hands on to Debian's poppler-utils: the page
+// (Ui/PageCanvas.cs) uses it when not on Windows. It hands on to Debian's poppler-utils: the page
 // count from pdfinfo, a page as PNG at the asked width from pdftoppm, the password passed on to
 // both. A wrong or missing password raises a COMException with ERROR_WRONG_PASSWORD, the HRESULT
 // Windows.Data.Pdf fails with, which PdfRenderer already turns into Localizer.PdfWrongPassword.

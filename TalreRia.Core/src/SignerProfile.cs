@@ -1,145 +1,177 @@
-using System.Security.Cryptography;
+using System.Text.Encodings.Web;
 using System.Text.Json;
-using TalreRia.Core.Layout;
+using System.Text.Json.Serialization;
+using TalreRia.Core.Detection;
 
 namespace TalreRia.Core;
 
-/// <summary>Lokálny záznam histórie podpisovania (jeden JSON záznam na riadok).</summary>
-public sealed class SigningHistory
+public sealed class TeamMember
 {
-    public SigningHistory(string? path = null) =>
-        FilePath = path ?? Path.Combine(SignerProfile.DefaultDirectory, "history.jsonl");
-
-    public string FilePath { get; }
-
-    public void Append(HistoryEntry entry)
-    {
-        Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);
-        // Serialized entries are collapsed onto one line so that each line of the file stays a
-        // single JSON record that Read can parse on its own.
-        var line = JsonSerializer.Serialize(entry, SignerProfile.JsonStore.HistoryEntry).ReplaceLineEndings(" ");
-        File.AppendAllText(FilePath, line + "\r\n");
-    }
-
-    public IEnumerable<HistoryEntry> Read()
-    {
-        if (!File.Exists(FilePath)) yield break;
-        foreach (var line in File.ReadLines(FilePath))
-        {
-            if (string.IsNullOrWhiteSpace(line)) continue;
-            HistoryEntry? entry = null;
-            // A line that fails to parse is skipped, so one damaged record does not stop the rest
-            // of the history from being read.
-            try { entry = JsonSerializer.Deserialize<HistoryEntry>(line, SignerProfile.JsonStore.HistoryEntry); }
-            catch { }
-            if (entry is not null) yield return entry;
-        }
-    }
-
-    public static string Sha256Of(string path)
-    {
-        using var stream = File.OpenRead(path);
-        // The digest is returned as lowercase hex, 64 characters for SHA-256.
-        return Convert.ToHexString(SHA256.HashData(stream)).ToLowerInvariant();
-    }
+    public string Name { get; set; } = "";
+    public List<string> Aliases { get; set; } = new();
 }
 
-/// <summary>Uložené miesta podpisu, vzťahované ku kotve najbližšieho riadku textu.</summary>
-public sealed class TemplateStore
+public sealed class SignerProfile
 {
-    private readonly string _path;
-    private List<SignTemplate>? _items;
+    public string Company { get; set; } = "";
+    public List<string> CompanyNames { get; set; } = new();
+    public List<string> CompanyKeywords { get; set; } = new();
+    public List<string> TaxIds { get; set; } = new();
+    public List<string> Ibans { get; set; } = new();
+    public List<string> EmailDomains { get; set; } = new();
+    public List<string> Addresses { get; set; } = new();
 
-    public TemplateStore(string? path = null) =>
-        _path = path ?? Path.Combine(SignerProfile.DefaultDirectory, "templates.json");
+    /// <summary>The attorney whose name, position and signature the application signs with.</summary>
+    public TeamMember Signatory { get; set; } = new();
 
-    public IReadOnlyList<SignTemplate> All => Items;
+    public List<string> SignatoryTitles { get; set; } = new();
+
+    public List<TeamMember> Teammates { get; set; } = new();
+
+    public string? SignatureImagePath { get; set; }
+    /// <summary>
+    /// Height in millimetres; SignatureHeightPt converts it for placement.
+    /// </summary>
+    public double SignatureHeightMm { get; set; } = 16;
+
+    public string? DefaultDateFormat { get; set; }
 
     /// <summary>
-    /// The file is loaded once on first access; later changes made to it by other processes are not
-    /// seen by this instance.
+    /// Compared against detection confidence, on a 0 to 1 scale.
     /// </summary>
-    private List<SignTemplate> Items => _items ??= File.Exists(_path)
-        ? JsonSerializer.Deserialize(File.ReadAllText(_path), SignerProfile.JsonStore.ListSignTemplate) ?? []
-        : [];
+    public double ConfidenceThreshold { get; set; } = 0.70;
+    public bool FillDates { get; set; } = true;
+    public ReviewSettings Review { get; set; } = new();
 
-    public void Add(SignTemplate t)
-    {
-        // A new template replaces any earlier one with the same anchor text that shares at least
-        // one key, so a counterparty keeps one placement per anchor.
-        Items.RemoveAll(x => x.AnchorText == t.AnchorText && x.Keys.Intersect(t.Keys).Any());
-        Items.Add(t);
-        Save();
-    }
+    /// <summary>The publisher's usage statistics: off until the signer switches them on.</summary>
+    public bool UsageStats { get; set; }
 
-    public bool Remove(string id)
-    {
-        var removed = Items.RemoveAll(x => x.Id == id) > 0;
-        if (removed) Save();
-        return removed;
-    }
+    /// <summary>When the signer chose the usage-statistics setting; null while they have not been asked.</summary>
+    public DateTimeOffset? UsageStatsChosenAt { get; set; }
 
-    private void Save()
-    {
-        Directory.CreateDirectory(Path.GetDirectoryName(_path)!);
-        File.WriteAllText(_path, JsonSerializer.Serialize(Items, SignerProfile.JsonStore.ListSignTemplate));
-    }
+    /// <summary>The interface language the signer chose.</summary>
+    public string? Language { get; set; }
 
-    internal static List<string> DocumentKeys(DocumentAnalysis a, string producer)
-    {
-        var keys = new List<string>(a.CounterpartyKeys);
-        if (!string.IsNullOrWhiteSpace(a.Counterparty)) keys.Add("name:" + TalreRia.Core.Detection.Vocabulary.Compact(a.Counterparty));
-        if (!string.IsNullOrWhiteSpace(producer)) keys.Add("producer:" + TalreRia.Core.Detection.Vocabulary.Compact(producer));
-        return keys;
-    }
+    /// <summary>The commercial terms version the signer accepted; empty until accepted.</summary>
+    public string? AcceptedLicense { get; set; }
 
-    internal static SignTemplate Create(IReadOnlyList<PageModel> pages, int pageNumber, ViewRect placement, List<string> keys, string? counterparty)
+    internal static readonly JsonSerializerOptions Json = new()
     {
-        // The anchor is the nearest text segment of at least three characters that ends no lower
-        // than the placement and starts above its vertical middle; a placement with no such text
-        // throws.
-        var above = pages[pageNumber - 1].Segments
-            .Where(s => s.Text.Trim().Length >= 3 && s.Box.Bottom <= placement.Bottom && s.Box.Y < placement.Y + placement.Height * 0.5)
-            .OrderBy(s => Distance(s.Box, placement))
-            .FirstOrDefault() ?? throw new InvalidOperationException(Localizer.NoTemplateAnchor);
-        return new SignTemplate
+        WriteIndented = true,
+        PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
+        DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
+        Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping,
+    };
+
+    // Profile (de)serialization goes through the source-generated context built on the Json options.
+    internal static readonly StoreJsonContext JsonStore = new(Json);
+
+    [JsonIgnore]
+    public bool IsSetUp => !string.IsNullOrWhiteSpace(Signatory.Name);
+
+    /// <summary>
+    /// The signer's company, one form consistently: the register form when set, otherwise the first company name.
+    /// Without any company, the signatory's name, or else a localized placeholder for the signer.
+    /// </summary>
+    [JsonIgnore]
+    public string DisplayCompany
+    {
+        get
         {
-            Keys = keys,
-            Counterparty = counterparty,
-            AnchorText = TalreRia.Core.Detection.Vocabulary.Compact(above.Text),
-            PageFromEnd = pages.Count - pageNumber,
-            Dx = placement.X - above.Box.X,
-            Dy = placement.Y - above.Box.Y,
-            Width = placement.Width,
-            Height = placement.Height,
-        };
-    }
-
-    internal (SignTemplate Tmpl, int Page, ViewRect Rect, bool ByDocument)? Match(IReadOnlyList<PageModel> pages, List<string> docKeys)
-    {
-        foreach (var t in Items.OrderByDescending(t => t.Created))
-        {
-            // Matches by document keys are reported apart from matches by producer alone, which
-            // are the weaker signal.
-            var byDocument = t.Keys.Any(k => !k.StartsWith("producer:") && docKeys.Contains(k));
-            var byProducer = t.Keys.Any(k => k.StartsWith("producer:") && docKeys.Contains(k));
-            if (!byDocument && !byProducer) continue;
-            // A positive PageNumber takes precedence over the page counted from the end.
-            var number = t.PageNumber > 0 ? t.PageNumber : pages.Count - t.PageFromEnd;
-            if (number < 1 || number > pages.Count) continue;
-            var anchor = pages[number - 1].Segments.FirstOrDefault(s => TalreRia.Core.Detection.Vocabulary.Compact(s.Text) == t.AnchorText);
-            if (anchor is null) continue;
-            return (t, number, new ViewRect(anchor.Box.X + t.Dx, anchor.Box.Y + t.Dy, t.Width, t.Height), byDocument);
+            // The register form when one is set; otherwise the first company NAME.
+            if (!string.IsNullOrWhiteSpace(Company))
+                return Detection.CompanyNames.KeepFormTogether(Company.Trim());
+            // Blank entries are skipped, so a list of only blanks falls through to the signatory's
+            // name.
+            var name = CompanyNames.FirstOrDefault(n => !string.IsNullOrWhiteSpace(n));
+            if (name != null)
+                return Detection.CompanyNames.KeepFormTogether(name.Trim());
+            return !string.IsNullOrWhiteSpace(Signatory.Name) ? Signatory.Name.Trim()
+                : Localizer.Pick("the signer", "підписанта", "подписанта", "podpisującego");
         }
-        return null;
     }
 
-    private static double Distance(ViewRect a, ViewRect b)
+    [JsonIgnore]
+    public double SignatureHeightPt => SignatureHeightMm / 25.4 * 72;
+
+    /// <summary>A fresh profile with defaults.</summary>
+    public static SignerProfile CreateEmpty() => new();
+
+    // %APPDATA%\TalreRia\; %TALRERIA_HOME% moves the profile elsewhere.
+    public static string DefaultDirectory => HomeOverride
+        ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "TalreRia");
+
+    /// <summary>The %TALRERIA_HOME% override, resolved; null when the override is not in effect.</summary>
+    public static string? HomeOverride
     {
-        // This is the gap between the rectangles, zero on an axis where they overlap; for example
-        // boxes 10 apart horizontally and 0 vertically give 10.
-        var dx = Math.Max(0, Math.Max(a.X - b.Right, b.X - a.Right));
-        var dy = Math.Max(0, Math.Max(a.Y - b.Bottom, b.Y - a.Bottom));
-        return Math.Sqrt(dx * dx + dy * dy);
+        get
+        {
+            var env = Environment.GetEnvironmentVariable("TALRERIA_HOME");
+            // An empty variable counts as unset; a relative value resolves against the current
+            // directory at the time of the call, not at startup.
+            return string.IsNullOrEmpty(env) ? null : Path.GetFullPath(env);
+        }
+    }
+    public static string DefaultPath => Path.Combine(DefaultDirectory, "profile.json");
+
+    public static SignerProfile LoadOrDefault(string? path = null)
+    {
+        path ??= DefaultPath;
+        if (!File.Exists(path)) return CreateEmpty();
+        SignerProfile p;
+        try
+        {
+            // A file holding the literal null deserializes to null, which also yields an empty
+            // profile, but without setting LastLoadProblem.
+            p = JsonSerializer.Deserialize(File.ReadAllText(path), JsonStore.SignerProfile) ?? CreateEmpty();
+        }
+        catch (JsonException ex)
+        {
+            // A corrupt profile file must not lock every front-end out:
+            // set the unreadable file aside and let the signer start afresh.
+            LastLoadProblem = ex.Message;
+            // The set-aside name carries a second-resolution timestamp, so a repeat failure within
+            // the same second overwrites the earlier copy; a move that fails is ignored and the
+            // empty profile is still returned.
+            try { File.Move(path, path + ".broken-" + DateTime.Now.ToString("yyyyMMdd-HHmmss"), true); }
+            catch (Exception setAside) when (setAside is IOException or UnauthorizedAccessException) { /* the load still falls back */ }
+            return CreateEmpty();
+        }
+        // JSON can carry an explicit null for these objects; restoring them keeps IsSetUp and
+        // other readers free of null checks.
+        p.Signatory ??= new TeamMember();
+        p.Review ??= new ReviewSettings();
+        // A relative signature path in the JSON resolves against the profile's own directory.
+        var sigPath = p.SignatureImagePath;
+        if (!string.IsNullOrEmpty(sigPath) && !Path.IsPathRooted(sigPath))
+            p.SignatureImagePath = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(path)!, sigPath));
+        return p;
+    }
+
+    /// <summary>
+    /// Why a <see cref="LoadOrDefault"/> fell back to the defaults (profile.json unparseable
+    /// even though the file exists), or null when no load has fallen back.
+    /// </summary>
+    public static string? LastLoadProblem { get; private set; }
+
+    public void Save(string? path = null)
+    {
+        path ??= DefaultPath;
+        // GetDirectoryName is non-null for any full file path; a bare root would throw here.
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        var tmp = path + ".tmp";
+        // Writing to a side file first means a crash mid-write leaves the previous profile.json
+        // intact; only the final move replaces it.
+        File.WriteAllText(tmp, JsonSerializer.Serialize(this, JsonStore.SignerProfile));
+        File.Move(tmp, path, overwrite: true);
+    }
+
+    public string? ResolveSignatureImage(string? overridePath = null)
+    {
+        // Order is the precedence: an explicit override, then the profile's path, then
+        // signature.png beside the profile; a candidate that no longer exists on disk is skipped.
+        foreach (var c in new[] { overridePath, SignatureImagePath, Path.Combine(DefaultDirectory, "signature.png") })
+            if (!string.IsNullOrWhiteSpace(c) && File.Exists(c)) return c;
+        return null;
     }
 }
