@@ -4,7 +4,7 @@ using TalreRia.Core.Layout;
 
 namespace TalreRia.Core;
 
-/// <summary>Lokálny záznam histórie podpisovania (jeden JSON záznam na riadok).</summary>
+/// <summary>The local signing history (one JSON record per line).</summary>
 public sealed class SigningHistory
 {
     public SigningHistory(string? path = null) =>
@@ -44,7 +44,7 @@ public sealed class SigningHistory
     }
 }
 
-/// <summary>Uložené miesta podpisu, vzťahované ku kotve najbližšieho riadku textu.</summary>
+/// <summary>Saved signature places, tied to the anchor of the nearest text line.</summary>
 public sealed class TemplateStore
 {
     private readonly string _path;

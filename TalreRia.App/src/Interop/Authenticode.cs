@@ -4,10 +4,10 @@ using System.Security.Cryptography.X509Certificates;
 namespace TalreRia.App.Interop;
 
 /// <summary>
-/// Authenticode 署名の確認。
+/// Authenticode signature check.
 ///
-/// WinVerifyTrust で証明書チェーンと失効を確認し、
-/// 失効の確認ができなかったときは失効の確認なしでやり直す。
+/// WinVerifyTrust checks the certificate chain and revocation;
+/// when revocation could not be checked, it tries again without that check.
 /// </summary>
 internal static class Authenticode
 {
@@ -22,7 +22,7 @@ internal static class Authenticode
     private const uint WtdStateactionClose = 2;
     private const uint WtdRevocationCheckChainExcludeRoot = 0x80;
 
-    /// <summary>署名と信頼チェーンを、HRESULT と一緒に返す。</summary>
+    /// <summary>Checks the file's signature and trust chain and returns the HRESULT.</summary>
     [DllImport("wintrust.dll", ExactSpelling = true)]
     private static extern int WinVerifyTrust(nint hwnd, ref Guid pgActionID, ref WintrustData pWVTData);
 
@@ -32,7 +32,7 @@ internal static class Authenticode
     /// </summary>
     public readonly record struct Result(bool Trusted, int Code, string? Subject)
     {
-        /// <summary>確認の結果を一行で。</summary>
+        /// <summary>The result of the check, in one line.</summary>
         public string Describe() => !Trusted ? Code == unchecked((int)0x800B0100)
                                                         ? "not signed"
                                                         : $"signature not valid (0x{Code:X8})" : "signed by " + Subject;
@@ -44,11 +44,11 @@ internal static class Authenticode
     /// </summary>
     public static Result Check(string path)
     {
-        // 失効の確認はチェーン全体（ルートを除く）。
+        // Revocation is checked for the whole chain (the root excluded).
         var code = Verify(path, WtdRevokeWholeChain, WtdRevocationCheckChainExcludeRoot);
 
-        // リボケーションサーバーに繋がらなかったときは確認なしでやり直す。
-        // これが無いと、オフラインの端末では署名があっても通らない。
+        // When the revocation server cannot be reached, it tries again without the check.
+        // Without this, a signed file would not pass on an offline machine.
         if (code is unchecked((int)0x80092012) or unchecked((int)0x80092013) or unchecked((int)0x800B010E))
             code = Verify(path, WtdRevokeNone, 0);
 
@@ -86,7 +86,7 @@ internal static class Authenticode
             // anyway.
             var window = (nint)(-1);
 
-            // 0 が返りさえすれば信頼しているとしてよい
+            // 0 means WinVerifyTrust trusts the file
             var code = WinVerifyTrust(window, ref action, ref data);
 
             // The close call frees the state data from the verify call. It must use the same data

@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 namespace TalreRia.App.Interop;
 
 /// <summary>
-/// パッケージ管理（PackageManager）の WinRT 呼び出しで使う IID。
+/// The package manager's (PackageManager) WinRT calls: add, find and remove packages.
 /// </summary>
 internal static class PackageDeployment
 {
@@ -156,9 +156,9 @@ internal static class PackageDeployment
     }
 }
 
-// Windows.Data.Pdf によるページの描画。
+// Page rendering through Windows.Data.Pdf.
 
-/// <summary>Windows.Data.Pdf で PDF を読み込み、ページを描画する。</summary>
+/// <summary>Loads a PDF with Windows.Data.Pdf and renders its pages.</summary>
 internal static partial class WinPdf
 {
     /// <summary>
@@ -309,8 +309,8 @@ internal static partial class WinPdf
     }
 }
 
-// WinRT ABI の最小限の呼び出し。
-// 起動、HSTRING、非同期 operation、完了の通知を受け取る delegate。
+// The least of the WinRT ABI that is needed:
+// activation, HSTRING, async operations, and the delegate that is told of their completion.
 internal static partial class WinRT
 {
     private static readonly Guid IID_IUnknown = new Guid("00000000-0000-0000-c000-000000000046");
@@ -377,7 +377,7 @@ internal static partial class WinRT
         CoIncrementMTAUsage(&cookie);
     }
 
-    // --- 例外 ---
+    // --- exceptions ---
 
     public static void Check(int hr)
     {
@@ -426,7 +426,7 @@ internal static partial class WinRT
         finally { DeleteString(h); }
     }
 
-    /// <summary>引数なしのコンストラクタで起動して指定された interface に替えて返す。</summary>
+    /// <summary>Activates the class with its parameterless constructor and returns it as the given interface.</summary>
     public static unsafe nint ActivateInstance(string classId, Guid iid)
     {
         // The activated instance is released in finally after QueryInterface has taken its own
@@ -457,9 +457,9 @@ internal static partial class WinRT
         return result;
     }
 
-    // --- 非同期 ---
+    // --- async ---
 
-    // GetResults は Status == Completed のときだけ使う。
+    // GetResults is used only when Status == Completed.
 
     private static void ThrowIfFailed(nint asyncOperation, int status)
     {
@@ -518,7 +518,7 @@ internal static partial class WinRT
     }
 
     // ──────────────────────────────────────────────────
-    //  IAsyncActionCompletedHandler の取扱い
+    //  Handling IAsyncActionCompletedHandler
     // ──────────────────────────────────────────────────
 
     private static unsafe uint ReleaseHandler(CompletedHandler* self)

@@ -1,4 +1,4 @@
 namespace TalreRia.App.Shell;
 
-/// <summary>セッションで行う操作。</summary>
+/// <summary>What a session does.</summary>
 internal enum SessionMode { Sign, ToPdf }

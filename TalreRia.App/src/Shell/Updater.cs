@@ -7,29 +7,29 @@ using TalreRia.Update;
 namespace TalreRia.App.Shell;
 
 /// <summary>
-/// 更新を適用する。
+/// Applies updates.
 ///
-/// 二重起動の防止は Mutex。
+/// A Mutex keeps two updates from running at once.
 ///
-/// 差し替えは <see cref="ExeSwap.Replace"/> で行う。
+/// The swap is done by <see cref="ExeSwap.Replace"/>.
 ///
-/// 署名の確認は <see cref="Authenticode"/>。
-/// 開発署名のビルドなら
-/// <see cref="Authenticode.Result.Subject"/> が食い違って止まる。
+/// The signature is checked by <see cref="Authenticode"/>.
+/// A build signed with a development certificate
+/// stops there, on a <see cref="Authenticode.Result.Subject"/> that does not match.
 /// </summary>
 internal static class Updater
 {
-    /// <summary>入れ替える前の置き場。</summary>
+    /// <summary>Where the download waits before it is swapped in.</summary>
     public static string StagingDir => Path.Combine(Installer.InstallDir, "update");
 
-    /// <summary>ユーザーごとのセッション内のロック名。</summary>
+    /// <summary>The lock's name, per user, within the session.</summary>
     private static string LockName => @"Local\TalreRia.Update." + Environment.UserName;
 
     public static string CurrentText => Telemetry.AppVersion;
 
     private static Version Current => Versions.Parse(CurrentText) ?? new Version(0, 0, 0, 0);
 
-    /// <summary>OS の版（major.minor.build）。更新確認に送る。</summary>
+    /// <summary>The OS version (major.minor.build), sent with the update check.</summary>
     private static string Os
     {
         get
@@ -55,7 +55,7 @@ internal static class Updater
         // An abandoned mutex still passes ownership to this thread, so it counts as acquired and
         // must be released in the finally block like any other.
         try { acquired = mutex.WaitOne(0); }
-        catch (AbandonedMutexException) { acquired = true; }  // 前回が落ちて抜けた
+        catch (AbandonedMutexException) { acquired = true; }  // the last run died holding it
         if (!acquired)
             return new UpdateOutcome(UpdateResult.Deferred, T.UpdInProgress);
 
@@ -169,8 +169,8 @@ internal static class Updater
     }
 
     /// <summary>
-    /// 置く前に用意したものの確認。
-    /// 署名と開発者・<c>--version</c> が API が言っていたものと同じ・起動できることを見てから置く。
+    /// Checks what was staged before it is put in place:
+    /// the signature and its publisher, that the file version is the one the API named, and that it starts.
     /// </summary>
     private static void Verify(string staged, UpdateInfo info, string publisher)
     {
@@ -179,7 +179,7 @@ internal static class Updater
             throw new UpdateException("verify", "the new version is " + sig.Describe());
 
         if (!string.Equals(sig.Subject, publisher, StringComparison.Ordinal))
-            // 立つのは開発署名のビルドに誰かが渡したとき
+            // This trips when a development-signed build is handed a release
             throw new UpdateException("verify",
                 "the new version is signed by " + sig.Subject + ", this one by " + publisher);
 
@@ -197,7 +197,7 @@ internal static class Updater
             throw new UpdateException("verify", $"the new version did not start (exit code {code})");
     }
 
-    // 新しく起動できるか。
+    // Whether the new version starts.
     private static int Probe(string exe)
     {
         var psi = new ProcessStartInfo(exe) { UseShellExecute = false, CreateNoWindow = true,
@@ -206,22 +206,22 @@ internal static class Updater
         using var p = Process.Start(psi) ?? throw new UpdateException("verify", "the new version could not be started");
         // Lowering priority is best effort; the process may already have exited.
         try { p.PriorityClass = ProcessPriorityClass.BelowNormal; }
-        catch { /* 変えられなくても進める */ }
+        catch { /* carry on even if it cannot be changed */ }
 
         // After Kill there is a short wait so the process handle settles before disposal; -1 then
         // marks the build as not started.
         if (!p.WaitForExit(30_000))
         {
-            // 30 秒で終わらなければ止める。
+            // Stop it if it has not finished within 30 seconds.
             try { p.Kill(); p.WaitForExit(5_000); }
-            catch { /* 確認を諦めるだけにする */ }
+            catch { /* only the check is given up */ }
             return -1;
         }
         return p.ExitCode;
     }
 
-    // 署名・PDF 変換のセッションが動いている間は置き換えを待つ。
-    // 時間切れなら待たずに進む。
+    // While a signing or PDF-conversion session runs, the swap waits for it.
+    // When the time runs out, it goes ahead without waiting.
     private static void WaitForSigningToFinish(TimeSpan max, CancellationToken ct)
     {
         var until = DateTime.UtcNow + max;
@@ -260,7 +260,7 @@ internal static class Updater
     }
 
     /// <summary>
-    /// 最終確認の行。開発フォルダに向けている間は null。
+    /// The last-check line. Null while the profile points at a development folder.
     /// </summary>
     public static string? CheckLine()
     {
@@ -285,9 +285,9 @@ internal static class Updater
     }
 
     /// <summary>
-    /// メニューから手動で呼んだとき。終了コード：
-    /// 0 = 最新 / 適用した、1 = うまく行かなかった、2 = ここでは動かない / 見送った。
-    /// <paramref name="flags"/> に <c>quiet</c> があれば結果を表示しない。
+    /// Run by hand from the menu. Exit codes:
+    /// 0 = up to date / applied, 1 = it did not work, 2 = not run here / deferred.
+    /// With <c>quiet</c> in <paramref name="flags"/>, the result is not shown.
     /// </summary>
     public static int RunCommand(Flags flags)
     {
@@ -317,13 +317,13 @@ internal static class Updater
 
 internal enum UpdateResult
 {
-    /// <summary>最新。</summary>
+    /// <summary>Up to date.</summary>
     UpToDate,
-    /// <summary>入れ替えた。</summary>
+    /// <summary>Swapped in.</summary>
     Applied,
-    /// <summary>見送った（別のプロセスが進めている最中か、取り消された）。</summary>
+    /// <summary>Deferred (another process is in the middle of it, or it was cancelled).</summary>
     Deferred,
-    /// <summary>インストール先で動いていないか、署名がない。</summary>
+    /// <summary>Not running from the install folder, or not signed.</summary>
     NotHere,
     /// <summary>
     /// Download, verify or replace failed; the stage is in the message.

@@ -3,15 +3,15 @@ using TalreRia.Core.Pdf;
 namespace TalreRia.Core.Layout;
 
 /// <summary>
-/// 从原始内容构建的页面模型：字形合并成行段、识别下划线横线、图片、曲线色块。
-/// 坐标统一为视口坐标。同时保留原始字形，供"隐性文字"审查使用。
+/// The page model built from the raw content: glyphs merged into line segments, underscore rules, images and curve-filled areas recognised.
+/// All coordinates are view coordinates. The raw glyphs are kept as well, for the hidden-text review.
 /// </summary>
 internal sealed class PageModel
 {
     public required PageInfo Info { get; init; }
     public required List<Segment> Segments { get; init; }
     public required List<UnderscoreRun> Runs { get; init; }
-    /// <summary>无文字的细长水平线（字段下划线等）。按视口坐标 Y 升序。</summary>
+    /// <summary>Thin horizontal lines with no text (field underlines and the like), in ascending view Y.</summary>
     public required List<HLine> Lines { get; init; }
     public required List<ViewRect> Images { get; init; }
     public required List<ViewRect> CurveBlobs { get; init; }
@@ -38,12 +38,12 @@ internal sealed class PageModel
             var sx = g.StartX; var sy = g.StartY; var ex = g.EndX; var ey = g.EndY;
             var ddx = ex - sx; var ddy = ey - sy;
             var zeroAdvance = Math.Abs(ddx) < 1e-6 && Math.Abs(ddy) < 1e-6;
-            // 只保留向右水平或接近水平推进的字符；零推进的字符照常保留。
+            // Only glyphs that advance rightwards, horizontally or nearly so, are kept; glyphs with zero advance are kept as usual.
             if (!zeroAdvance && (ddx <= 0 || Math.Abs(ddy) > 0.3 * Math.Abs(ddx))) continue;
             // Sizes of 0.5 or less fall back to 6; every later tolerance scales with size, so a
             // zero would collapse them.
             var size = g.Size > 0.5 ? g.Size : 6.0;
-            // 个别 PDF 给出荒唐字号，兜底
+            // Some PDFs give absurd font sizes: fall back
             if (size > 200) size = 12.0;
             var box = g.Box;
             if (box.Width <= 0.01 || box.Height <= 0.01 || box.Height > size * 3)
@@ -83,7 +83,7 @@ internal sealed class PageModel
         };
     }
 
-    // ---------- 隐性文字：读者看不到的字符 ----------
+    // ---------- Hidden text: characters a reader cannot see ----------
 
     public List<HiddenText> Hidden { get; init; } = new();
 
@@ -116,25 +116,25 @@ internal sealed class PageModel
             prev = g;
             var box = g.Box;
             var cx = box.CenterX; var cy = box.CenterY;
-            // 1) 视口之外
+            // 1) Outside the view
             if (cx < -2d || cy < -2d || cx > info.ViewWidth + 2d || cy > info.ViewHeight + 2d)
             {
                 AddHiddenText(HiddenKind.OffPage, txt, newLine);
                 continue;
             }
-            // 2) 不可见渲染模式（3/7），且本页没有满版图片
+            // 2) Invisible render mode (3/7), and no full-page image on this page
             if (!hasFullBleedImage && g.RenderMode is 3 or 7)
             {
                 AddHiddenText(HiddenKind.Invisible, txt, newLine);
                 continue;
             }
-            // 3) 字号过小（< 2pt）
+            // 3) Font size too small (< 2pt)
             var size = g.Size;
             // A size of 0 or less means unknown and is not reported as tiny.
             if (size > 0 && size < 2d) { AddHiddenText(HiddenKind.Tiny, txt, newLine); continue; }
-            // 4) 白字
+            // 4) White text
             if (!IsWhite(g.Color)) continue;
-            // 本页已有图片或深色矩形实心覆盖时，白字是常规遮罩写法，不是隐性文本
+            // White text over an image or a dark solid fill is the usual way of masking, not hidden text
             if (images.Any(i => i.Right >= cx && i.X <= cx && i.Bottom >= cy && i.Y <= cy)) continue;
             if (darkFills.Any(f => f.Right >= cx && f.X <= cx && f.Bottom >= cy && f.Y <= cy)) continue;
             AddHiddenText(HiddenKind.White, txt, newLine);
@@ -150,14 +150,14 @@ internal sealed class PageModel
     private static bool IsWhite((double R, double G, double B)? c)
         => c is { } rgb && rgb.R > 0.93 && rgb.G > 0.93 && rgb.B > 0.93;
 
-    // ---------- 字符合并成行段 ----------
+    // ---------- Glyphs merged into line segments ----------
 
     private static List<Segment> BuildSegments(List<Glyph> glyphs)
     {
         var result = new List<Segment>();
         if (glyphs.Count == 0) return result;
 
-        // 先按基线分组（容差按字高）
+        // First grouped by baseline (the tolerance follows the glyph height)
         var sorted = glyphs.OrderBy(g => g.Baseline).ThenBy(g => g.X0).ToList();
         var lines = new List<List<Glyph>>();
         {
@@ -170,7 +170,7 @@ internal sealed class PageModel
                 if (cur != null && Math.Abs(g.Baseline - curBase) <= tol)
                 {
                     cur.Add(g);
-                    curBase = cur.Average(x => x.Baseline);   // 取平均基线，抑制逐字抖动
+                    curBase = cur.Average(x => x.Baseline);   // the average baseline damps glyph-to-glyph jitter
                 }
                 else
                 {
@@ -220,7 +220,7 @@ internal sealed class PageModel
                 // A gap over 18% of the larger size becomes a space; size 10 gives 1.8.
                 if (g.X0 - prev.X1 > 0.18 * Math.Max(prev.Size, g.Size))
                 {
-                    // 左右都是下划线时不插空格，保持下划线连续
+                    // No space goes between underscores on both sides, so the underline stays unbroken
                     if (!(prev.IsUnderscore && g.IsUnderscore))
                     {
                         sb.Append(' ');
@@ -295,14 +295,14 @@ internal sealed class PageModel
         return runs;
     }
 
-    // ---------- 路径分类 ----------
+    // ---------- Path classification ----------
 
     private static (List<HLine> Lines, List<ViewRect> CurveBlobs, List<ViewRect> DarkFills) ScanPaths(
         List<PathShape> paths, PageInfo info)
     {
         var rules = new List<HLine>();
         var curves = new List<ViewRect>();
-        // 白字检测需要知道是否被深色填充盖住。
+        // The white-text check needs to know whether a dark fill covers the text.
         var darkFills = new List<ViewRect>();
         foreach (var path in paths)
         {
@@ -322,7 +322,7 @@ internal sealed class PageModel
                     curveBounds = curveBounds is { } cb ? cb.Union(sb) : sb;
                     continue;
                 }
-                // 直线子路径：水平且足够长 → 字段下划线
+                // A straight subpath, horizontal and long enough, is a field underline
                 if (sb.Width >= 30 && sb.Height <= 3)
                     rules.Add(new HLine(sb.X, sb.Right, sb.CenterY));
             }
@@ -334,7 +334,7 @@ internal sealed class PageModel
                 curves.Add(blob);
         }
 
-        // 合并同一高度上重叠的水平线（描边路径常被切成多段）
+        // Overlapping horizontal lines at the same height are merged (stroked paths are often cut into several pieces)
         var merged = new List<HLine>();
         foreach (var l in rules.OrderBy(l => l.Y).ThenBy(l => l.X0))
         {
@@ -354,7 +354,7 @@ internal sealed class PageModel
     }
 }
 
-/// <summary>无内容的水平细条，可能是字段下划线，也可能是页眉/页脚分割线。</summary>
+/// <summary>A thin horizontal bar with no content: a field underline, or a header or footer rule.</summary>
 internal sealed record HLine(double X0, double X1, double Y)
 {
     public double X0 { get; } = X0;
@@ -364,20 +364,20 @@ internal sealed record HLine(double X0, double X1, double Y)
     public ViewRect Box => ViewRect.FromEdges(X0, Y - 0.5, X1, Y + 0.5);
 }
 
-/// <summary>读者看不到的文字：未被当作正文，但可能是有意埋下的隐文。</summary>
+/// <summary>Text a reader cannot see: not taken as body text, but possibly hidden there on purpose.</summary>
 internal sealed record HiddenText(HiddenKind Kind, string Text)
 {
     public HiddenKind Kind { get; } = Kind;
     public string Text { get; } = Text;
 }
 
-/// <summary>按字体名猜测是否为衬线字体。</summary>
+/// <summary>Guesses from the font name whether the font is a serif one.</summary>
 internal static class FontHints
 {
     public static bool IsSerif(string fontName)
     {
         var f = fontName.ToLowerInvariant();
-        // 无衬线字体名里也可能含 "serif"（如 sans-serif），必须先排除
+        // A sans-serif font name can contain "serif" too (as in sans-serif), so those are ruled out first
         if (f.Contains("sans") || f.Contains("arial") || f.Contains("helvet")
             || f.Contains("verdana") || f.Contains("calibri"))
             return false;

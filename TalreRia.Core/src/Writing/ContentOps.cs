@@ -19,7 +19,7 @@ internal static class ContentOps
         return (right.X - o.X, right.Y - o.Y, up.X - o.X, up.Y - o.Y, o.X, o.Y);
     }
 
-    /// <summary>Najväčší obdĺžnik daného pomeru strán, ktorý sa vycentrovaný zmestí do target.</summary>
+    /// <summary>The largest rectangle of the given aspect ratio that fits, centred, in target.</summary>
     public static ViewRect Fit(PageInfo info, PdfRect target, double aspect)
     {
         var view = info.ToView(target);
@@ -66,7 +66,7 @@ internal static class ContentOps
         return sb.ToString();
     }
 
-    /// <summary>Rozdelí RGBA32 na RGB a alfa kanál (SMask).</summary>
+    /// <summary>Splits RGBA32 into RGB and an alpha channel (SMask).</summary>
     public static (byte[] rgb, byte[] alpha) SplitRgba(SignatureImage img)
     {
         var count = img.Width * img.Height;
