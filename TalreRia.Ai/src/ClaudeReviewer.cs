@@ -7,7 +7,7 @@ namespace TalreRia.Ai;
 /// <summary>
 /// Reviews the actual PDF with Claude (native PDF input) and returns red flags the rule based
 /// checks cannot find: hidden clauses, contradictions, payment details that make no sense for
-/// the document. The model sees the file itself, not an text extraction of it.
+/// the document. The model sees the file itself, not a text extraction of it.
 /// </summary>
 public sealed class ClaudeReviewer : IDocumentReviewer
 {

@@ -43,14 +43,14 @@ public sealed record UpdateInfo(
             throw new FormatException("the answer is not an object");
         }
 
-        Version version = Versions.Parse(String(root, "version"))
+        Version version = Versions.Parse(Str(root, "version"))
             ?? throw new FormatException("no valid version");
-        if (!Uri.TryCreate(String(root, "url"), UriKind.Absolute, out Uri? url))
+        if (!Uri.TryCreate(Str(root, "url"), UriKind.Absolute, out Uri? url))
         {
             throw new FormatException("no absolute url");
         }
 
-        string sha = String(root, "sha256") ?? "";
+        string sha = Str(root, "sha256") ?? "";
         if (sha.Length != 64 || !sha.All(Uri.IsHexDigit))
         {
             throw new FormatException("sha256 is not 64 hex digits");
@@ -62,10 +62,10 @@ public sealed record UpdateInfo(
         }
 
         bool mandatory = root.TryGetProperty("mandatory", out JsonElement m) && m.ValueKind == JsonValueKind.True;
-        return new UpdateInfo(version, url, sha, length, String(root, "notes"), mandatory);
+        return new UpdateInfo(version, url, sha, length, Str(root, "notes"), mandatory);
     }
 
-    private static string? String(JsonElement obj, string name) =>
+    private static string? Str(JsonElement obj, string name) =>
         obj.TryGetProperty(name, out JsonElement el) && el.ValueKind == JsonValueKind.String
             ? el.GetString()
             : null;

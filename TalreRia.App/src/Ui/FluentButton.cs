@@ -32,6 +32,6 @@ internal sealed class FluentButton : Button
         ForeColor = _primary ? Color.White : Theme.Ink;
         FlatAppearance.BorderColor = _primary ? Theme.AccentDeep : Theme.Rule;
         FlatAppearance.MouseOverBackColor = _primary ? Theme.AccentDeep : Theme.Paper;
-        FlatAppearance.MouseDownBackColor = _primary ? Theme.AccentDeep : Theme.Paper2;
+        FlatAppearance.MouseDownBackColor = _primary ? Theme.AccentDeep : Theme.PaperDeep;
     }
 }

@@ -80,7 +80,7 @@ internal sealed class PreviewForm : Form
         Theme.Apply(this);
         KeyPreview = true;
 
-        _scroll = new Panel { Dock = DockStyle.Fill, AutoScroll = true, BackColor = Theme.Paper2, Padding = new Padding(16) };
+        _scroll = new Panel { Dock = DockStyle.Fill, AutoScroll = true, BackColor = Theme.PaperDeep, Padding = new Padding(16) };
         _canvas = new PageCanvas();
         _scroll.Controls.Add(_canvas);
         _scroll.Resize += (_, _) => LayoutCanvas();

@@ -15,7 +15,7 @@ internal static class Theme
     /// <summary>Panels and bars beside the content.</summary>
     public static readonly Color Paper = Color.FromArgb(0xF6, 0xF5, 0xF2);
     /// <summary>A sunken area, such as the page view behind the pages.</summary>
-    public static readonly Color Paper2 = Color.FromArgb(0xE9, 0xE7, 0xE2);
+    public static readonly Color PaperDeep = Color.FromArgb(0xE9, 0xE7, 0xE2);
     public static readonly Color Accent = Color.FromArgb(0x1E, 0x7F, 0x4F);
     /// <summary>The accent pressed or hovered.</summary>
     public static readonly Color AccentDeep = Color.FromArgb(0x14, 0x5C, 0x38);

@@ -9,6 +9,6 @@ public enum ConversionEngine
     /// <summary>LibreOffice — headless, preserves DOCX form fields.</summary>
     LibreOffice,
 
-    /// <summary>Built-in writer — text-only Base 14 output.</summary>
+    /// <summary>Built-in — the DOCX as HTML, printed to PDF by Edge or Chrome.</summary>
     BuiltIn
 }
