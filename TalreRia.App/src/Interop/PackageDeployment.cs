@@ -459,7 +459,8 @@ internal static partial class WinRT
 
     // --- async ---
 
-    // GetResults is used only when Status == Completed.
+    // AwaitOperationAsync calls GetResults only once Status == Completed; PackageDeployment.Finish
+    // also reads a failed deployment's result, through TryGetOperationResult.
 
     private static void ThrowIfFailed(nint asyncOperation, int status)
     {

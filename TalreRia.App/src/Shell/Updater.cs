@@ -260,7 +260,7 @@ internal static class Updater
     }
 
     /// <summary>
-    /// The last-check line. Null while the profile points at a development folder.
+    /// The last-check line. Null while TALRERIA_HOME moves the profile elsewhere.
     /// </summary>
     public static string? CheckLine()
     {
