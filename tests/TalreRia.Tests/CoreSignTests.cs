@@ -57,6 +57,22 @@ public sealed class CoreSignTests : TempFolder
     }
 
     [Fact]
+    public void Sign_InATwoColumnBlock_StampsOnOurOwnLine()
+    {
+        // one signature line a party on one baseline, ours on the left: 24 underscores of 11-pt Helvetica are 146.8 pt
+        TestPdf.Line[] block = [
+            new(60, 600, "For the Provider:"), new(280, 600, "For the Customer:"),
+            new(60, 585, "Acme Trading sp. z o.o."), new(280, 585, "Beta Industries Ltd"),
+            new(60, 570, "Jan Kowalski"), new(280, 570, "Anna Nowak"),
+            new(60, 540, new string('_', 24)), new(280, 540, new string('_', 24))];
+        var r = Engine().Sign(TestPdf.Write(P("columns.pdf"), block), Options);
+
+        Assert.Equal(SignStatus.Signed, r.Status);
+        var sig = r.Analysis!.Stamps.Single(s => s.Kind == StampKind.Signature).Rect;
+        Assert.True(sig.Left >= 60 && sig.Right <= 206.8, $"{sig.Left}–{sig.Right}");
+    }
+
+    [Fact]
     public void Apply_WritesExactlyTheGivenTextStamp()
     {
         var pdf = Agreement();

@@ -193,8 +193,8 @@ internal sealed class PageModel
                 var gap = next.X0 - prev.X1;
                 var bothUnderscores = prev.IsUnderscore && next.IsUnderscore;
                 // A segment breaks at gaps over max(2.2×size, 14); size 10 gives 22. Underscores
-                // never break, so a field with gaps stays whole.
-                if (!bothUnderscores && gap > Math.Max(2.2 * size, 14d))
+                // break only at gaps over 4×size, so a field with small gaps stays whole.
+                if (gap > Math.Max((bothUnderscores ? 4 : 2.2) * size, 14d))
                 {
                     result.Add(MakeSegment(result.Count, current));
                     current = new List<Glyph> { next };
